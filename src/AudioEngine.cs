@@ -60,7 +60,7 @@ public sealed class AudioEngine : IDisposable
 
     // ----------------------------------------------------------------- devices
 
-    public static List<(string id, string name)> Devices(bool inputs = false)
+    public static List<(string Id, string Name)> Devices(bool inputs = false)
     {
         var list = new List<(string, string)>();
         try

@@ -10,6 +10,7 @@ using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using TagLib;
 using Path = System.IO.Path;
+using TextBox = System.Windows.Forms.TextBox;
 
 // Looks untagged songs up on MusicBrainz.
 // When one clearly matches the song's name (and the artist, when there is one), its title, album, year, track number and genre can be written into the song's tags, by default only for details the song doesn't already have.
@@ -64,8 +65,8 @@ public static class AutoTag
                 // When the last part looks like the grandparent folder or the known artist, the
                 // name is "Title - Artist". So "Song - Artist.mp3" under "Artist/Album" gives
                 // artist "Artist".
-                if (Similar(parts[^1], grandFolder) > .8 || Similar(parts[^1], artist) > .8) { title = string.Join(" - ", parts[..^1]); artist = parts[^1]; }
-                else { artist = parts[0]; title = string.Join(" - ", parts[1..]); }
+                if (Similar(parts[^1], grandFolder) > .8 || Similar(parts[^1], artist) > .8) { title = string.Join(" - ", parts.Take(parts.Length - 1)); artist = parts[^1]; }
+                else { artist = parts[0]; title = string.Join(" - ", parts.Skip(1)); }
             }
             else { title = file; if (artist.Length == 0) artist = grandFolder; }
         }

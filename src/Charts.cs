@@ -62,7 +62,7 @@ public static class Charts
 			if (!byTitle.TryGetValue(AutoTag.Normalize(e.Title), out var candidates)) continue;
 			// The text before the first separator, so "Artist feat. Guest" and "Artist & Other"
 			// both give "Artist". The split is case-sensitive.
-			string main = e.Artist.Split(new[] { " & ", ", ", " feat", " Feat", " with ", " x " }, StringSplitOptions.TrimEntries)[0];
+			string main = e.Artist.Split(new[] { " & ", ", ", " feat", " Feat", " with ", " x " }, StringSplitOptions.None)[0].Trim();
 			// Files no longer on disk are skipped. The better of the full-artist and main-artist
 			// scores must reach 0.7. The highest score wins, ties keep library order, and no match
 			// leaves Song null.

@@ -166,7 +166,7 @@ public sealed partial class MainForm : Form, IRemoteHost
             Item("Open a station &profile...", Keys.None, () => StationFiles.OpenStation(this)),
             Item("Back up station settings...", Keys.None, () => StationFiles.Backup(this, _settings)),
             Item("Restore station settings...", Keys.None,
-                () => StationFiles.Restore(this, () => _streamers.Values.Any(s => s.State != StreamState.Disconnected) || _recorder.Recording)),
+                () => StationFiles.Restore(this, () => _streamers.Values.Any(s => s.State != StreamState.Off) || _recorder.Recording)),
             Item("Export station reports...", Keys.None, () => HistoryReports.Export(this)),
             Item("&Remote control and requests...", Keys.None, ShowRemoteSettings),
             Item("Re&quests...", Keys.Control | Keys.Shift | Keys.Q, ShowRequests),

@@ -226,7 +226,7 @@ public sealed class OpenDriveClient : IDisposable
         // An interrupted download therefore never leaves a file at the cache path that the size
         // check could take for a finished song.
         string temp = path + ".part";
-        await using (var dst = File.Create(temp))
+        using (var dst = File.Create(temp))
             await r.Content.CopyToAsync(dst, cancel);
         File.Move(temp, path, true);
         return path;

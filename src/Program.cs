@@ -361,7 +361,7 @@ public sealed partial class MainForm : Form, IRemoteHost
         int at = (atRow >= 0 && atRow >= _current && atRow < _list.Count)
             ? atRow + 1                             // after the song the listener has selected
             : _current + 1;                         // otherwise after the playing song
-        Insert(at, new Ticket<Track>(track), select: true);
+        Insert(at, [track], select: true);
         Say($"{char.ToUpper(CartKinds[kind][0]) + CartKinds[kind][1..]} {track.Display} inserted" +
             $"{(at == NextIndex() ? ", plays next" : " after " + _list[at - 1].Display)}.", false);
     }

@@ -61,6 +61,17 @@ public class SimpleDialog : Form
         return control;
     }
 
+    /// <summary>Adds controls that name themselves, in order.</summary>
+    internal protected void Add(params Control[] controls) => Body.Controls.AddRange(controls);
+
+    /// <summary>A row of buttons above OK and Cancel.</summary>
+    internal protected FlowLayoutPanel Row(int left, int top)
+    {
+        var row = new FlowLayoutPanel { Left = left, Top = top, AutoSize = true };
+        Buttons.Controls.Add(row);
+        return row;
+    }
+
     internal protected Button AddButton(string text, DialogResult result = DialogResult.None, Action? click = null)
     {
         var b = new Button { Text = text, AutoSize = true, DialogResult = result };

@@ -28,20 +28,3 @@ public class SongRequest
         + $"{(Location.Length > 0 ? " in " + Location : "")} at {Time:h:mm tt}"
         + $"{(Message.Length > 0 ? ". Message: " + Message : "")}";
 }
-
-/// <summary>
-/// A snapshot of what the station is doing, with every field ready to display. The lists start
-/// empty, not null.
-/// </summary>
-public class RemoteStatus
-{
-    public bool Automation { get; set; }
-    public string NowPlaying { get; set; } = "";
-    public string TimeLeft { get; set; } = "";
-    public string Next { get; set; } = "";
-    public string OnAir { get; set; } = "";
-    public string Plan { get; set; } = "";
-    public List<string> Upcoming { get; set; } = new();
-    public List<string> Carts { get; set; } = new();
-    public string Station { get; set; } = "";   // whose broadcast this is
-}

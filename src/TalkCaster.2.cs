@@ -151,7 +151,7 @@ public class Settings
     public int MusicLevelWithLineIn { get; set; } = 50;
 
     /// <summary>How live talk gets through.</summary>
-    public TalkStyle TalkStyle { get; set; } = TalkStyle.Duck;
+    public TalkStyle TalkStyle { get; set; } = TalkStyle.Professional;
     public bool AutoUnzip { get; set; }
     public NoiseGateSettings Gate { get; set; } = new();
 

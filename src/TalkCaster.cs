@@ -358,11 +358,19 @@ public static class ScreenReader
         try
         {
             // Any failure here is swallowed and never reaches the caller.
+            Raise(owner, text, interrupt);
+        }
+        // Mono's Windows Forms has no UI Automation: there the text goes to standard output, one
+        // line each, standing in for the screen reader.
+        catch (Exception e) when (e is TypeLoadException or MissingMethodException) { Console.WriteLine(text); }
+        catch (Exception) { }
+    }
+
+    /// <summary>In its own method, so a missing UI Automation fails this call, inside Speak's try.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    static void Raise(Control owner, string text, bool interrupt) =>
             owner.AccessibilityObject.RaiseAutomationNotification(
                 AutomationNotificationKind.Other,
                 interrupt ? AutomationNotificationProcessing.ImportantMostRecent : AutomationNotificationProcessing.All,
                 text);
-        }
-        catch (Exception) { }
-    }
 }

@@ -56,9 +56,9 @@ internal static class Updates
                 using var timeout = new CancellationTokenSource(TimeSpan.FromMinutes(5));
                 using var response = await Client.GetAsync(installer, HttpCompletionOption.ResponseHeadersRead, timeout.Token);
                 response.EnsureSuccessStatusCode();
-                await using (var file = File.Create(staged)) await response.Content.CopyToAsync(file, timeout.Token);
+                using (var file = File.Create(staged)) await response.Content.CopyToAsync(file, timeout.Token);
                 byte[] actual;
-                await using (var file = File.OpenRead(staged)) actual = await System.Security.Cryptography.SHA256.HashDataAsync(file, timeout.Token);
+                using (var file = File.OpenRead(staged)) actual = await System.Security.Cryptography.SHA256.HashDataAsync(file, timeout.Token);
                 if (!System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(expected, actual))
                     throw new InvalidDataException("The installer checksum did not match.");
                 File.Move(staged, save.FileName, true);
