@@ -93,7 +93,7 @@ public sealed partial class MainForm : Form, IRemoteHost
         // These Click handlers are attached here, so BuildMenu must run only once or each toggle
         // would fire twice.
         _automationItem.Click += (_, _) => UserSetAutomation(!_settings.Automation);
-        _scheduleItem.Click += (_, _) => SetRunSchedule(!_settings.RunSchedule, userAction: true);
+        _scheduleItem.Click += (_, _) => SetRunSchedule(!_settings.RunSchedule, speak: true);
         _liveItem.ShortcutKeys = Keys.Control | Keys.Shift | Keys.M;
         _liveItem.Click += (_, _) => SetLive(!_live);
         schedule.DropDownItems.AddRange(new ToolStripItem[]
@@ -125,7 +125,7 @@ public sealed partial class MainForm : Form, IRemoteHost
             Item("Noise &gate settings...", Keys.None, ShowNoiseGate),
             Item("&Say the broadcast status", Keys.Control | Keys.B, () => Say(_onAir.Text, true)),
             Item("Say the &listener count", Keys.Control | Keys.Shift | Keys.N,
-                () => RefreshListeners(announce: true)),
+                () => RefreshListeners(say: true)),
             this.ForFeature("meters", Item("Say the le&vels", Keys.Control | Keys.Shift | Keys.K, SayLevels)),
             this.ForFeature("meters", Item("Sound chec&k...", Keys.None, ShowSoundCheck)),
             this.ForFeature("deadair", Item("Dead &air protection...", Keys.None, ShowDeadAir)),
@@ -178,7 +178,7 @@ public sealed partial class MainForm : Form, IRemoteHost
                 _settings.OnAirProcessing = _settings.EffectiveProcessing == ProcessingMode.FmRadio
                     ? ProcessingMode.Off : ProcessingMode.FmRadio;
                 _settings.Save();
-                StartDsp(announce: true);
+                StartDsp(true);
             }),
             Item("DSP plugins o&n or off", Keys.Control | Keys.D, () =>
             {
@@ -186,7 +186,7 @@ public sealed partial class MainForm : Form, IRemoteHost
                 _settings.OnAirProcessing = _settings.EffectiveProcessing == ProcessingMode.Winamp
                     ? ProcessingMode.Off : ProcessingMode.Winamp;
                 _settings.Save();
-                StartDsp(announce: true);
+                StartDsp(true);
             }),
         });
 

@@ -259,7 +259,7 @@ public sealed partial class MainForm : IRemoteHost
         if (index < 0 || index >= _list.Count || index <= _current ||
             VoiceTracks.Is(_list[index]))
         {
-            Say("Select an upcoming song for the voice track to introduce.", tell: true);
+            Say("Select an upcoming song for the voice track to introduce.", interrupt: true);
             return;
         }
         var song = _list[index];
@@ -275,13 +275,13 @@ public sealed partial class MainForm : IRemoteHost
         {
             // The recording stays on disk, and its path is said so it isn't lost.
             Say("The selected song is no longer upcoming. The recording was saved to " +
-                recorder.RecordedFile + ".", tell: true);
+                recorder.RecordedFile + ".", interrupt: true);
             return;
         }
         var voice = Track.Read(recorder.RecordedFile);
         voice.Artist = "Voice track";
         voice.Title = "before " + song.Display;
-        Insert(index, [voice], scheduled: true);
+        Insert(index, [voice]);
         Say("Voice track added before " + song.Display + ".");
     }
 
@@ -295,7 +295,7 @@ public sealed partial class MainForm : IRemoteHost
         if (_analyzer.LaterLeft > 0)
         {
             _analyzer.ClearLater();
-            Say("Stopped analyzing the library. Songs coming up are still analyzed before they play.", tell: true);
+            Say("Stopped analyzing the library. Songs coming up are still analyzed before they play.", interrupt: true);
             return;
         }
         var todo = _library.All().Select(t => t.Path)
@@ -303,7 +303,7 @@ public sealed partial class MainForm : IRemoteHost
         _analyzer.Later(todo);
         Say(todo.Count == 0 ? "Every song in the library is analyzed."
             : $"Analyzing {todo.Count:N0} songs in the background. That can take many hours; " +
-              "TalkCaster keeps working meanwhile, and carries on next time. Choose this again to stop.", tell: true);
+              "TalkCaster keeps working meanwhile, and carries on next time. Choose this again to stop.", interrupt: true);
     }
 
     /// <summary>Says how many songs are analyzed and what the analysis of the playing song found.</summary>
@@ -318,7 +318,7 @@ public sealed partial class MainForm : IRemoteHost
             if (a != null)
                 text += $" Now playing: loudness {a.Loudness:0} dB, silence at the start {a.CueIn:0.0} seconds, the ending fades over {Math.Max(0, a.End - a.FadeStart):0.0} seconds.";
         }
-        Say(text, tell: true);
+        Say(text, interrupt: true);
     }
 
     #region Remote control and requests
@@ -376,7 +376,7 @@ public sealed partial class MainForm : IRemoteHost
         // registered yet.
         _ = StartOnlineRequests(announce: !wasOnline || _settings.OnlineStation.Length == 0);
         Say(_remote is { Running: true } ? $"Remote control on, port {_remote.Port}."
-            : _settings.RemoteEnabled ? "Remote control could not start." : "Remote control off.", tell: true);
+            : _settings.RemoteEnabled ? "Remote control could not start." : "Remote control off.", interrupt: true);
     }
 
     /// <summary>Starts online requests, registering the station the first time
@@ -391,12 +391,12 @@ public sealed partial class MainForm : IRemoteHost
             if (name.Length == 0)
                 name = _settings.Encoders.Select(e => e.StationName.Trim()).FirstOrDefault(n => n.Length > 0)
                     ?? "My station";
-            Say(await OnlineRequests.Register(_settings, name), tell: true);
+            Say(await OnlineRequests.Register(_settings, name), interrupt: true);
             // Registration failed, so there is no station to send songs to.
             if (_settings.OnlineStation.Length == 0) return;
         }
-        else if (announce) Say("Online requests on. Your request page is " + OnlineRequests.PageFor(_settings.OnlineStation), tell: true);
-        SendSongList(force: true, announce: announce);
+        else if (announce) Say("Online requests on. Your request page is " + OnlineRequests.PageFor(_settings.OnlineStation), interrupt: true);
+        SendSongList(force: true, speak: announce);
     }
 
     private void ShowRequests()
@@ -571,12 +571,12 @@ public sealed partial class MainForm : IRemoteHost
     {
         var plan = PlanRunner.Active(_settings, DateTime.Now);
         if (plan != null)
-            Say("Hour plan on now: " + plan.Name + ".", tell: true);
+            Say("Hour plan on now: " + plan.Name + ".", interrupt: true);
         else
             Say((_settings.UseHourPlans ? "No hour plan covers this hour" : "Hour plans are off") +
                 (_settings.AutomationSources.Sources.Count > 0
                     ? ". Automation plays from the automation sources."
-                    : ". There are no automation sources either."), tell: true);
+                    : ". There are no automation sources either."), interrupt: true);
     }
 
     /// <summary>Queues the hour plan's timed items that are due now, to play next.</summary>
@@ -688,7 +688,7 @@ public sealed partial class MainForm : IRemoteHost
     {
         // Snapshot before the dialog edits the list in place.
         var before = _settings.AutomationSources.Sources.ToArray();
-        using var library = new SourceSetForm(_settings.AutomationSources, _settings, _library, _rotation, automation: true);
+        using var library = new SourceSetForm(_settings.AutomationSources, _settings, _library, _rotation, active: true);
         library.ShowDialog(this);
         var after = _settings.AutomationSources.Sources;
         // A change in count, or in any source at the same position, counts as a change, so

@@ -161,7 +161,7 @@ public sealed partial class MainForm : Form, IRemoteHost
         StartIndex(row, Fade > 0 ? Fade : 0.3, false);
     }
 
-    private void SetAutomation(bool on, bool speak)
+    private void SetAutomation(bool on, bool speak = false)
     {
         _settings.Automation = on;
         _settings.Save();
@@ -200,7 +200,7 @@ public sealed partial class MainForm : Form, IRemoteHost
         }
     }
 
-    private void SetRunSchedule(bool on, bool speak)
+    private void SetRunSchedule(bool on, bool speak = false)
     {
         _settings.RunSchedule = on;
         _settings.Save();
@@ -273,7 +273,7 @@ public sealed partial class MainForm : Form, IRemoteHost
     private string ListenerText(BroadcastSettings e) => _listenerCounts.TryGetValue(e, out Listeners.Result? r) && r.Count is int n ? $", {n} {(n == 1 ? "listener" : "listeners")}" : "";
 
     // Asks the servers of the encoders on the air (or, when asked by the user with none on the air, of every encoder that's set up) for their listener counts, all at the same time.
-    private async void RefreshListeners(bool say)
+    private async void RefreshListeners(bool say = false)
     {
         // This stops overlapping rounds, because an automatic refresh and a key press can both
         // land while the servers are still answering. The finally block below clears the flag
@@ -322,10 +322,10 @@ public sealed partial class MainForm : Form, IRemoteHost
             }
             if (targets.Count == 1)
             {
-                Say(sp(targets[0], results[0]), true);
+                Say(Plural(targets[0], results[0]), true);
                 return;
             }
-            List<string> parts = targets.Select((e, i) => e.Name + ": " + sp(e, results[i])).ToList();
+            List<string> parts = targets.Select((e, i) => e.Name + ": " + Plural(e, results[i])).ToList();
             // Servers that gave no count are left out of the total. For example, 12, no answer and
             // 3 make "15 listeners in all".
             int total = results.Where(r => r.Count is not null).Sum(r => r.Count!.Value);

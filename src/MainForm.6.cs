@@ -12,7 +12,7 @@ public sealed partial class MainForm : Form, IRemoteHost
         // A paused song is tried first, so dead air carries it on rather than skipping past it.
         string did;
         if (_engine.Paused) { _engine.Resume(); did = "carried on with the paused song"; }
-        else if (_deck != null && StartNext(0.3, announce: false)) did = "skipped to the next song";
+        else if (_deck != null && StartNext(0.3)) did = "skipped to the next song";
         else
         {
             Track? backup = BackupTrack(s);
@@ -22,7 +22,7 @@ public sealed partial class MainForm : Form, IRemoteHost
                 // when _current is -1 (the track goes first) or past the end (it goes last).
                 _list.Insert(Math.Clamp(_current + 1, 0, _list.Count), backup);
                 RefreshList();
-                did = StartNext(0.3, announce: false) ? "started the backup music: " + backup.Display
+                did = StartNext(0.3) ? "started the backup music: " + backup.Display
                     : "couldn't start the backup music";
             }
             else did = "found no backup music to play. Choose a backup folder in Broadcast, Dead air protection";
@@ -116,7 +116,7 @@ public sealed partial class MainForm : Form, IRemoteHost
 
     /// <summary>Sets up the on-air processing chosen in the settings: FM radio sound,
     /// the built-in processor, DSP plugins or none.</summary>
-    async void ApplyDsp(bool speak)
+    async void StartDsp(bool speak)
     {
         // Each call bumps the generation, so a plugin chain that finishes loading after a newer
         // call is thrown away.

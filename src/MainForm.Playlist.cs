@@ -17,7 +17,7 @@ public sealed partial class MainForm
     /// song. The automation and schedule settings are remembered and put back when live mode goes
     /// off.
     /// </summary>
-    private void SetLive(bool on, bool automatic)
+    private void SetLive(bool on, bool automatic = false)
     {
         // Turning live mode on twice would save the already switched-off automation and schedule
         // over the remembered ones, so a repeat call does nothing.

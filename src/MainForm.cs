@@ -176,7 +176,7 @@ public sealed partial class MainForm : Form, IRemoteHost {
                 // in play.
                 if (_engine.Songs.Any(d => d.Track.Path.Equals(t.Path, StringComparison.OrdinalIgnoreCase))) { Log.Write($"Auto-tag: skipped (playing) {t.Path}"); continue; }
 
-                string? error = AutoTag.Write(match, mainOnly: true);
+                string? error = AutoTag.Write(match, onlyMissing: true);
 
                 if (error != null) { Log.Write($"Auto-tag: couldn't save {t.Path}: {error}"); continue; }
 
@@ -255,7 +255,7 @@ public sealed partial class MainForm : Form, IRemoteHost {
         // Keeps everything up to and including the current song.
         if (replace) while (_list.Count > _current + 1) _list.RemoveAt(_list.Count - 1);
 
-        Insert(_current + 1, songs, notice: false);
+        Insert(_current + 1, songs);
 
         RefreshList();
 
@@ -371,7 +371,7 @@ public sealed partial class MainForm : Form, IRemoteHost {
 
             if (files.TryGetValue(number, out string? file))
 
-                Insert(idle[i], [Countdown.TrackFor(number, file)], notice: false);
+                Insert(idle[i], [Countdown.TrackFor(number, file)]);
 
             else
 
@@ -525,7 +525,7 @@ public sealed partial class MainForm : Form, IRemoteHost {
 
     [DllImport("user32.dll")]
 
-    static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
+    static extern IntPtr SendMessage(IntPtr hWnd, int msg, nint wParam, nint lParam);
 
     const int LB_SETCARETINDEX = 0x19e;
 

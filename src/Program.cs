@@ -326,7 +326,7 @@ public sealed partial class MainForm : Form, IRemoteHost
         return "";
     }
 
-    private void InsertCart(int kind, bool choose)
+    private void InsertCart(int kind, bool choose = false)
     {
         var files = CartFiles(kind);
         if (files.Count == 0)

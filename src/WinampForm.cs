@@ -42,7 +42,7 @@ public sealed class WinampForm : SimpleDialog
             {
                 WinampPlaylist list = _lists[_list.SelectedIndex];
                 Close();
-                main.UsePlaylistForAutomation(list.File, list.Title, onlyThis: false);
+                main.UsePlaylistForAutomation(list.File, list.Title, only: false);
             }
         });
         AddButton("&Run automation from this playlist only", DialogResult.None, () =>
@@ -51,7 +51,7 @@ public sealed class WinampForm : SimpleDialog
             {
                 WinampPlaylist list = _lists[_list.SelectedIndex];
                 Close();
-                main.UsePlaylistForAutomation(list.File, list.Title, onlyThis: true);
+                main.UsePlaylistForAutomation(list.File, list.Title, only: true);
             }
         });
 

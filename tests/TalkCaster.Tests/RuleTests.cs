@@ -130,4 +130,53 @@ public class RuleTests
         Assert.Equal("Control+0", Cart.KeyName(9));
         Assert.Equal("Control+Shift+1", Cart.KeyName(10));
     }
+
+    static void Tag(string path, string artist, string title)
+    {
+        using var f = TagLib.File.Create(path);
+        f.Tag.Performers = [artist]; f.Tag.Title = title;
+        f.Save();
+    }
+
+    static bool Wait(Func<bool> done)
+    {
+        for (int i = 0; i < 1000 && !done(); i++) Thread.Sleep(10);
+        return done();
+    }
+
+    [Fact]
+    public void Library_scans_searches_and_rereads_only_changed_files()
+    {
+        string dir = TempDir();
+        string a = Wav(Path.Combine(dir, "a.wav"), 0.2), b = Wav(Path.Combine(dir, "b.wav"), 0.2);
+        Tag(a, "Alpha", "Morning"); Tag(b, "Beta", "Evening");
+        using var library = new Library();
+        library.Rescan([dir]);
+        Assert.True(Wait(() => !library.Scanning && library.Count == 2));
+        Assert.Equal(["Evening"], library.Search("beta even").Select(t => t.Title));
+        Track unchanged = library.Find(a)!;
+        Tag(b, "Beta", "Night");
+        File.SetLastWriteTimeUtc(b, DateTime.UtcNow.AddMinutes(1));
+        library.Rescan([dir]);
+        Assert.True(Wait(() => !library.Scanning && library.Find(b)!.Title == "Night"));
+        Assert.Same(unchanged, library.Find(a));
+    }
+
+    [Fact]
+    public void Rotation_keeps_the_artist_gap_then_the_song_gap()
+    {
+        string dir = TempDir();
+        string a1 = Wav(Path.Combine(dir, "a1.wav"), 0.2), a2 = Wav(Path.Combine(dir, "a2.wav"), 0.2), b1 = Wav(Path.Combine(dir, "b1.wav"), 0.2);
+        Tag(a1, "A", "One"); Tag(a2, "A", "Two"); Tag(b1, "B", "Three");
+        using var library = new Library();
+        library.Rescan([dir]);
+        Assert.True(Wait(() => !library.Scanning && library.Count == 3));
+        var rotation = new Rotation(library) { ArtistGapMinutes = 60, SongGapHours = 4 };
+        var set = new SourceSet { Shuffle = true, Sources = [new AutoSource { Kind = SourceKind.WholeLibrary }] };
+        rotation.MarkPlayed(library.Find(a1)!);
+        for (int i = 0; i < 5; i++) Assert.Equal(b1, rotation.Next(set)!.Path);
+        rotation.MarkPlayed(library.Find(b1)!);
+        var next = rotation.Next(set)!;
+        Assert.Equal((a2, true), (next.Path, next.FromAutomation));
+    }
 }
