@@ -93,8 +93,8 @@ public static class AutoTag
         // Esc turns reserved characters into spaces, so a title can't break out of the quoted
         // phrase.
         string q = $"recording:\"{Esc(title)}\"" + (artist.Length > 0 ? $" AND artist:\"{Esc(artist)}\"" : "");
-        var studio = await Ask("https://musicbrainz.org/ws/2/recording?fmt=json&limit=15&query=" + Uri.EscapeDataString(q + " AND primarytype:album AND status:official AND NOT secondarytype:*"), cancel);
-        var doc = await Ask("https://musicbrainz.org/ws/2/recording?fmt=json&limit=25&query=" + Uri.EscapeDataString(q), cancel);
+        var studio = await Ask(Web.Address("https://musicbrainz.org/ws/2/recording?fmt=json&limit=15&query=") + Uri.EscapeDataString(q + " AND primarytype:album AND status:official AND NOT secondarytype:*"), cancel);
+        var doc = await Ask(Web.Address("https://musicbrainz.org/ws/2/recording?fmt=json&limit=25&query=") + Uri.EscapeDataString(q), cancel);
         var candidates = new List<(TagMatch Match, int Weight)>();
         if (studio is { } s) Collect(s, t, artist, title, album, candidates, studioOnly: true);
         if (doc is { } d) Collect(d, t, artist, title, album, candidates, studioOnly: false);

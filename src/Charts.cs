@@ -10,10 +10,10 @@ public static class Charts
 	/// <summary>
 	/// An empty genre leaves out the genre part of the address, which gives the all-music chart.
 	/// </summary>
-	static string Itunes(string genre) => "https://itunes.apple.com/us/rss/topsongs/limit=100" + (genre.Length > 0 ? "/genre=" + genre : "") + "/json";
+	static string Itunes(string genre) => Web.Address("https://itunes.apple.com/us/rss/topsongs/limit=100") + (genre.Length > 0 ? "/genre=" + genre : "") + "/json";
 	public static readonly Source[] Sources =
 	{
-		new("Apple Music most played (United States)", "https://rss.applemarketingtools.com/api/v2/us/music/most-played/100/songs.json", AppleMusic: true),
+		new("Apple Music most played (United States)", Web.Address("https://rss.applemarketingtools.com/api/v2/us/music/most-played/100/songs.json"), AppleMusic: true),
 		new("iTunes Top Songs (all music)", Itunes(""), false), new("iTunes Country", Itunes("6"), false), new("iTunes Rock", Itunes("21"), false), new("iTunes Pop", Itunes("14"), false), new("iTunes Hip-Hop and Rap", Itunes("18"), false), new("iTunes R&B and Soul", Itunes("15"), false), new("iTunes Alternative", Itunes("20"), false), new("iTunes Christian and Gospel", Itunes("22"), false), new("iTunes Dance", Itunes("17"), false), new("iTunes Latin", Itunes("12"), false), new("iTunes Electronic", Itunes("7"), false), new("iTunes Blues", Itunes("2"), false), new("iTunes Jazz", Itunes("11"), false), new("iTunes Singer-Songwriter", Itunes("10"), false), new("iTunes Reggae", Itunes("24"), false),
 	};
 

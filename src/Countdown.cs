@@ -18,7 +18,7 @@ public static class Countdown
 	/// <summary>
 	/// The added backslash stops a sibling folder whose name starts the same way from counting.
 	/// </summary>
-	public static bool Is(Track? t) => t != null && t.Path.StartsWith(Folder.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase);
+	public static bool Is(Track? t) => t != null && t.Path.StartsWith(Folder.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
 
 	/// <summary>The countdown numbers that are recorded, number -> file.</summary>
 	public static Dictionary<int, string> Files()

@@ -37,11 +37,11 @@ public class Library : IDisposable
         => folders.Where(f => !string.IsNullOrWhiteSpace(f)).ToList();
     private static bool Under(string path, string root)
     {
-        string trimmed = root.TrimEnd('\\');
+        string trimmed = root.TrimEnd(Path.DirectorySeparatorChar);
         // A path counts as under a root only if a backslash follows the root's last letter, so
         // "D:\Music2\a.mp3" is not under "D:\Music", and the root itself is not under itself.
         // TrimEnd lets "D:\Music\" behave like "D:\Music".
-        return path.Length > trimmed.Length && path[trimmed.Length] == '\\' &&
+        return path.Length > trimmed.Length && path[trimmed.Length] == Path.DirectorySeparatorChar &&
                path.StartsWith(trimmed, StringComparison.OrdinalIgnoreCase);
     }
     // The audio files and the subfolders right inside one folder; null if the folder can not be read.
@@ -577,7 +577,7 @@ public class Library : IDisposable
             // The trailing backslash keeps siblings with longer names, such as "Rock2" next to
             // "Rock", from being removed.
             if (!changed) // a whole folder was removed
-                foreach (string key in _tracks.Keys.Where(k => k.StartsWith(path + "\\", StringComparison.OrdinalIgnoreCase)).ToList())
+                foreach (string key in _tracks.Keys.Where(k => k.StartsWith(path + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)).ToList())
                 { _tracks.Remove(key); changed = true; }
         }
         if (changed) Changed?.Invoke();

@@ -84,7 +84,7 @@ public sealed partial class MainForm : Form, IRemoteHost
             // Compared with a trailing backslash, so D:\Music2 doesn't count as inside D:\Music.
             // The target is added only when no music folder already holds it.
             if (!_settings.MusicFolders.Any(f =>
-                (target + "\\").StartsWith(f.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)))
+                (target + Path.DirectorySeparatorChar).StartsWith(f.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)))
             {
                 _settings.MusicFolders.Add(target);
                 _settings.Save();
@@ -493,9 +493,9 @@ public sealed partial class MainForm : Form, IRemoteHost
                 if (bar <= 0 || !long.TryParse(line[(bar + 1)..], out long ticks)) continue;
                 string folder = line[..bar];
                 if (!Directory.Exists(folder)) continue;
-                bool playing = queued.Any(p => p.StartsWith(folder.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase));
+                bool playing = queued.Any(p => p.StartsWith(folder.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
                 // Folders outside the current albums folder are never deleted and stay listed.
-                bool ours = folder.StartsWith(OpenDriveAlbumsFolder().TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase);
+                bool ours = folder.StartsWith(OpenDriveAlbumsFolder().TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
                 if (new DateTime(ticks, DateTimeKind.Utc) > cutoff || playing || !ours)
                 {
                     kept.Add(line);

@@ -52,6 +52,15 @@ static class NetFramework
         public string InitialDirectory { get => d.SelectedPath; set => d.SelectedPath = value; }
     }
 
+    extension(System.Diagnostics.ProcessStartInfo start)
+    {
+        /// <summary>
+        /// Mono's shell open finds xdg-open but never runs it, so there the file, folder or web address
+        /// goes to xdg-open (looked up on PATH) itself; elsewhere the start is unchanged.
+        /// </summary>
+        public System.Diagnostics.ProcessStartInfo ForMono() => Type.GetType("Mono.Runtime") is null ? start : new("xdg-open", "\"" + start.FileName + "\"");
+    }
+
     extension(TcpListener listener)
     {
         public async Task<TcpClient> AcceptTcpClientAsync(CancellationToken token)

@@ -15,7 +15,7 @@ namespace TalkCaster;
 public sealed class OpenDriveClient : IDisposable
 {
     private string _user, _password;
-    private const string Api = "https://dev.opendrive.com/api/v1";
+    private static string Api => Web.Address("https://dev.opendrive.com/api/v1");
 
     private readonly HttpClient _http = new() { Timeout = TimeSpan.FromMinutes(5) };
     private string _session = "";

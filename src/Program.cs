@@ -142,7 +142,7 @@ public sealed partial class MainForm : Form, IRemoteHost
         // UseShellExecute must be true to open a file or web address with its default program,
         // because .NET defaults it to false.
         try { System.Diagnostics.Process.Start(
-            new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true }); }
+            new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true }.ForMono()); }
         catch (Exception ex) { Say("The manual couldn't be opened: " + ex.Message, true); }
     }
 
@@ -318,7 +318,7 @@ public sealed partial class MainForm : Form, IRemoteHost
         {
             // The trailing backslash keeps a folder such as "C:\Jingles" from matching files in
             // "C:\Jingles2". The first of the three folders that matches gives the label.
-            string dir = CartFolder(k).TrimEnd('\\') + '\\';
+            string dir = CartFolder(k).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             if (t.Path.StartsWith(dir, StringComparison.OrdinalIgnoreCase))
                 return char.ToUpper(CartKinds[k][0]) + CartKinds[k][1..] + ": ";
         }
@@ -388,7 +388,7 @@ public sealed partial class MainForm : Form, IRemoteHost
             // they are empty.
             for (int k = 0; k < 3; k++) Directory.CreateDirectory(CartFolder(k));
             System.Diagnostics.Process.Start(
-                new System.Diagnostics.ProcessStartInfo(parent) { UseShellExecute = true });
+                new System.Diagnostics.ProcessStartInfo(parent) { UseShellExecute = true }.ForMono());
         }
         catch (Exception ex) { Say("The cart folders could not be opened: " + ex.Message, true); }
     }

@@ -135,7 +135,7 @@ public sealed class Rotation
                         {
                             // Exactly one trailing backslash, so C:\Music does not also match
                             // C:\Music2.
-                            string root = s.Path.TrimEnd('\\') + "\\";
+                            string root = s.Path.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                             var indexed = Everything().Where(t => t.Path.StartsWith(root, StringComparison.OrdinalIgnoreCase)).ToList();
                             // The disk is scanned only when the library holds nothing under the
                             // folder. With any indexed song there, unindexed files are left out.

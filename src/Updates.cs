@@ -7,7 +7,7 @@ namespace TalkCaster;
 /// </summary>
 internal static class Updates
 {
-    private const string Page = "https://nordatia.net/talkcaster/";
+    private static string Page => Web.Address("https://nordatia.net/talkcaster/");
     private static readonly HttpClient Client = new() { Timeout = TimeSpan.FromSeconds(8) };
     private static bool _checking;
 
@@ -54,7 +54,7 @@ internal static class Updates
             try
             {
                 using var timeout = new CancellationTokenSource(TimeSpan.FromMinutes(5));
-                using var response = await Client.GetAsync(installer, HttpCompletionOption.ResponseHeadersRead, timeout.Token);
+                using var response = await Client.GetAsync(Web.Address(release.Installer), HttpCompletionOption.ResponseHeadersRead, timeout.Token);
                 response.EnsureSuccessStatusCode();
                 using (var file = File.Create(staged)) await response.Content.CopyToAsync(file, timeout.Token);
                 byte[] actual;

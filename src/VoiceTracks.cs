@@ -9,7 +9,7 @@ public static class VoiceTracks
     /// <summary>
     /// The trailing backslash keeps a sibling folder such as "Voice tracks old" from matching.
     /// </summary>
-    public static bool Is(Track? t) => t != null && t.Path.StartsWith(Folder.TrimEnd('\\') + '\\', StringComparison.OrdinalIgnoreCase);
+    public static bool Is(Track? t) => t != null && t.Path.StartsWith(Folder.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>A new file name in the voice track folder, named for the time and the song it follows.</summary>
     public static string NewPath(string after)

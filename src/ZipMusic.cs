@@ -103,7 +103,7 @@ public static class ZipMusic
         {
             // The trailing backslash skips only the output folder, not a sibling such as
             // "TalkCaster Music2".
-            string skip = Path.Combine(root, FolderName) + "\\";
+            string skip = Path.Combine(root, FolderName) + Path.DirectorySeparatorChar;
             var options = new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = FileAttributes.System };
             return Directory.EnumerateFiles(root, "*.zip", options)
                 .Where(f => !f.StartsWith(skip, StringComparison.OrdinalIgnoreCase)).ToList();
@@ -128,14 +128,14 @@ public static class ZipMusic
     public static (string Folder, int Count) UnzipTo(string zip, string parent)
     {
         string folder = Path.Combine(parent, FolderFor(zip));
-        string inside = Path.GetFullPath(folder).TrimEnd('\\') + "\\";
+        string inside = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         int count = 0;
         using var archive = ZipFile.OpenRead(zip);
         foreach (ZipArchiveEntry entry in archive.Entries)
         {
             // Folder entries and non-audio files are never extracted.
             if (entry.FullName.EndsWith('/') || !Track.IsAudio(entry.Name)) continue;
-            string target = Path.GetFullPath(Path.Combine(folder, entry.FullName.Replace('/', '\\')));
+            string target = Path.GetFullPath(Path.Combine(folder, entry.FullName.Replace('/', Path.DirectorySeparatorChar)));
             // Entries whose path leaves the folder, for example through "..", are skipped. The
             // trailing backslash stops a sibling folder with the same prefix from matching.
             if (!target.StartsWith(inside, StringComparison.OrdinalIgnoreCase)) continue;

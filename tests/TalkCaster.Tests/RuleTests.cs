@@ -6,7 +6,7 @@ namespace TalkCaster.Tests;
 
 public class RuleTests
 {
-    static string TempDir()
+    internal static string TempDir()
     {
         string d = Path.Combine(Path.GetTempPath(), "tc-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(d);
