@@ -180,6 +180,7 @@ public sealed partial class MainForm : Form, IRemoteHost
                 _settings.Save();
                 StartDsp(true);
             }),
+            Item("FM radio sound s&ettings...", Keys.None, ShowFm),
             Item("DSP plugins o&n or off", Keys.Control | Keys.D, () =>
             {
                 // In the same way, this turns FmRadio into Winamp, and Winamp into Off.

@@ -879,6 +879,16 @@ public sealed partial class MainForm : Form, IRemoteHost
         ShowSoundBoxes();
     }
 
+    private void ShowFm()
+    {
+        using FmForm window = new(_settings.Fm);
+        if (window.ShowDialog(this) != DialogResult.OK) return;
+        _settings.Fm = window.Result;
+        _settings.Save();
+        ShowSoundBoxes();
+        if (FmOn) StartDsp(false);
+    }
+
     // The sound card asked for beside the main one ('ExtraOutput').
     private void StartExtraOutput()
     {

@@ -22,7 +22,11 @@ namespace TalkCaster.Tests
         public static readonly string Data = Path.Combine(Path.GetTempPath(), "tc-data-" + System.Diagnostics.Process.GetCurrentProcess().Id);
 
         [ModuleInitializer]
-        internal static void UseTestData() => Environment.SetEnvironmentVariable("TALKCASTER_DATA", Data);
+        internal static void UseTestData()
+        {
+            Environment.SetEnvironmentVariable("TALKCASTER_DATA", Data);
+            Environment.SetEnvironmentVariable("TALKCASTER_WEB", $"http://127.0.0.1:{Servers.WebPort}");
+        }
 
         public readonly MainForm Form;
         public readonly string Sound = Temp();

@@ -16,7 +16,9 @@ public sealed class Servers : IDisposable
 
     /// <summary>The stand-in's data folder, read again on every request, so each test writes what it needs.</summary>
     public string Data { get; } = Path.Combine(Path.GetTempPath(), "tc-servers-" + Guid.NewGuid().ToString("N"));
-    public int Web { get; } = FreePort();
+    /// <summary>One port for the whole run, so TALKCASTER_WEB is set before anything reads it.</summary>
+    public static readonly int WebPort = FreePort();
+    public int Web => WebPort;
     public int Shoutcast { get; } = FreePort();
     public int Icecast { get; } = FreePort();
 
@@ -41,8 +43,6 @@ public sealed class Servers : IDisposable
         _running.Add(Start("icecast2", $"-c \"{config}\""));
         _running.Add(Start("sh", $"\"{Path.Combine(stubs, "smtp.sh")}\""));
         Until(() => new[] { Web, Shoutcast + 1, Icecast, 25 }.All(Listening), "the servers to start");
-        Environment.SetEnvironmentVariable("TALKCASTER_WEB", $"http://127.0.0.1:{Web}");
-        Environment.SetEnvironmentVariable("TALKCASTER_DATA", Path.Combine(Data, "station"));
     }
 
     private Process Start(string program, string arguments)
