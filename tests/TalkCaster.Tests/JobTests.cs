@@ -20,13 +20,13 @@ public class JobTests
     }
 
     /// <summary>Songs "Alpha - One" and "Beta - Two" in a new folder.</summary>
-    static (string Folder, string A, string B) TwoSongs(double seconds = 1)
+    internal static (string Folder, string A, string B) TwoSongs(double seconds = 1)
     {
         string music = Window.Temp();
         return (music, RuleTests.Wav(Path.Combine(music, "Alpha - One.wav"), seconds), RuleTests.Wav(Path.Combine(music, "Beta - Two.wav"), seconds));
     }
 
-    static Action<string> SavedPlaylist(params string[] songs) =>
+    internal static Action<string> SavedPlaylist(params string[] songs) =>
         data => Playlist.WriteM3u(Path.Combine(data, "current.m3u8"), songs.Select(Track.FromFileName));
 
     [Fact]
