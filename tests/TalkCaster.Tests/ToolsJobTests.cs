@@ -1,0 +1,98 @@
+using NAudio.Wave;
+using Xunit;
+
+namespace TalkCaster.Tests;
+
+/// <summary>The Tools menu's jobs (38 to 44), run through the main window.</summary>
+public class ToolsJobTests
+{
+    static T Named<T>(Form f, string name) where T : Control => Window.All<T>(f).First(c => c.AccessibleName == name);
+
+    static CheckBox Ticked(Form f, string start) => Window.All<CheckBox>(f).First(c => c.Text.Replace("&", "").StartsWith(start));
+
+    /// <summary>The loudest sample of a WAV the stand-in devices wrote.</summary>
+    static float Peak(string wav, double fromSeconds = 0)
+    {
+        using var reader = new AudioFileReader(wav);
+        reader.CurrentTime = TimeSpan.FromSeconds(Math.Min(fromSeconds, reader.TotalTime.TotalSeconds));
+        float[] buffer = new float[44100 * 2];
+        float peak = 0;
+        for (int n; (n = reader.Read(buffer, 0, buffer.Length)) > 0;) peak = Math.Max(peak, buffer.Take(n).Max(Math.Abs));
+        return peak;
+    }
+
+    [Fact]
+    public void J38_options_move_the_sound_to_the_chosen_devices_and_save_the_rest()
+    {
+        var (_, a, b) = JobTests.TwoSongs(3);
+        string shows = Path.Combine(Window.Temp(), "Shows");
+        string sound;
+        using (var w = new Window(files: JobTests.SavedPlaylist(a, b)))
+        {
+            sound = w.Sound;
+            Window.OnDialog(f =>
+            {
+                Named<ComboBox>(f, "Main (on the air) sound device").SelectedItem = "Headphones";
+                Named<ComboBox>(f, "Also send the on-air sound to (for TeamTalk, with a virtual audio cable)").SelectedItem = "Cable";
+                Named<ComboBox>(f, "How TalkCaster talks back (for example when you clear the library)").SelectedIndex = 1;
+                Named<TextBox>(f, "Recordings folder (each show gets its own folder inside it)").Text = shows;
+                Window.Press(f, "OK");
+            });
+            w.Menu("Tools/Options...");
+            Assert.True(w.WaitFor(() => Directory.Exists(shows), 20_000));
+            w.Key(Keys.F5);
+            Assert.True(w.Heard("Now playing Alpha - One", 20_000));
+            w.Pump(1500);
+        }
+        Assert.True(Peak(Path.Combine(sound, "Headphones.wav")) > 0.3f);
+        Assert.True(Peak(Path.Combine(sound, "Cable.wav")) > 0.3f);
+        Assert.True(!File.Exists(Path.Combine(sound, "Speakers.wav")) || Peak(Path.Combine(sound, "Speakers.wav"), 0.5) < 0.01f);
+        var saved = Settings.Load();
+        Assert.Equal((TalkStyle.Adult, shows, "Cable"), (saved.TalkStyle, saved.RecordingFolder, saved.ExtraOutputDevice));
+    }
+
+    [Fact]
+    public void J39_features_switched_off_hide_their_menu_items()
+    {
+        using var w = new Window();
+        Window.OnDialog(f =>
+        {
+            var list = Window.All<CheckedListBox>(f).Single();
+            for (int i = 0; i < list.Items.Count; i++) list.SetItemChecked(i, true);
+            list.SetItemChecked(Array.FindIndex(Features.All, x => x.Id == Features.MicFx), false);
+            list.SetItemChecked(Array.FindIndex(Features.All, x => x.Id == Features.Licensing), false);
+            Window.Press(f, "OK");
+        });
+        w.Menu("Tools/Features...");
+        Assert.True(w.Heard("Features saved. 2 of 4 optional features are on.", 20_000));
+        var tools = w.Form.MainMenuStrip!.Items.OfType<ToolStripMenuItem>().First(i => i.Text == "&Tools").DropDownItems.OfType<ToolStripItem>();
+        var broadcast = w.Form.MainMenuStrip!.Items.OfType<ToolStripMenuItem>().First(i => i.Text.Replace("&", "") == "Broadcast").DropDownItems.OfType<ToolStripItem>();
+        Assert.False(tools.First(i => i.Text.StartsWith("&Microphone processing")).Available);
+        Assert.False(tools.First(i => i.Text.StartsWith("&Licensing")).Available);
+        Assert.True(broadcast.First(i => i.Text.StartsWith("Dead &air")).Available);
+        Assert.False(Settings.Load().Features[Features.Licensing]);
+    }
+
+    [Fact]
+    public void J40_a_microphone_preset_processes_the_microphone_on_the_air()
+    {
+        string sound;
+        using (var w = new Window(s => { s.MicDevice = "Microphone"; s.MicMonitor = MicMonitor.MainDevice; }))
+        {
+            sound = w.Sound;
+            RuleTests.Wav(Path.Combine(sound, "Microphone.wav"), 2, 0.05f);
+            Window.OnDialog(f =>
+            {
+                Ticked(f, "Process my microphone").Checked = true;
+                Named<ComboBox>(f, "Preset (choosing one fills in the settings below)").SelectedItem = "Broadcast";
+                Window.Press(f, "OK");
+            });
+            w.Menu("Tools/Microphone processing...");
+            Assert.True(w.Heard("Microphone processing on, Broadcast.", 20_000));
+            w.Key(Keys.F4);
+            w.Pump(2500);
+        }
+        Assert.True(Peak(Path.Combine(sound, "Speakers.wav"), 0.5) > 0.08f);
+        Assert.Equal("Broadcast", Settings.Load().MicFx.Preset);
+    }
+}
