@@ -95,4 +95,65 @@ public class ToolsJobTests
         Assert.True(Peak(Path.Combine(sound, "Speakers.wav"), 0.5) > 0.08f);
         Assert.Equal("Broadcast", Settings.Load().MicFx.Preset);
     }
+
+    /// <summary>Fills the report dialog, then saves the report to the given file.</summary>
+    static void Report(Window w, string menu, string saveAs, Action<Form> fill, string button)
+    {
+        Window.OnDialog(f =>
+        {
+            fill(f);
+            Window.OnFileDialog(saveAs);
+            Window.Press(f, button);
+        });
+        w.Menu(menu);
+        Assert.True(w.WaitFor(() => File.Exists(saveAs), 20_000));
+    }
+
+    [Fact]
+    public void J41_licensing_reports_count_the_plays_and_the_listeners_at_them()
+    {
+        var (music, a, b) = JobTests.TwoSongs(1);
+        var now = DateTimeOffset.Now;
+        using var w = new Window(s => s.Encoders = [new BroadcastSettings { StationName = "Test FM" }], data =>
+        {
+            JobTests.SavedPlaylist(a, b)(data);
+            File.WriteAllLines(Path.Combine(data, $"listeners-{now:yyyy-MM}.csv"), ["Timestamp,Encoder,Listeners", $"{now:O},\"Test FM\",7"]);
+        });
+        w.Key(Keys.F5);
+        Assert.True(w.Heard("Song ended.", 20_000));
+        w.Key(Keys.F5);
+        Assert.True(w.Heard("Now playing Beta - Two", 20_000));
+        void Today(Form f)
+        {
+            Named<DateTimePicker>(f, "From date").Value = DateTime.Today;
+            Named<DateTimePicker>(f, "To date").Value = DateTime.Today;
+        }
+        string sx = Path.Combine(music, "sx.txt"), pro = Path.Combine(music, "pro.csv");
+        Report(w, "Tools/Licensing reports (SoundExchange, ASCAP, BMI)...", sx, Today, "Make the report");
+        Assert.True(w.Heard("Report saved: 2 songs, 2 plays."));
+        Assert.Equal("Test FM\tA\tAlpha\tOne\t\t\t\t7", File.ReadAllLines(sx)[1]);
+        Report(w, "Tools/Licensing reports (SoundExchange, ASCAP, BMI)...", pro, f => { Today(f); Named<ComboBox>(f, "Report").SelectedIndex = 1; }, "Make the report");
+        var row = Csv.Split(File.ReadAllLines(pro)[2]);
+        Assert.Equal(["Two", "Beta", "1", "7"], new[] { row[0], row[1], row[6], row[7] });
+    }
+
+    [Fact]
+    public void J43_exports_the_months_top_songs_and_listener_history()
+    {
+        var now = DateTime.Now;
+        string[] listeners = ["Timestamp,Encoder,Listeners", $"{now:O},\"Test FM\",3"];
+        using var w = new Window(files: data =>
+        {
+            File.WriteAllLines(Path.Combine(data, $"played-{now:yyyy-MM}.csv"), ["Date,Time,Artist,Title,Album,Length,File",
+                "2026-01-01,10:00:00,\"Beta\",\"Two\",\"\",\"0:01\",\"b.wav\"", "2026-01-01,10:01:00,\"Alpha\",\"One\",\"\",\"0:01\",\"a.wav\"",
+                "2026-01-01,10:02:00,\"Beta\",\"Two\",\"\",\"0:01\",\"b.wav\""]);
+            File.WriteAllLines(Path.Combine(data, $"listeners-{now:yyyy-MM}.csv"), listeners);
+        });
+        string folder = Window.Temp(), top = Path.Combine(folder, "top.csv"), heard = Path.Combine(folder, "listeners.csv");
+        Report(w, "Tools/Export station reports...", top, f => Named<ComboBox>(f, "Report").SelectedIndex = 1, "Export");
+        Assert.True(w.Heard("Report saved."));
+        Assert.Equal(["Artist,Title,Plays", "\"Beta\",\"Two\",2", "\"Alpha\",\"One\",1"], File.ReadAllLines(top));
+        Report(w, "Tools/Export station reports...", heard, f => Named<ComboBox>(f, "Report").SelectedIndex = 2, "Export");
+        Assert.Equal(listeners, File.ReadAllLines(heard));
+    }
 }
