@@ -1,3 +1,4 @@
+using System.Net.Http;
 using NAudio.Wave;
 using Xunit;
 
@@ -155,5 +156,89 @@ public class ToolsJobTests
         Assert.Equal(["Artist,Title,Plays", "\"Beta\",\"Two\",2", "\"Alpha\",\"One\",1"], File.ReadAllLines(top));
         Report(w, "Tools/Export station reports...", heard, f => Named<ComboBox>(f, "Report").SelectedIndex = 2, "Export");
         Assert.Equal(listeners, File.ReadAllLines(heard));
+    }
+
+    static int FreePort()
+    {
+        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
+    /// <summary>Whether a remote control page answers on the port within 60 seconds (another process serves it).</summary>
+    static bool RemoteAnswers(int port)
+    {
+        using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
+        for (var until = DateTime.UtcNow.AddSeconds(60); DateTime.UtcNow < until; Thread.Sleep(300))
+            try { if (http.GetStringAsync($"http://127.0.0.1:{port}/").Result.Contains("TalkCaster remote control")) return true; }
+            catch (Exception) { }
+        return false;
+    }
+
+    /// <summary>The real TalkCaster.exe under Mono, in its own process, with the test's environment.</summary>
+    static System.Diagnostics.Process TalkCaster(params string[] args)
+    {
+        var start = new System.Diagnostics.ProcessStartInfo("mono", string.Join(" ", new[] { Path.Combine(AppContext.BaseDirectory, "TalkCaster.exe") }.Concat(args).Select(a => "\"" + a + "\""))) { UseShellExecute = false };
+        return System.Diagnostics.Process.Start(start)!;
+    }
+
+    /// <summary>A process whose command line holds the text: its id and arguments.</summary>
+    static (int Pid, string[] Args)? Running(string text)
+    {
+        foreach (string d in Directory.GetDirectories("/proc"))
+            try
+            {
+                string[] args = File.ReadAllText(Path.Combine(d, "cmdline")).Split('\0');
+                if (args.Contains(text)) return (int.Parse(Path.GetFileName(d)), args);
+            }
+            catch (Exception) { }
+        return null;
+    }
+
+    [Fact]
+    public void J42_profiles_open_their_own_data_and_a_restored_backup_is_applied_at_the_next_start()
+    {
+        int port = FreePort(), nightPort = FreePort();
+        string backup = Path.Combine(Window.Temp(), "backup.json"), night = Path.Combine(Window.Data, "Stations", "Night");
+        using var w = new Window(s => { s.RemoteEnabled = true; s.RemotePort = port; }, data =>
+        {
+            Directory.CreateDirectory(Path.Combine(data, "Stations", "Night"));
+            File.WriteAllText(Path.Combine(data, "Stations", "Night", "settings.json"), $"{{ \"RemoteEnabled\": true, \"RemotePort\": {nightPort} }}");
+        });
+        Window.OnFileDialog(backup);
+        w.Menu("Tools/Back up station settings...");
+        Assert.True(w.Heard("Settings backup saved.", 20_000));
+
+        // The profile starts this program again (under the test, the test host) with --station-data.
+        Window.OnDialog(f => { Window.All<ComboBox>(f).Single().SelectedItem = "Night"; Window.Press(f, "Open"); });
+        w.Menu("Tools/Open a station profile...");
+        (int Pid, string[] Args)? started = null;
+        Assert.True(w.WaitFor(() => (started = Running(night)) != null, 20_000));
+        try { System.Diagnostics.Process.GetProcessById(started!.Value.Pid).Kill(); } catch (Exception) { }
+        string[] args = started.Value.Args;
+        Assert.Equal(night, args[Array.IndexOf(args, "--station-data") + 1]);
+        using (var second = TalkCaster("--station-data", night))
+            try { Assert.True(RemoteAnswers(nightPort)); }
+            finally { second.Kill(); }
+
+        Window.OnDialog(f => { Ticked(f, "Turn on remote control").Checked = false; Window.Press(f, "OK"); });
+        w.Menu("Tools/Remote control and requests...");
+        Assert.True(w.Heard("Remote control off.", 20_000));
+        Window.OnDialog(f =>
+        {
+            Window.All<ComboBox>(f).First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = backup;
+            Window.OnDialog(box => Window.Press(box, "Yes"));
+            Window.All<Button>(f).First(b => b.Text.Replace("&", "") == "Open").PerformClick();
+        });
+        w.Menu("Tools/Restore station settings...");
+        Assert.True(w.WaitFor(() => !w.Form.Visible, 20_000));
+        Assert.False(Settings.Load().RemoteEnabled);
+        using (var next = TalkCaster())
+            try { Assert.True(RemoteAnswers(port)); }
+            finally { next.Kill(); }
+        Assert.False(File.Exists(Path.Combine(Window.Data, "settings.json.restore")));
+        Assert.True(Settings.Load().RemoteEnabled);
     }
 }
