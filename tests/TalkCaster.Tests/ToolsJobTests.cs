@@ -241,4 +241,48 @@ public class ToolsJobTests
         Assert.False(File.Exists(Path.Combine(Window.Data, "settings.json.restore")));
         Assert.True(Settings.Load().RemoteEnabled);
     }
+
+    /// <summary>The status and page of a request to the window's own web server, pumping the window meanwhile.</summary>
+    static string Web(Window w, Task<HttpResponseMessage> send)
+    {
+        Assert.True(w.WaitFor(() => send.IsCompleted, 20_000));
+        return (int)send.Result.StatusCode + " " + send.Result.Content.ReadAsStringAsync().Result;
+    }
+
+    static FormUrlEncodedContent Form(params string[] pairs) =>
+        new(pairs.Select((p, i) => (p, i)).Where(x => x.i % 2 == 0).Select(x => new KeyValuePair<string, string>(x.p, pairs[x.i + 1])));
+
+    [Fact]
+    public void J44_the_remote_page_reports_plays_adds_and_takes_listener_requests()
+    {
+        var (music, a, b) = JobTests.TwoSongs(8);
+        int port = FreePort();
+        using var w = new Window(s => s.MusicFolders = [music], JobTests.SavedPlaylist(a));
+        Window.OnDialog(f =>
+        {
+            Ticked(f, "Turn on remote control").Checked = true;
+            Named<NumericUpDown>(f, "Remote control port number").Value = port;
+            Named<TextBox>(f, "Remote control password (needed to use the control page)").Text = "letmein";
+            Ticked(f, "Let listeners request songs").Checked = true;
+            Ticked(f, "Put requests straight into the playlist").Checked = false;
+            Window.Press(f, "OK");
+        });
+        w.Menu("Tools/Remote control and requests...");
+        Assert.True(w.Heard($"Remote control on, port {port}.", 20_000));
+        string site = $"http://127.0.0.1:{port}";
+        using var staff = new HttpClient(new HttpClientHandler { CookieContainer = new System.Net.CookieContainer() });
+        using var listener = new HttpClient();
+        Assert.StartsWith("401 ", Web(w, staff.GetAsync(site + "/api/status")));
+        Assert.Contains("<h2>Now playing</h2>", Web(w, staff.PostAsync(site + "/login", Form("password", "letmein"))));
+        Assert.Contains("Playing Alpha - One", Web(w, staff.PostAsync(site + "/do", Form("action", "play"))));
+        Assert.Contains("\"NowPlaying\":\"Alpha - One\"", Web(w, staff.GetAsync(site + "/api/status")));
+
+        Assert.True(w.WaitFor(() => Web(w, listener.GetAsync(site + "/request?q=Beta")).Contains("Request Beta - Two"), 20_000));
+        Assert.Contains("has been sent to the DJ", Web(w, listener.PostAsync(site + "/request?q=Beta", Form("song", b, "name", "Ann"))));
+        Assert.True(w.Heard("New request from Ann: Beta - Two."));
+        Assert.Contains("Requests waiting (1)", Web(w, staff.GetAsync(site + "/")));
+        Assert.Contains("Beta - Two plays next.", Web(w, staff.PostAsync(site + "/do", Form("request", "1", "how", "next"))));
+        Assert.Contains("Alpha - One added to the end.", Web(w, staff.PostAsync(site + "/do", Form("add", a, "where", "end"))));
+        Assert.Equal(["Alpha", "Beta", "Alpha"], w.Rows.Select(r => r.Contains("Alpha") ? "Alpha" : r.Contains("Beta") ? "Beta" : r));
+    }
 }
