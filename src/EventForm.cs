@@ -38,7 +38,7 @@ public sealed class EventForm : SimpleDialog
         // Stop playing needs no file, start mode or replace option.
         _path.Enabled = _browse.Enabled = _when.Enabled = _replace.Enabled = played;
         _shuffle.Enabled = act == ScheduleAction.PlayFolder ||
-            act == ScheduleAction.PlayCurrentFolder;
+            act == ScheduleAction.PlayCurrentFolder || act == ScheduleAction.PlayFile && IsPlaylist(_path.Text);
 
         var repeat = (ScheduleRepeat)Math.Max(0, _repeat.SelectedIndex);
         // Day boxes apply only to ChosenDays, and the date only to Once.
@@ -48,8 +48,8 @@ public sealed class EventForm : SimpleDialog
 
     private void Browse()
     {
-        // Only PlayFolder picks a folder. A playlist is limited to .m3u and .m3u8, and any other
-        // action is limited to Track.Extensions.
+        // Only PlayFolder picks a folder. The first row offers songs and .m3u or .m3u8 playlists,
+        // and any other action is limited to Track.Extensions.
         var act = (ScheduleAction)_what.SelectedIndex;
         if (act == ScheduleAction.PlayFolder)
         {
@@ -69,7 +69,7 @@ public sealed class EventForm : SimpleDialog
                     ? "Choose the playlist" : "Choose the song or jingle",
                 Filter = act == ScheduleAction.PlayPlaylist
                     ? "Playlists|*.m3u;*.m3u8"
-                    : "Songs|" + string.Join(";", Track.Extensions.Select(e => "*" + e)),
+                    : "Songs|" + string.Join(";", Track.Extensions.Select(e => "*" + e)) + (act == ScheduleAction.PlayFile ? ";*.m3u;*.m3u8" : ""),
             };
             if (dialog.ShowDialog(this) == DialogResult.OK) _path.Text = dialog.FileName;
         }
@@ -88,8 +88,8 @@ public sealed class EventForm : SimpleDialog
             "Play the current folder again",
             "Stop playing",
         });
-        // Item order must match ScheduleAction.
-        _what.SelectedIndex = (int)ev.Action;
+        // Item order must match ScheduleAction; PlayPlaylist shares the first row with PlayFile.
+        _what.SelectedIndex = ev.Action == ScheduleAction.PlayPlaylist ? 0 : (int)ev.Action;
         _what.SelectedIndexChanged += delegate { UpdateEnabled(); };
 
         _path = Add("&File or folder to play", new TextBox { Width = 470, Text = ev.Path });
@@ -207,7 +207,7 @@ public sealed class EventForm : SimpleDialog
                     Text, MessageBoxButtons.YesNo) != DialogResult.Yes) return false;
             }
 
-            ev.Action = act;
+            ev.Action = act == ScheduleAction.PlayFile && IsPlaylist(path) ? ScheduleAction.PlayPlaylist : act;
             // Stop playing stores an empty path.
             ev.Path = act == ScheduleAction.StopPlaying ? "" : path;
             ev.Shuffle = _shuffle.Checked;
@@ -222,5 +222,9 @@ public sealed class EventForm : SimpleDialog
             ev.Enabled = _enabled.Checked;
             return true;
         });
+        _path.TextChanged += delegate { UpdateEnabled(); };
+        UpdateEnabled();
     }
+
+    private static bool IsPlaylist(string path) => Path.GetExtension(path.Trim().Trim('"')).ToLowerInvariant() is ".m3u" or ".m3u8";
 }

@@ -280,7 +280,7 @@ public class Library : IDisposable
                 // events and watchers to whatever replaced it.
                 if (!cts.IsCancellationRequested)
                 {
-                    Checking = false;
+                    Checking = Scanning = false;
                     Progress?.Invoke();
                     if (finished)
                     {

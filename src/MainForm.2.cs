@@ -417,13 +417,13 @@ public sealed partial class MainForm : Form, IRemoteHost
         var current = _deck != null ? _current : -1;
         var removed = 0;
         // Rows are removed from the highest index down, so each removal leaves the indexes still
-        // waiting in the loop unchanged. _current drops by one for every removed row above it, so
-        // it keeps pointing at the same song.
+        // waiting in the loop unchanged. _current drops by one for every removed row at or above
+        // it, so the song that plays next stays the same.
         foreach (var i in rows.OrderByDescending(i => i))
         {
             if (i == current) continue;     // never cut the song on air
             _list.RemoveAt(i);
-            if (i < _current) _current--;
+            if (i <= _current) _current--;
             removed++;
         }
         _playlist.ClearSelected();

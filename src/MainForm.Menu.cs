@@ -94,16 +94,16 @@ public sealed partial class MainForm
         int playing = _deck != null ? _current : -1;
         if (rows.Count == 1 && rows[0] == playing) { Say("That song is playing. Stop it first."); return; }
 
-        // The first song's name is taken before anything is removed.
-        string first = _list[rows[0]].Display;
+        // The first removed song's name is taken before anything is removed.
+        string first = _list[rows.First(i => i != playing)].Display;
         int removed = 0;
         // Rows go from the bottom up, so each removal leaves the rows still to remove where they
-        // were. _current drops by one for each row removed above it.
+        // were. _current drops by one for each row removed at or above it.
         foreach (int i in rows.OrderByDescending(i => i))
         {
             if (i == playing) continue;
             _list.RemoveAt(i);
-            if (i < _current) _current--;
+            if (i <= _current) _current--;
             removed++;
         }
         _playlist.ClearSelected();

@@ -426,7 +426,7 @@ public sealed partial class MainForm
             // Reading the file comes before anything in the list is touched, so a playlist that
             // fails to open leaves the list as it was.
             var files = Playlist.ReadM3u(dlg.FileName);
-            var tracks = await ReadTracksAsync(files, "Opening the playlist");
+            var tracks = (await ReadTracksAsync(files, "Opening the playlist")).Select(t => t.Copy()).ToList();
             var skipped = Playlist.SkippedIn(dlg.FileName);
             // The skip marks are matched by path and set before the songs are added.
             foreach (var t in tracks) if (skipped.Contains(t.Path)) t.Skip = true;

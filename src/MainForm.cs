@@ -408,8 +408,8 @@ public sealed partial class MainForm : Form, IRemoteHost {
 
         int songsFromNow = 0;
 
-        // Starts at 0 when _current is negative.
-        for (int i = Math.Max(0, _current); i < _list.Count; i++) {
+        // Starts at the playing song, or at the one F5 plays when no deck plays.
+        for (int i = _deck != null ? Math.Max(0, _current) : _current + 1; i < _list.Count; i++) {
 
             Track stop = _list[i];
 
@@ -452,7 +452,7 @@ public sealed partial class MainForm : Form, IRemoteHost {
 
             // Allow for the fade into the next track on air.
 
-            if (i > _current || (i == _current && _deck == null)) ahead += stop.Duration - TimeSpan.FromSeconds(Math.Min(Fade, stop.Duration.TotalSeconds / 2.0));
+            if (i > _current) ahead += stop.Duration - TimeSpan.FromSeconds(Math.Min(Fade, stop.Duration.TotalSeconds / 2.0));
 
         }
 

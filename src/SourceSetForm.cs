@@ -42,7 +42,7 @@ public sealed class SourceSetForm : SimpleDialog
             }
         };
 
-        _shuffle = new CheckBox { Name = "S&huffle the rotation", Left = 16,
+        _shuffle = new CheckBox { Text = "S&huffle the rotation", Left = 16,
             Top = 338, Width = 320, Checked = set.Shuffle };
         _shuffle.CheckedChanged += delegate { _set.Shuffle = _shuffle.Checked; Changed(); };
 

@@ -109,6 +109,7 @@ public class ScheduledEvent
     {
         ScheduleAction.PlayFile => "play " + System.IO.Path.GetFileName(Path),
         ScheduleAction.PlayFolder => "play folder " + Path + (Shuffle ? " shuffled" : " in order"),
+        ScheduleAction.PlayCurrentFolder => "play folder " + System.IO.Path.GetDirectoryName(Path) + " again" + (Shuffle ? " shuffled" : " in order"),
         ScheduleAction.PlayPlaylist => "play playlist " + System.IO.Path.GetFileName(Path) + (Shuffle ? " shuffled" : ""),
         ScheduleAction.StopPlaying => "stop playing",
         _ => "",
@@ -164,6 +165,9 @@ public class ScheduledEvent
                 if (Shuffle) paths = paths.OrderBy(_ => Random.Shared.Next()).ToList();
                 return paths.Select(f => lookup?.Invoke(f) ?? Track.Read(f)).ToList();
             }
+
+            case ScheduleAction.PlayCurrentFolder:
+                return new ScheduledEvent { Action = ScheduleAction.PlayFolder, Path = System.IO.Path.GetDirectoryName(Path)!, Shuffle = Shuffle }.LoadTracks(lookup);
 
             default:
                 return new List<Track>();

@@ -133,6 +133,23 @@ namespace TalkCaster.Tests
             Pump(50);
         }
 
+        /// <summary>Presses a key in a control as its KeyDown handlers see it (the playlist's Delete, Ctrl+C...).</summary>
+        public void KeyIn(Control c, Keys keys)
+        {
+            typeof(Control).GetMethod("OnKeyDown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+                .Invoke(c, [new KeyEventArgs(keys)]);
+            Pump(50);
+        }
+
+        /// <summary>Selects just these playlist rows.</summary>
+        public ListBox Select(params int[] rows)
+        {
+            var list = Box<ListBox>("Playlist");
+            list.ClearSelected();
+            foreach (int r in rows) list.SetSelected(r, true);
+            return list;
+        }
+
         public void Dispose()
         {
             Form.Close();

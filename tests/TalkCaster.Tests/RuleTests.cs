@@ -138,7 +138,7 @@ public class RuleTests
         f.Save();
     }
 
-    static bool Wait(Func<bool> done)
+    internal static bool Wait(Func<bool> done)
     {
         for (int i = 0; i < 1000 && !done(); i++) Thread.Sleep(10);
         return done();
