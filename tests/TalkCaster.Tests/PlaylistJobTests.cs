@@ -5,7 +5,8 @@ namespace TalkCaster.Tests;
 /// <summary>The playlist jobs of JOBS.md (04 to 11), run through the main window.</summary>
 public class PlaylistJobTests
 {
-    static (string A, string B, string C) ThreeSongs(double seconds = 1)
+    /// <summary>TwoSongs and "Gamma - Three" in the same folder.</summary>
+    internal static (string A, string B, string C) ThreeSongs(double seconds = 1)
     {
         var (music, a, b) = JobTests.TwoSongs(seconds);
         return (a, b, RuleTests.Wav(Path.Combine(music, "Gamma - Three.wav"), seconds));

@@ -5,12 +5,6 @@ namespace TalkCaster.Tests;
 /// <summary>The plain slips of issue 9, each shown through the window or the class it is in.</summary>
 public class SlipTests
 {
-    static (string A, string B, string C) ThreeSongs(double seconds = 1)
-    {
-        var (music, a, b) = JobTests.TwoSongs(seconds);
-        return (a, b, RuleTests.Wav(Path.Combine(music, "Gamma - Three.wav"), seconds));
-    }
-
     static void PlayAndStop(Window w, string song)
     {
         w.Key(Keys.F5);
@@ -75,7 +69,7 @@ public class SlipTests
     [Fact]
     public void Cutting_or_removing_the_played_row_while_stopped_keeps_the_next_song()
     {
-        var (a, b, c) = ThreeSongs();
+        var (a, b, c) = PlaylistJobTests.ThreeSongs();
         using var w = new Window(files: JobTests.SavedPlaylist(a, b, c));
         PlayAndStop(w, "Alpha - One");
         w.KeyIn(w.Select(0), Keys.Control | Keys.X);
