@@ -87,4 +87,48 @@ public class MoreJobTests(Servers servers) : IClassFixture<Servers>
         Assert.True(w.Heard("Request from Ann: Beta - Two. It plays", 20_000), w.Said);
         Assert.Contains(w.Rows, r => r.Contains("Beta - Two (request from Ann)"));
     }
+
+    /// <summary>The peak of the stand-in device's recording over [from, to) seconds from its first sound.</summary>
+    static float Peak(string wav, double from, double to)
+    {
+        using var reader = new NAudio.Wave.AudioFileReader(wav);
+        float[] all = new float[(int)reader.Length / 4];
+        int n = reader.Read(all, 0, all.Length), start = Array.FindIndex(all, x => x != 0);
+        return all.Skip(start + (int)(from * 88200)).Take((int)((to - from) * 88200)).Take(n).Max();
+    }
+
+    [Fact]
+    public void J47_dsp_plugin_through_the_helper_stand_in_on_and_off()
+    {
+        var (_, a, _) = JobTests.TwoSongs(3);
+        string plugin = Path.Combine(Window.Temp(), "dsp_octimax.dll");
+        File.WriteAllText(plugin, "");
+        string speakers;
+        using (var w = new Window(files: JobTests.SavedPlaylist(a)))
+        {
+            speakers = Path.Combine(w.Sound, "Speakers.wav");
+            var octimax = Window.All<CheckBox>(w.Form).First(c => c.Text.StartsWith("Octimax"));
+            Window.OnDialog(f =>
+            {
+                Window.OnFileDialog(plugin);
+                Window.Press(f, "Add a plugin...");
+                Window.Press(f, "Configure...");
+                Window.Press(f, "OK");
+            });
+            w.Menu("Tools/DSP plugins (Octimax and others)...");
+            Assert.True(w.Heard("DSP plugins on: dsp_octimax."), w.Said);
+            Assert.Contains("Added dsp_octimax.", w.Said);
+            Assert.Contains("Turn the DSP plugins on first", w.Said);
+            Assert.True(octimax.Checked);
+            w.Key(Keys.F5);
+            Assert.True(w.Heard("Now playing Alpha - One"));
+            w.Pump(1200);
+            w.Key(Keys.Control | Keys.D);
+            Assert.True(w.Heard("On-air processing off."));
+            Assert.False(octimax.Checked);
+            Assert.True(w.WaitFor(() => w.Box<TextBox>("Now playing").Text == "Nothing", 20_000));
+        }
+        // The stand-in helper halves the sound for its one plug-in; after Ctrl+D the song plays at its own level.
+        Assert.InRange(Peak(speakers, 0.2, 0.8) / Peak(speakers, 2.2, 2.8), 0.45f, 0.55f);
+    }
 }
