@@ -131,4 +131,38 @@ public class MoreJobTests(Servers servers) : IClassFixture<Servers>
         // The stand-in helper halves the sound for its one plug-in; after Ctrl+D the song plays at its own level.
         Assert.InRange(Peak(speakers, 0.2, 0.8) / Peak(speakers, 2.2, 2.8), 0.45f, 0.55f);
     }
+
+    [Fact]
+    public void J48_fm_radio_sound_on_off_with_its_station_and_settings()
+    {
+        string song = RuleTests.Wav(Path.Combine(Window.Temp(), "Quiet - Song.wav"), 3, 0.1f);
+        string speakers;
+        using (var w = new Window(files: JobTests.SavedPlaylist(song)))
+        {
+            speakers = Path.Combine(w.Sound, "Speakers.wav");
+            var fm = Window.All<CheckBox>(w.Form).First(c => c.Text.StartsWith("FM &radio"));
+            Window.OnDialog(f =>
+            {
+                var combos = Window.All<ComboBox>(f).ToList();
+                combos[0].SelectedIndex = 0;
+                combos[1].SelectedIndex = 2;
+                Window.Press(f, "OK");
+            });
+            w.Menu("Tools/FM radio sound settings...");
+            w.Key(Keys.Control | Keys.Shift | Keys.D);
+            Assert.True(w.Heard($"FM radio sound on, {FmSettings.Styles[2]}."), w.Said);
+            Assert.True(fm.Checked);
+            w.Box<ComboBox>("FM station to sound like").SelectedIndex = 1;
+            Assert.Equal(FmStations.All[0].Name, Settings.Load().Fm.Station);
+            w.Key(Keys.F5);
+            Assert.True(w.Heard("Now playing Quiet - Song"));
+            w.Pump(1200);
+            w.Key(Keys.Control | Keys.Shift | Keys.D);
+            Assert.True(w.Heard("On-air processing off."));
+            Assert.False(fm.Checked);
+            Assert.True(w.WaitFor(() => w.Box<TextBox>("Now playing").Text == "Nothing", 20_000));
+        }
+        // The FM sound lifts the quiet song well above its own level, heard after Ctrl+Shift+D turns it off.
+        Assert.InRange(Peak(speakers, 0.2, 0.8) / Peak(speakers, 2.2, 2.8), 2f, 20f);
+    }
 }
