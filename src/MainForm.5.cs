@@ -409,7 +409,7 @@ public sealed partial class MainForm : Form, IRemoteHost
                 // and the duration only when it is positive.
                 foreach (var song in _list.Where(t => t.Path.Equals(path, StringComparison.OrdinalIgnoreCase)))
                 {
-                    if (read.Title.Length > 0)
+                    if (read.Title != Path.GetFileNameWithoutExtension(path))
                     {
                         song.Artist = read.Artist;
                         song.Title = read.Title;

@@ -165,4 +165,57 @@ public class MoreJobTests(Servers servers) : IClassFixture<Servers>
         // The FM sound lifts the quiet song well above its own level, heard after Ctrl+Shift+D turns it off.
         Assert.InRange(Peak(speakers, 0.2, 0.8) / Peak(speakers, 2.2, 2.8), 2f, 20f);
     }
+
+    /// <summary>A key pressed on a control of a dialog (its own KeyDown handling).</summary>
+    static void Press(Control c, Keys key) =>
+        typeof(Control).GetMethod("OnKeyDown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(c, [new KeyEventArgs(key)]);
+
+    [Fact]
+    public void J49_opendrive_account_browse_search_unzip_download_and_play()
+    {
+        string drive = Path.Combine(servers.Data, "opendrive"), rock = Path.Combine(drive, "Rock"), albums = Path.Combine(drive, "Albums");
+        Directory.CreateDirectory(rock);
+        Directory.CreateDirectory(albums);
+        RuleTests.Wav(Path.Combine(rock, "Alpha - One.wav"), 1);
+        RuleTests.Wav(Path.Combine(rock, "Beta - Two.wav"), 1);
+        string album = Window.Temp();
+        RuleTests.Wav(Path.Combine(album, "Gamma - Three.wav"), 1);
+        System.IO.Compression.ZipFile.CreateFromDirectory(album, Path.Combine(albums, "Gamma.zip"));
+        string music = Window.Temp(), old = Path.Combine(music, "TalkCaster Music", "Old Album");
+        Directory.CreateDirectory(old);
+        using var w = new Window(s => { s.MusicFolders = [music]; s.OpenDriveAlbumDays = 7; },
+            data => File.WriteAllText(Path.Combine(data, "opendrive-albums.txt"), $"{old}|{DateTime.UtcNow.AddDays(-30).Ticks}\n"));
+        Assert.False(Directory.Exists(old));
+        Window.OnDialog(account =>
+        {
+            Window.All<TextBox>(account).First(t => t.AccessibleName == "OpenDrive email:").Text = Servers.DriveUser;
+            Window.All<TextBox>(account).First(t => t.AccessibleName == "Password:").Text = Servers.DrivePassword;
+            Window.OnDialog(browser =>
+            {
+                var find = Window.All<TextBox>(browser).First(t => t.AccessibleName!.StartsWith("Find on my OpenDrive"));
+                var list = Window.All<ListBox>(browser).First();
+                Assert.True(w.Heard("OpenDrive: 2 folders, 0 songs"), w.Said);
+                list.ClearSelected();
+                list.SelectedIndex = 2;
+                Press(list, Keys.Enter);
+                Assert.True(w.Heard("OpenDrive / Rock: 0 folders, 2 songs"), w.Said);
+                list.SetSelected(1, true);
+                Window.Press(browser, "Add the selected songs");
+                Assert.True(w.Heard("The search list is ready: 1 zip albums, 2 songs and 2 folders.", 20_000), w.Said);
+                find.Text = "Gamma";
+                Press(find, Keys.Enter);
+                Assert.True(w.Heard("Found 1 for Gamma."), w.Said);
+                Press(list, Keys.Enter);
+                Assert.True(w.Heard("Unzipped 1 song from 1 zip file into " + Path.Combine(music, "TalkCaster Music"), 20_000), w.Said);
+                Window.Press(browser, "Close");
+            });
+            Window.Press(account, "OK");
+        });
+        w.Menu("File/Add from OpenDrive...");
+        Assert.True(w.WaitFor(() => w.Rows.Length == 3 && w.Rows.All(r => r.EndsWith("0:01")), 20_000), string.Join("|", w.Rows));
+        Assert.Equal(["Alpha - One", "Beta - Two", "Gamma - Three"], w.Rows.Select(r => r.Split(',')[0].Replace("Next: ", "")));
+        Assert.True(File.Exists(Path.Combine(music, "TalkCaster Music", "Gamma", "Gamma - Three.wav")));
+        w.Key(Keys.F5);
+        Assert.True(w.Heard("Now playing Alpha - One"));
+    }
 }
