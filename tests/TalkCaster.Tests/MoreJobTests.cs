@@ -218,4 +218,40 @@ public class MoreJobTests(Servers servers) : IClassFixture<Servers>
         w.Key(Keys.F5);
         Assert.True(w.Heard("Now playing Alpha - One"));
     }
+
+    [Fact]
+    public void J50_winamp_playlist_to_the_playlist_as_a_source_and_alone()
+    {
+        var (_, a, b) = JobTests.TwoSongs();
+        string other = Window.Temp();
+        RuleTests.Wav(Path.Combine(other, "Gamma - Three.wav"), 1);
+        string config = Window.Temp(), ml = Path.Combine(config, "Winamp", "Plugins", "ml");
+        Directory.CreateDirectory(Path.Combine(ml, "playlists"));
+        File.WriteAllText(Path.Combine(ml, "playlists.xml"), "<playlists><playlist filename=\"plf1.m3u8\" title=\"Rock Hour\" songs=\"2\"/></playlists>");
+        File.WriteAllLines(Path.Combine(ml, "playlists", "plf1.m3u8"), [a, b]);
+        string? before = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);   // Mono's ApplicationData, where Winamp keeps its Media Library
+        try
+        {
+            using var w = new Window(s => s.AutomationSources = new SourceSet { Sources = [new AutoSource { Kind = SourceKind.Folder, Path = other }] });
+            foreach (string button in new[] { "Add the songs to my playlist", "Add to the automation sources", "Run automation from this playlist only" })
+            {
+                Window.OnDialog(f =>
+                {
+                    Assert.Equal("Rock Hour, 2 songs", Window.All<ListBox>(f).First().Items[0]);
+                    Window.Press(f, button);
+                });
+                w.Key(Keys.Control | Keys.Shift | Keys.I);
+            }
+            Assert.True(w.Heard("Automation now plays from the Winamp playlist Rock Hour: 2 songs."), w.Said);
+            Assert.Contains("Rock Hour: 2 songs added.", w.Said);
+            Assert.Contains("Rock Hour added to the automation sources. 3 songs in the automation sources.", w.Said);
+            Assert.Equal(2, w.Rows.Length);
+            var saved = Settings.Load();
+            Assert.True(saved.Automation);
+            Assert.Equal(ListEndAction.RandomFromLibrary, saved.WhenListEnds);
+            Assert.Equal([(SourceKind.PlaylistFile, Path.Combine(ml, "playlists", "plf1.m3u8"))], saved.AutomationSources.Sources.Select(x => (x.Kind, x.Path)));
+        }
+        finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", before); }
+    }
 }
