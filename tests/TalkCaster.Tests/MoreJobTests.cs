@@ -1,6 +1,7 @@
 using System.Net.Http;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using Xunit;
 
 namespace TalkCaster.Tests;
@@ -253,5 +254,66 @@ public class MoreJobTests(Servers servers) : IClassFixture<Servers>
             Assert.Equal([(SourceKind.PlaylistFile, Path.Combine(ml, "playlists", "plf1.m3u8"))], saved.AutomationSources.Sources.Select(x => (x.Kind, x.Path)));
         }
         finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", before); }
+    }
+
+    [DllImport("libc")] static extern int dup(int fd);
+    [DllImport("libc")] static extern int dup2(int fd, int to);
+
+    [Fact]
+    public void J51_keys_manual_verified_update_and_about()
+    {
+        string root = AppContext.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(root, "stubs", "bin"))) root = Path.GetDirectoryName(root)!;
+        string path = Environment.GetEnvironmentVariable("PATH")!, update = Path.Combine(servers.Data, "update");
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(root, "stubs", "bin") + ":" + path);
+        try
+        {
+            using var w = new Window();
+            Assert.True(w.WaitFor(() => servers.Output.Contains("GET /nordatia.net/talkcaster/latest.json"), 20_000));   // the quiet check at start
+            w.Pump(500);
+            string keys = "", about = "", saved = Path.Combine(Window.Temp(), "Setup.exe"), verified = "";
+            Window.OnDialog(f => { keys = Window.All<TextBox>(f).First().Text; Window.Press(f, "Close"); });
+            w.Key(Keys.Control | Keys.F1);
+            Assert.Contains("F5: Play the next song (or resume after pause)", keys);
+
+            // The stand-in xdg-open prints to the process's own standard output, caught here in a file.
+            string opened = Path.Combine(Window.Temp(), "xdg-open.txt");
+            int stdout = dup(1);
+            using (var file = File.Create(opened))
+            {
+                dup2((int)file.SafeFileHandle.DangerousGetHandle(), 1);
+                w.Menu("Help/Manual (opens in your web browser)");
+                w.WaitFor(() => new FileInfo(opened).Length > 0, 20_000);
+                dup2(stdout, 1);
+            }
+            Assert.Equal("xdg-open: https://docs.example/talkcaster/manual/", File.ReadAllText(opened).Trim());
+
+            Directory.CreateDirectory(update);
+            byte[] installer = Enumerable.Range(0, 5000).Select(i => (byte)i).ToArray();
+            File.WriteAllBytes(Path.Combine(update, "TalkCaster-Setup-99.1.exe"), installer);
+            Window.OnDialog(ask =>
+            {
+                Window.OnDialog(save =>
+                {
+                    Window.OnDialog(done => { verified = done.Text; Window.Press(done, "OK"); });
+                    Window.All<ComboBox>(save).First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = saved;
+                    Window.Press(save, "Save");
+                });
+                Window.Press(ask, "Yes");
+            });
+            w.Menu("Help/Check for updates...");
+            Assert.True(w.WaitFor(() => verified.Length > 0, 20_000));
+            Assert.Equal("TalkCaster update", verified);
+            Assert.Equal(installer, File.ReadAllBytes(saved));
+
+            Window.OnDialog(f => { about = f.Text; Window.Press(f, "OK"); });
+            w.Menu("Help/About TalkCaster");
+            Assert.Equal("About TalkCaster", about);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+            if (Directory.Exists(update)) Directory.Delete(update, true);
+        }
     }
 }
