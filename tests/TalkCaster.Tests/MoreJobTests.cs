@@ -2,6 +2,7 @@ using System.Net.Http;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace TalkCaster.Tests;
@@ -82,8 +83,8 @@ public class MoreJobTests(Servers servers) : IClassFixture<Servers>
         });
         w.Menu("Tools/Remote control and requests...");
         Assert.True(w.Heard("Your request page has 2 songs.", 20_000), w.Said);
-        string page = System.Text.RegularExpressions.Regex.Match(w.Said, @"Your request page is ready: (\S+)").Groups[1].Value;
-        string sid = System.Text.RegularExpressions.Regex.Match(Http(w, new HttpRequestMessage(HttpMethod.Get, page)), "value=\"(\\w+)\">[^<]*Beta - Two").Groups[1].Value;
+        string page = Regex.Match(w.Said, @"Your request page is ready: (\S+)").Groups[1].Value;
+        string sid = Regex.Match(Http(w, new HttpRequestMessage(HttpMethod.Get, page)), "value=\"(\\w+)\">[^<]*Beta - Two").Groups[1].Value;
         Assert.Contains("has gone to the station", PostForm(w, page, ("sid", sid), ("name", "Ann")));
         Assert.True(w.Heard("Request from Ann: Beta - Two. It plays", 20_000), w.Said);
         Assert.Contains(w.Rows, r => r.Contains("Beta - Two (request from Ann)"));
@@ -98,6 +99,28 @@ public class MoreJobTests(Servers servers) : IClassFixture<Servers>
         return all.Skip(start + (int)(from * 88200)).Take((int)((to - from) * 88200)).Take(n).Max();
     }
 
+    [DllImport("libc")] static extern int dup(int fd);
+    [DllImport("libc")] static extern int dup2(int fd, int to);
+
+    /// <summary>What programs the window starts (stand-ins that inherit its output) print on the given file
+    /// descriptor, 1 or 2, while the action runs and until they have printed something.</summary>
+    static string Printed(Window w, int fd, Action act)
+    {
+        string caught = Path.Combine(Window.Temp(), "printed.txt");
+        int kept = dup(fd);
+        using (var file = File.Create(caught))
+        {
+            dup2((int)file.SafeFileHandle.DangerousGetHandle(), fd);
+            try
+            {
+                act();
+                w.WaitFor(() => new FileInfo(caught).Length > 0, 20_000);
+            }
+            finally { dup2(kept, fd); }
+        }
+        return File.ReadAllText(caught);
+    }
+
     [Fact]
     public void J47_dsp_plugin_through_the_helper_stand_in_on_and_off()
     {
@@ -109,15 +132,22 @@ public class MoreJobTests(Servers servers) : IClassFixture<Servers>
         {
             speakers = Path.Combine(w.Sound, "Speakers.wav");
             var octimax = Window.All<CheckBox>(w.Form).First(c => c.Text.StartsWith("Octimax"));
-            Window.OnDialog(f =>
+            // The helper stand-in says on its standard error which plug-in it was asked to configure.
+            string configured = Printed(w, 2, () =>
             {
-                Window.OnFileDialog(plugin);
-                Window.Press(f, "Add a plugin...");
-                Window.Press(f, "Configure...");
-                Window.Press(f, "OK");
+                Window.OnDialog(f =>
+                {
+                    Window.OnFileDialog(plugin);
+                    Window.Press(f, "Add a plugin...");
+                    Window.Press(f, "Configure...");
+                    Window.Press(f, "OK");
+                });
+                w.Menu("Tools/DSP plugins (Octimax and others)...");
+                Assert.True(w.Heard("DSP plugins on: dsp_octimax."), w.Said);
+                Window.OnDialog(f => { Window.Press(f, "Configure..."); Window.Press(f, "Cancel"); });
+                w.Menu("Tools/DSP plugins (Octimax and others)...");
             });
-            w.Menu("Tools/DSP plugins (Octimax and others)...");
-            Assert.True(w.Heard("DSP plugins on: dsp_octimax."), w.Said);
+            Assert.StartsWith("Configure " + plugin, configured);
             Assert.Contains("Added dsp_octimax.", w.Said);
             Assert.Contains("Turn the DSP plugins on first", w.Said);
             Assert.True(octimax.Checked);
@@ -256,9 +286,6 @@ public class MoreJobTests(Servers servers) : IClassFixture<Servers>
         finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", before); }
     }
 
-    [DllImport("libc")] static extern int dup(int fd);
-    [DllImport("libc")] static extern int dup2(int fd, int to);
-
     [Fact]
     public void J51_keys_manual_verified_update_and_about()
     {
@@ -268,25 +295,17 @@ public class MoreJobTests(Servers servers) : IClassFixture<Servers>
         Environment.SetEnvironmentVariable("PATH", Path.Combine(root, "stubs", "bin") + ":" + path);
         try
         {
+            int Checks() => Regex.Matches(servers.Output, "GET /nordatia.net/talkcaster/latest.json").Count;
+            int checks = Checks();
             using var w = new Window();
-            Assert.True(w.WaitFor(() => servers.Output.Contains("GET /nordatia.net/talkcaster/latest.json"), 20_000));   // the quiet check at start
+            Assert.True(w.WaitFor(() => Checks() > checks, 20_000));   // the quiet check at start, done before the manual one
             w.Pump(500);
             string keys = "", about = "", saved = Path.Combine(Window.Temp(), "Setup.exe"), verified = "";
             Window.OnDialog(f => { keys = Window.All<TextBox>(f).First().Text; Window.Press(f, "Close"); });
             w.Key(Keys.Control | Keys.F1);
             Assert.Contains("F5: Play the next song (or resume after pause)", keys);
 
-            // The stand-in xdg-open prints to the process's own standard output, caught here in a file.
-            string opened = Path.Combine(Window.Temp(), "xdg-open.txt");
-            int stdout = dup(1);
-            using (var file = File.Create(opened))
-            {
-                dup2((int)file.SafeFileHandle.DangerousGetHandle(), 1);
-                w.Menu("Help/Manual (opens in your web browser)");
-                w.WaitFor(() => new FileInfo(opened).Length > 0, 20_000);
-                dup2(stdout, 1);
-            }
-            Assert.Equal("xdg-open: https://docs.example/talkcaster/manual/", File.ReadAllText(opened).Trim());
+            Assert.Equal("xdg-open: https://docs.example/talkcaster/manual/", Printed(w, 1, () => w.Menu("Help/Manual (opens in your web browser)")).Trim());
 
             Directory.CreateDirectory(update);
             byte[] installer = Enumerable.Range(0, 5000).Select(i => (byte)i).ToArray();
