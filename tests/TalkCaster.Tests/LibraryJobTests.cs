@@ -1,0 +1,90 @@
+using System.Reflection;
+using Xunit;
+
+namespace TalkCaster.Tests;
+
+public class LibraryJobTests
+{
+    /// <summary>Mono's folder dialog: sets the chosen folder and presses OK.</summary>
+    static void OnFolderDialog(string path) => Window.OnDialog(f =>
+    {
+        var tree = Window.All<TreeView>(f).First();
+        var dialog = (FolderBrowserDialog)tree.GetType().GetField("parentDialog", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(tree);
+        dialog.SelectedPath = path;
+        Window.Press(f, "OK");
+    });
+
+    [Fact]
+    public void J13_music_folders_scan_then_the_watcher_adds_new_songs()
+    {
+        var (music, _, _) = JobTests.TwoSongs();
+        using var w = new Window();
+        Window.OnDialog(f =>
+        {
+            OnFolderDialog(music);
+            Window.Press(f, "Add a folder...");
+            Window.Press(f, "OK");
+        });
+        w.Menu("Library/Music folders...");
+        Assert.True(w.WaitFor(() => w.Box<TextBox>("Library").Text == "2 songs.", 20_000), w.Box<TextBox>("Library").Text);
+        RuleTests.Wav(Path.Combine(music, "Gamma - Three.wav"), 1);
+        Assert.True(w.WaitFor(() => w.Box<TextBox>("Library").Text == "3 songs.", 20_000), w.Box<TextBox>("Library").Text);
+        w.Key(Keys.Control | Keys.L);
+        Assert.True(w.Heard("3 songs."));
+        File.Delete(Path.Combine(music, "Alpha - One.wav"));
+        w.Menu("Library/Scan the music folders again");
+        Assert.True(w.Heard("Scanning the music folders."));
+        Assert.True(w.WaitFor(() => w.Box<TextBox>("Library").Text == "2 songs.", 20_000), w.Box<TextBox>("Library").Text);
+    }
+
+    /// <summary>Runs the steps in the next dialog, closes it, and gives back what failed in it.</summary>
+    static Func<Exception?> InDialog(Action<Form> steps)
+    {
+        Exception? failed = null;
+        Window.OnDialog(f =>
+        {
+            try { steps(f); }
+            catch (Exception ex) { failed = ex; }
+            finally { f.Close(); }
+        });
+        return () => failed;
+    }
+
+    static Window WithLibrary(string music, Action<Settings>? setUp = null)
+    {
+        var w = new Window(s => { s.MusicFolders = [music]; setUp?.Invoke(s); });
+        Assert.True(w.WaitFor(() => w.Box<TextBox>("Library").Text.StartsWith("2 songs"), 20_000), w.Box<TextBox>("Library").Text);
+        return w;
+    }
+
+    [Fact]
+    public void J14_finds_songs_and_adds_plays_next_previews_copies_and_automates_them()
+    {
+        var (music, _, b) = JobTests.TwoSongs(3);
+        using var w = WithLibrary(music, s => s.CueDevice = "Headphones");
+        var failed = InDialog(f =>
+        {
+            Window.All<TextBox>(f).First().Text = "beta";
+            Assert.True(w.Heard("1 songs found."), w.Said);
+            var results = Window.All<ListBox>(f).First();
+            results.SelectedIndex = 0;
+            Window.Press(f, "Add to the end");
+            Assert.True(w.Heard("Beta - Two added."));
+            Window.Press(f, "Play next");
+            Assert.True(w.Heard("Beta - Two plays next."));
+            Window.Press(f, "Preview in the headphones");
+            Assert.True(w.Heard("Preview in the headphones: Beta - Two"));
+            typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(results, [new KeyEventArgs(Keys.Control | Keys.C)]);
+            Assert.True(w.Heard("Copied Beta - Two"));
+            Assert.Equal(b, Clipboard.GetText());
+            Window.OnDialog(pick => Window.Press(pick, "OK"));
+            Window.Press(f, "Add to automation...");
+            Assert.True(w.Heard("Added to automation: "), w.Said);
+        });
+        w.Menu("Library/Find songs...");
+        Assert.Null(failed());
+        Assert.Equal(["Next: Beta - Two, 0:03", "Beta - Two, 0:03"], w.Rows);
+        Assert.True(new FileInfo(Path.Combine(w.Sound, "Headphones.wav")).Length > 10_000);
+        Assert.Equal(b, Settings.Load().AutomationSources.Sources.Single().Path);
+    }
+}
