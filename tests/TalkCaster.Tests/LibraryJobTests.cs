@@ -50,9 +50,9 @@ public class LibraryJobTests
         return () => failed;
     }
 
-    static Window WithLibrary(string music, Action<Settings>? setUp = null)
+    static Window WithLibrary(string music, Action<Settings>? setUp = null, Action<string>? files = null)
     {
-        var w = new Window(s => { s.MusicFolders = [music]; setUp?.Invoke(s); });
+        var w = new Window(s => { s.MusicFolders = [music]; setUp?.Invoke(s); }, files);
         Assert.True(w.WaitFor(() => w.Box<TextBox>("Library").Text.StartsWith("2 songs"), 20_000), w.Box<TextBox>("Library").Text);
         return w;
     }
@@ -86,5 +86,40 @@ public class LibraryJobTests
         Assert.Equal(["Next: Beta - Two, 0:03", "Beta - Two, 0:03"], w.Rows);
         Assert.True(new FileInfo(Path.Combine(w.Sound, "Headphones.wav")).Length > 10_000);
         Assert.Equal(b, Settings.Load().AutomationSources.Sources.Single().Path);
+    }
+
+    [Fact]
+    public void J15_analyses_the_library_then_plays_from_the_cue_in_at_the_target_loudness()
+    {
+        string music = Window.Temp(), song = Path.Combine(music, "Quiet - Start.wav");
+        using (var wav = new NAudio.Wave.WaveFileWriter(song, NAudio.Wave.WaveFormat.CreateIeeeFloatWaveFormat(44100, 2)))
+            for (int i = 0; i < 6 * 44100; i++)
+            {
+                float s = i < 3 * 44100 ? 0 : 0.1f * (float)Math.Sin(2 * Math.PI * 440 * i / 44100);
+                wav.WriteSample(s); wav.WriteSample(s);
+            }
+        RuleTests.Wav(Path.Combine(music, "Beta - Two.wav"), 1);
+        string speakers;
+        using (var w = WithLibrary(music, s => { s.SmartTransitions = s.EvenLoudness = true; }, JobTests.SavedPlaylist(song)))
+        {
+            speakers = Path.Combine(w.Sound, "Speakers.wav");
+            w.Menu("Library/Analyze the whole library in the background (or stop)");
+            Assert.True(w.Heard("Analyzing 2 songs in the background."));
+            Assert.True(w.WaitFor(() => File.Exists(Path.Combine(Window.Data, "analysis.csv")) && File.ReadAllLines(Path.Combine(Window.Data, "analysis.csv")).Length == 2, 20_000));
+            w.Menu("Library/Say the analysis");
+            Assert.True(w.Heard("2 songs analyzed."));
+            w.Key(Keys.F5);
+            Assert.True(w.Heard("Now playing Quiet - Start"));
+            w.Menu("Library/Say the analysis");
+            Assert.True(w.Heard("Now playing: loudness -21 dB, silence at the start 3.0 seconds"), w.Said);
+            w.Pump(300);
+            Assert.Matches(@"^0:0[0-3]\b", w.Box<TextBox>("Time left").Text);
+            w.Pump(1500);
+        }
+        using var reader = new NAudio.Wave.AudioFileReader(speakers);
+        float[] buffer = new float[(int)reader.Length / 4];
+        float peak = buffer.Take(reader.Read(buffer, 0, buffer.Length)).Max();
+        // 0.1 raised 6 dB (the most) towards -14 LUFS, at the speakers' 80 percent: 0.16.
+        Assert.InRange(peak, 0.14f, 0.18f);
     }
 }
