@@ -53,7 +53,7 @@ public class LibraryJobTests
     static Window WithLibrary(string music, Action<Settings>? setUp = null, Action<string>? files = null)
     {
         var w = new Window(s => { s.MusicFolders = [music]; setUp?.Invoke(s); }, files);
-        Assert.True(w.WaitFor(() => w.Box<TextBox>("Library").Text.StartsWith("2 songs"), 20_000), w.Box<TextBox>("Library").Text);
+        Assert.True(w.WaitFor(() => System.Text.RegularExpressions.Regex.IsMatch(w.Box<TextBox>("Library").Text, @"^[1-9]\d* songs\.$"), 20_000), w.Box<TextBox>("Library").Text);
         return w;
     }
 
@@ -121,5 +121,44 @@ public class LibraryJobTests
         float peak = buffer.Take(reader.Read(buffer, 0, buffer.Length)).Max();
         // 0.1 raised 6 dB (the most) towards -14 LUFS, at the speakers' 80 percent: 0.16.
         Assert.InRange(peak, 0.14f, 0.18f);
+    }
+
+    /// <summary>A zip of one song and a text file (left out when unzipping).</summary>
+    static void Zip(string zip, string song)
+    {
+        string dir = Window.Temp();
+        RuleTests.Wav(Path.Combine(dir, song + ".wav"), 1);
+        File.WriteAllText(Path.Combine(dir, "notes.txt"), "not music");
+        Assembly.Load("System.IO.Compression.FileSystem, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089")
+            .GetType("System.IO.Compression.ZipFile").GetMethod("CreateFromDirectory", [typeof(string), typeof(string)])!.Invoke(null, [dir, zip]);
+    }
+
+    [Fact]
+    public void J16_unzips_music_zips_automatically_and_chosen_into_TalkCaster_Music()
+    {
+        var (music, _, _) = JobTests.TwoSongs();
+        Zip(Path.Combine(music, "shop~~Jazz Hits.zip"), "Gamma - Three");
+        using var w = WithLibrary(music, s => s.AutoUnzip = true);
+        Assert.True(w.Heard("Unzipped 1 song from 1 zip file into TalkCaster Music. Adding them to the library."), w.Said);
+        string inside = Path.Combine(music, "TalkCaster Music");
+        Assert.True(File.Exists(Path.Combine(inside, "Jazz Hits", "Gamma - Three.wav")));
+        Assert.False(File.Exists(Path.Combine(inside, "Jazz Hits", "notes.txt")));
+        Assert.True(w.WaitFor(() => w.Box<TextBox>("Library").Text == "3 songs.", 20_000), w.Box<TextBox>("Library").Text);
+        Zip(Path.Combine(music, "Blues.zip"), "Delta - Four");
+        var failed = InDialog(f =>
+        {
+            var list = Window.All<ListBox>(f).First();
+            Assert.Contains("Jazz Hits, already unzipped", list.Items.Cast<string>().Single(r => r.StartsWith("shop~~")));
+            list.ClearSelected();
+            list.SelectedIndex = list.Items.Cast<string>().ToList().FindIndex(r => r.StartsWith("Blues, in "));
+            Window.Press(f, "Unzip and add the songs to my playlist");
+        });
+        w.Menu("Library/Unzip music zip files (choose which)...");
+        Assert.Null(failed());
+        Assert.True(w.Heard("Unzipped 1 song into TalkCaster Music."), w.Said);
+        Assert.True(w.Heard("1 song added to the playlist."), w.Said);
+        Assert.Equal(["Next: Delta - Four, 0:01"], w.Rows);
+        Assert.True(File.Exists(Path.Combine(inside, "Blues", "Delta - Four.wav")));
+        Assert.True(w.WaitFor(() => w.Box<TextBox>("Library").Text == "4 songs.", 20_000), w.Box<TextBox>("Library").Text);
     }
 }
