@@ -161,4 +161,32 @@ public class LibraryJobTests
         Assert.True(File.Exists(Path.Combine(inside, "Blues", "Delta - Four.wav")));
         Assert.True(w.WaitFor(() => w.Box<TextBox>("Library").Text == "4 songs.", 20_000), w.Box<TextBox>("Library").Text);
     }
+
+    [Fact]
+    public void J17_clears_the_library_and_asks_for_new_music_folders()
+    {
+        var (music, _, _) = JobTests.TwoSongs();
+        var (drive, _, _) = JobTests.TwoSongs();
+        File.Delete(Path.Combine(drive, "Beta - Two.wav"));
+        using var w = WithLibrary(music);
+        Assert.True(w.WaitFor(() => File.Exists(Path.Combine(Window.Data, "library.json"))));
+        var failed = InDialog(box =>
+        {
+            Window.OnDialog(folders =>
+            {
+                Assert.Equal("0 songs.", w.Box<TextBox>("Library").Text);
+                Assert.False(File.Exists(Path.Combine(Window.Data, "library.json")));
+                Assert.Equal(0, Window.All<ListBox>(folders).First().Items.Count);
+                OnFolderDialog(drive);
+                Window.Press(folders, "Add a folder...");
+                Window.Press(folders, "OK");
+            });
+            Window.Press(box, "Yes");
+        });
+        w.Key(Keys.Control | Keys.Shift | Keys.Delete);
+        Assert.Null(failed());
+        Assert.Matches("library (has been cleared|cleared|is now clear)", w.Said);
+        Assert.True(w.WaitFor(() => w.Box<TextBox>("Library").Text == "1 songs.", 20_000), w.Box<TextBox>("Library").Text);
+        Assert.Equal([drive], Settings.Load().MusicFolders);
+    }
 }
