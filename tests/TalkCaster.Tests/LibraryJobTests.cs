@@ -190,3 +190,49 @@ public class LibraryJobTests
         Assert.Equal([drive], Settings.Load().MusicFolders);
     }
 }
+
+/// <summary>The library jobs that reach the MusicBrainz and chart stand-ins.</summary>
+public class LibraryServerJobTests(Servers servers) : IClassFixture<Servers>
+{
+    [Fact]
+    public void J18_auto_tags_the_playlist_and_new_songs_from_MusicBrainz()
+    {
+        File.WriteAllText(Path.Combine(servers.Data, "musicbrainz.json"), """
+            [{"title": "Blue River", "artist": "The Lanterns", "length": 1000, "date": "1998-03-02", "tags": {"folk": 5},
+              "releases": [{"title": "Harbour Lights", "date": "1998-03-02", "status": "Official", "type": "Album", "track": 4}]},
+             {"title": "Night Drive", "artist": "Nova", "length": 1000, "date": "2011",
+              "releases": [{"title": "City Lights", "date": "2011", "status": "Official", "type": "Album", "track": 2}]}]
+            """);
+        string music = Window.Temp(), song = RuleTests.Wav(Path.Combine(music, "The Lanterns - Blue River.wav"), 1);
+        using var w = new Window(s => s.MusicFolders = [music], JobTests.SavedPlaylist(song));
+        Exception? failed = null;
+        Window.OnDialog(pick =>
+        {
+            Window.All<ListBox>(pick).First().SelectedIndex = 1;
+            Window.OnDialog(f =>
+            {
+                try
+                {
+                    var status = Window.All<TextBox>(f).First();
+                    Assert.True(w.WaitFor(() => status.Text.StartsWith("Done: 1 found"), 20_000), status.Text);
+                    Window.Press(f, "Save the checked songs' tags");
+                    Assert.Equal("Saved the tags of 1 songs.", status.Text);
+                }
+                catch (Exception ex) { failed = ex; }
+                finally { f.Close(); }
+            });
+            Window.Press(pick, "OK");
+        });
+        w.Menu("Library/Auto-tag songs (look them up online)...");
+        Assert.Null(failed);
+        using (var tags = TagLib.File.Create(song))
+            Assert.Equal(("The Lanterns", "Blue River", "Harbour Lights", 1998u, 4u, "Folk"), (tags.Tag.FirstPerformer, tags.Tag.Title, tags.Tag.Album, tags.Tag.Year, tags.Tag.Track, tags.Tag.FirstGenre));
+        w.Menu("Library/Auto-tag new songs as they arrive");
+        Assert.True(w.Heard("New songs with missing details are looked up online and tagged as they arrive."));
+        Assert.True(w.WaitFor(() => w.Box<TextBox>("Library").Text == "1 songs."));
+        string fresh = RuleTests.Wav(Path.Combine(music, "Nova - Night Drive.wav"), 1);
+        Assert.True(w.Heard("Auto-tagged 1 new song.", 20_000), w.Said);
+        using (var tags = TagLib.File.Create(fresh))
+            Assert.Equal(("City Lights", 2u), (tags.Tag.Album, tags.Tag.Track));
+    }
+}
