@@ -37,8 +37,12 @@ public class LibraryJobTests
         Assert.True(w.WaitFor(() => w.Box<TextBox>("Library").Text == "2 songs.", 20_000), w.Box<TextBox>("Library").Text);
     }
 
+    /// <summary>A key pressed in a dialog's box, which handles it in its KeyDown.</summary>
+    internal static void KeyDown(Control box, Keys keys) =>
+        typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(box, [new KeyEventArgs(keys)]);
+
     /// <summary>Runs the steps in the next dialog, closes it, and gives back what failed in it.</summary>
-    static Func<Exception?> InDialog(Action<Form> steps)
+    internal static Func<Exception?> InDialog(Action<Form> steps)
     {
         Exception? failed = null;
         Window.OnDialog(f =>
@@ -74,7 +78,7 @@ public class LibraryJobTests
             Assert.True(w.Heard("Beta - Two plays next."));
             Window.Press(f, "Preview in the headphones");
             Assert.True(w.Heard("Preview in the headphones: Beta - Two"));
-            typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(results, [new KeyEventArgs(Keys.Control | Keys.C)]);
+            KeyDown(results, Keys.Control | Keys.C);
             Assert.True(w.Heard("Copied Beta - Two"));
             Assert.Equal(b, Clipboard.GetText());
             Window.OnDialog(pick => Window.Press(pick, "OK"));
@@ -234,5 +238,45 @@ public class LibraryServerJobTests(Servers servers) : IClassFixture<Servers>
         Assert.True(w.Heard("Auto-tagged 1 new song.", 20_000), w.Said);
         using (var tags = TagLib.File.Create(fresh))
             Assert.Equal(("City Lights", 2u), (tags.Tag.Album, tags.Tag.Track));
+    }
+
+    [Fact]
+    public void J19_loads_a_chart_matches_the_library_and_queues_the_countdown()
+    {
+        Directory.CreateDirectory(Path.Combine(servers.Data, "charts"));
+        File.WriteAllLines(Path.Combine(servers.Data, "charts", "itunes-21.txt"), ["Nova feat. Kid\tNight Drive", "Nobody\tNo Song", "The Lanterns\tBlue River"]);
+        string music = Window.Temp();
+        foreach (var (artist, title) in new[] { ("Nova", "Night Drive"), ("The Lanterns", "Blue River") })
+            using (var tags = TagLib.File.Create(RuleTests.Wav(Path.Combine(music, title + ".wav"), 1)))
+            {
+                tags.Tag.Performers = [artist];
+                tags.Tag.Title = title;
+                tags.Save();
+            }
+        using var w = new Window(s => { s.MusicFolders = [music]; s.LastChart = "iTunes Rock"; });
+        Assert.True(w.WaitFor(() => w.Box<TextBox>("Library").Text == "2 songs.", 20_000));
+        var failed = LibraryJobTests.InDialog(f =>
+        {
+            Assert.True(w.Heard("iTunes Rock: 3 songs, 2 of them in your library. Number 1 is Nova feat. Kid - Night Drive."), w.Said);
+            Assert.Equal("Number 2: Nobody - No Song, not in your library", Window.All<ListBox>(f).First().Items[1]);
+            var find = Window.All<TextBox>(f).First();
+            find.Text = "lanterns";
+            LibraryJobTests.KeyDown(find, Keys.Enter);
+            Assert.True(w.Heard("Blue River by The Lanterns is number 3 on iTunes Rock."));
+            Window.Press(f, "Make the countdown");
+        });
+        w.Key(Keys.Control | Keys.Shift | Keys.F);
+        Assert.Null(failed());
+        Assert.True(w.Heard("Countdown from iTunes Rock ready: 2 songs, from number 3 down to number 1. Not in your library, so skipped: number 2."), w.Said);
+        Assert.Equal(["The Lanterns - Blue River, 0:01", "Nova - Night Drive, 0:01"], w.Rows.Where(r => !r.Contains("Countdown number")).Select(r => r.Replace("Next: ", "")));
+        failed = LibraryJobTests.InDialog(f =>
+        {
+            var find = Window.All<TextBox>(f).First();
+            find.Text = "lanterns";
+            LibraryJobTests.KeyDown(find, Keys.Enter);
+            Assert.EndsWith("Number 3 on iTunes Rock.", (string)Window.All<ListBox>(f).First().Items[0]);
+        });
+        w.Menu("Play/Find a song's place in the playlist...");
+        Assert.Null(failed());
     }
 }
