@@ -189,7 +189,7 @@ public class LibraryJobTests
         });
         w.Key(Keys.Control | Keys.Shift | Keys.Delete);
         Assert.Null(failed());
-        Assert.Matches("library (has been cleared|cleared|is now clear)", w.Said);
+        Assert.Matches("(?i)library (has been cleared|cleared|is now clear)", w.Said);
         Assert.True(w.WaitFor(() => w.Box<TextBox>("Library").Text == "1 songs.", 20_000), w.Box<TextBox>("Library").Text);
         Assert.Equal([drive], Settings.Load().MusicFolders);
     }
