@@ -9,7 +9,7 @@ public class LibraryJobTests
     static void OnFolderDialog(string path) => Window.OnDialog(f =>
     {
         var tree = Window.All<TreeView>(f).First();
-        var dialog = (FolderBrowserDialog)tree.GetType().GetField("parentDialog", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(tree);
+        var dialog = (FolderBrowserDialog)tree.GetType().GetField("parentDialog", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(tree)!;
         dialog.SelectedPath = path;
         Window.Press(f, "OK");
     });
@@ -89,7 +89,7 @@ public class LibraryJobTests
         Assert.Null(failed());
         Assert.Equal(["Next: Beta - Two, 0:03", "Beta - Two, 0:03"], w.Rows);
         Assert.True(new FileInfo(Path.Combine(w.Sound, "Headphones.wav")).Length > 10_000);
-        Assert.Equal(b, Settings.Load().AutomationSources.Sources.Single().Path);
+        Assert.Equal(b, Settings.Load().AutomationSources!.Sources.Single().Path);
     }
 
     [Fact]
@@ -143,7 +143,8 @@ public class LibraryJobTests
         var (music, _, _) = JobTests.TwoSongs();
         Zip(Path.Combine(music, "shop~~Jazz Hits.zip"), "Gamma - Three");
         using var w = WithLibrary(music, s => s.AutoUnzip = true);
-        Assert.True(w.Heard("Unzipped 1 song from 1 zip file into TalkCaster Music. Adding them to the library."), w.Said);
+        if (!w.Heard("Unzipped 1 song from 1 zip file into TalkCaster Music. Adding them to the library.", 20_000))
+            Assert.Fail("Said: " + w.Said + "\nLog: " + File.ReadAllText(Path.Combine(Window.Data, "log.txt")));
         string inside = Path.Combine(music, "TalkCaster Music");
         Assert.True(File.Exists(Path.Combine(inside, "Jazz Hits", "Gamma - Three.wav")));
         Assert.False(File.Exists(Path.Combine(inside, "Jazz Hits", "notes.txt")));
@@ -180,7 +181,7 @@ public class LibraryJobTests
             {
                 Assert.Equal("0 songs.", w.Box<TextBox>("Library").Text);
                 Assert.False(File.Exists(Path.Combine(Window.Data, "library.json")));
-                Assert.Equal(0, Window.All<ListBox>(folders).First().Items.Count);
+                Assert.Empty(Window.All<ListBox>(folders).First().Items);
                 OnFolderDialog(drive);
                 Window.Press(folders, "Add a folder...");
                 Window.Press(folders, "OK");
