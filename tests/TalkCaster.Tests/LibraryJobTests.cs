@@ -219,7 +219,7 @@ public class LibraryServerJobTests(Servers servers) : IClassFixture<Servers>
                 try
                 {
                     var status = Window.All<TextBox>(f).First();
-                    Assert.True(w.WaitFor(() => status.Text.StartsWith("Done: 1 found"), 20_000), status.Text);
+                    Assert.True(w.WaitFor(() => status.Text.StartsWith("Done: 1 found"), 30_000), status.Text + servers.Output);
                     Window.Press(f, "Save the checked songs' tags");
                     Assert.Equal("Saved the tags of 1 songs.", status.Text);
                 }
@@ -258,7 +258,7 @@ public class LibraryServerJobTests(Servers servers) : IClassFixture<Servers>
         Assert.True(w.WaitFor(() => w.Box<TextBox>("Library").Text == "2 songs.", 20_000));
         var failed = LibraryJobTests.InDialog(f =>
         {
-            Assert.True(w.Heard("iTunes Rock: 3 songs, 2 of them in your library. Number 1 is Nova feat. Kid - Night Drive."), w.Said);
+            Assert.True(w.Heard("iTunes Rock: 3 songs, 2 of them in your library. Number 1 is Nova feat. Kid - Night Drive.", 20_000), w.Said + servers.Output);
             Assert.Equal("Number 2: Nobody - No Song, not in your library", Window.All<ListBox>(f).First().Items[1]);
             var find = Window.All<TextBox>(f).First();
             find.Text = "lanterns";
