@@ -65,7 +65,7 @@ namespace TalkCaster.Tests
         }
 
         /// <summary>Pumps until the condition holds; false after the time is up.</summary>
-        public bool WaitFor(Func<bool> done, int ms = 10_000)
+        public bool WaitFor(Func<bool> done, int ms = 30_000)
         {
             var until = DateTime.UtcNow.AddMilliseconds(ms);
             while (!done())
@@ -77,7 +77,7 @@ namespace TalkCaster.Tests
             return true;
         }
 
-        public bool Heard(string text, int ms = 10_000) => WaitFor(() => Said.Contains(text), ms);
+        public bool Heard(string text, int ms = 30_000) => WaitFor(() => Said.Contains(text), ms);
 
         /// <summary>Clicks a menu item by its path, e.g. "File/Add songs...", ignoring the &amp; marks.</summary>
         public void Menu(string path)

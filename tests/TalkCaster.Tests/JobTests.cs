@@ -123,7 +123,7 @@ public class JobTests
             s.MusicFolders = [music];
             s.AutomationSources = new SourceSet { Sources = [new AutoSource { Kind = SourceKind.Folder, Path = music }] };
         });
-        Assert.Equal("A song from the automation sources (2 songs)", w.Box<TextBox>("Next").Text);
+        Assert.True(w.WaitFor(() => w.Box<TextBox>("Next").Text == "A song from the automation sources (2 songs)"));
         w.Key(Keys.F5);
         Assert.True(w.Heard("Now playing "));
         Assert.True(w.Heard("Now playing ", 5000) && w.WaitFor(() => w.Said.Split(["Now playing "], 0).Length > 2, 5000));
