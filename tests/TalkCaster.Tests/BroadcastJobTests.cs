@@ -83,7 +83,7 @@ public class BroadcastJobTests(Servers servers) : IClassFixture<Servers>
                     Field<NumericUpDown>(add, "Port").Value = servers.Icecast;
                     Field<TextBox>(add, "Mount point").Text = "/tested";
                     Field<TextBox>(add, "Password").Text = Servers.IcecastPassword;
-                    Window.OnDialog(box => { Window.Press(box, "OK"); add.BeginInvoke(() => Window.Press(add, "OK")); });
+                    Window.OnDialog(box => { Window.Press(box, "OK"); When(() => !box.Visible, () => Window.Press(add, "OK")); });
                     Window.Press(add, "Test the connection");
                 });
                 Window.Press(enc, "Add an encoder...");
@@ -119,7 +119,7 @@ public class BroadcastJobTests(Servers servers) : IClassFixture<Servers>
         opus.FfmpegPath = "/usr/bin/ffmpeg";
         var aac = new BroadcastSettings { Label = "AAC", ServerType = ServerKind.Shoutcast, Host = "127.0.0.1", Port = servers.Shoutcast, Password = Servers.ShoutcastPassword, Codec = AudioCodec.Aac, FfmpegPath = "/usr/bin/ffmpeg" };
         using var w = new Window(s => s.Encoders = [main, opus, aac], JobTests.SavedPlaylist(a));
-        Assert.True(w.Heard("Main: On the air.", 20000));
+        Assert.True(w.Heard("Main: On the air.", 20000), w.Said);
         w.Key(Keys.F5);
         Assert.True(w.Heard("Now playing Alpha - One"));
         foreach (int i in new[] { 1, 2 })
@@ -127,14 +127,14 @@ public class BroadcastJobTests(Servers servers) : IClassFixture<Servers>
             w.Box<ListBox>("Encoders").SelectedIndex = i;
             w.Key(Keys.F9);
         }
-        Assert.True(w.Heard("Opus: On the air.", 20000) && w.Heard("AAC: On the air.", 20000));
+        Assert.True(w.Heard("Opus: On the air.", 20000) && w.Heard("AAC: On the air.", 20000), w.Said);
         using var web = new WebClient();
         Assert.True(w.WaitFor(() => web.DownloadString($"http://127.0.0.1:{servers.Icecast}/status-json.xsl").Contains("\"title\":\"Alpha - One\""), 20000));
         Assert.True(w.WaitFor(() => web.DownloadString($"http://127.0.0.1:{servers.Shoutcast}/7.html").Contains("Alpha - One"), 20000));
         Assert.Contains("OggS", Heard("/opus"));
         using var admin = new WebClient { Credentials = new NetworkCredential("admin", "admin-pass") };
         admin.DownloadString($"http://127.0.0.1:{servers.Icecast}/admin/killsource?mount=/live");
-        Assert.True(w.Heard("Main: Off the air. The connection was lost. Trying again in 5 seconds.", 20000));
+        Assert.True(w.Heard("Main: Off the air. The connection was lost. Trying again in 5 seconds.", 20000), w.Said);
         Assert.True(w.WaitFor(() => w.Said.Split(["Main: On the air."], 0).Length > 2, 20000));
         w.Key(Keys.Control | Keys.F10);
         Assert.True(w.Heard("Off the air. Disconnected Main, Opus, AAC."));
@@ -253,14 +253,14 @@ public class BroadcastJobTests(Servers servers) : IClassFixture<Servers>
         w.Key(Keys.F5);
         w.Pump(2500);
         w.Key(Keys.Control | Keys.Shift | Keys.K);
-        Assert.True(w.Heard("Music minus 9, peaks minus 6. Microphone off. On the air minus 9, peaks minus 6."));
+        Assert.True(w.Heard("Music minus 9, peaks minus 6. Microphone off. On the air minus 9, peaks minus 6."), w.Said);
         Window.OnDialog(f =>
         {
             When(() => Field<TextBox>(f, "Result").Text.StartsWith("Your voice"), () => Window.Press(f, "Close"));
             Window.Press(f, "Start the sound check");
         });
         w.Menu("Broadcast/Sound check...");
-        Assert.True(w.Heard("Your voice averaged minus 23 decibels, with peaks at minus 20. That's a good level."));
+        Assert.True(w.Heard("Your voice averaged minus 23 decibels, with peaks at minus 20. That's a good level."), w.Said);
     }
 
     [Fact]
@@ -300,7 +300,7 @@ public class BroadcastJobTests(Servers servers) : IClassFixture<Servers>
         main.StationName = "Test Radio";
         using (var w = new Window(s => { s.Encoders = [main]; s.RecordWhenOnAir = true; s.RecordingFolder = shows; s.RecordBitrate = 128; }, JobTests.SavedPlaylist(a)))
         {
-            Assert.True(w.Heard("Recording Test Radio.", 20000));
+            Assert.True(w.Heard("Recording Test Radio.", 20000), w.Said);
             w.Key(Keys.F5);
             w.Pump(2500);
             w.Key(Keys.Control | Keys.R);
