@@ -1,0 +1,106 @@
+using System.Reflection;
+using Xunit;
+
+namespace TalkCaster.Tests;
+
+public class AutomationJobTests
+{
+    /// <summary>Mono's folder dialog: sets the chosen folder and presses OK.</summary>
+    static void OnFolderDialog(string path) => Window.OnDialog(f =>
+    {
+        var tree = Window.All<TreeView>(f).First();
+        ((FolderBrowserDialog)tree.GetType().GetField("parentDialog", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(tree)).SelectedPath = path;
+        Window.Press(f, "OK");
+    });
+
+    /// <summary>Presses a button of a dialog after setting up what fills the dialog it opens.</summary>
+    static void Then(Form f, string button, Action<Form> next)
+    {
+        Window.OnDialog(next);
+        Window.Press(f, button);
+    }
+
+    static void Key(Control c, Keys key) =>
+        typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(c, [new KeyEventArgs(key)]);
+
+    [Fact]
+    public void J21_builds_the_sources_saves_a_set_clears_and_uses_it()
+    {
+        var (music, a, b) = JobTests.TwoSongs();
+        string other = Window.Temp(), c = RuleTests.Wav(Path.Combine(other, "Gamma - Three.wav"), 1), m3u = Path.Combine(other, "list.m3u8");
+        File.WriteAllLines(m3u, [c]);
+        using var w = new Window(s => s.MusicFolders = [music]);
+        Assert.True(w.Heard("The library is ready: 2 songs.", 20_000), w.Said);
+        Window.OnDialog(f =>
+        {
+            OnFolderDialog(music);
+            Window.Press(f, "Add a folder...");
+            Window.OnFileDialog(m3u);
+            Window.Press(f, "Add a playlist file...");
+            Then(f, "Add from the library...", pick =>
+            {
+                var search = Window.All<TextBox>(pick).First();
+                search.Text = "Beta";
+                Key(search, Keys.Enter);
+                Then(pick, "Add...", ask => Window.Press(ask, "OK"));
+                Window.Press(pick, "Close");
+            });
+            Window.Press(f, "Add the whole library");
+            Then(f, "Save as a set...", name => { Window.All<TextBox>(name).First().Text = "Rock"; Window.Press(name, "OK"); });
+            Then(f, "Clear all", box => Window.Press(box, "Yes"));
+            Then(f, "Use a saved set...", set => Window.Press(set, "OK"));
+            Window.Press(f, "OK");
+        });
+        w.Menu("Automation/Automation sources...");
+        Assert.True(w.Heard("Now using Rock. 3 songs in these sources."), w.Said);
+        Window.OnDialog(box => Window.Press(box, "Yes"));
+        w.Menu("Automation/Clear the automation sources");
+        Assert.True(w.Heard("Automation sources cleared. Hour plans are off."));
+        Window.OnDialog(set => Window.Press(set, "OK"));
+        w.Menu("Automation/Use a saved set of sources...");
+        Assert.True(w.Heard("Automation now plays from Rock: 3 songs."), w.Said);
+        Assert.Equal(["Folder " + music, "Playlist file list.m3u8 (" + other + ")", "Song Beta - Two", "The whole library"],
+            Settings.Load()!.AutomationSources.Sources.Select(x => x.ToString()));
+    }
+
+    /// <summary>Fills "What this step plays" with a file.</summary>
+    static void PlaysFile(Form ask, string path)
+    {
+        Window.All<ListBox>(ask).First().SelectedIndex = 2;
+        Window.OnFileDialog(path);
+        Window.Press(ask, "OK");
+    }
+
+    [Fact]
+    public void J22_an_hour_plan_with_a_step_and_a_timed_item_drives_automation()
+    {
+        string music = Window.Temp(), id = RuleTests.Wav(Path.Combine(music, "Station - ID.wav"), 8), promo = RuleTests.Wav(Path.Combine(music, "Promo - Spot.wav"), 1);
+        using var w = new Window(s =>
+        {
+            s.Automation = true;
+            s.WhenListEnds = ListEndAction.RandomFromLibrary;
+        });
+        Window.OnDialog(f =>
+        {
+            Window.All<CheckBox>(f).First().Checked = true;
+            Then(f, "Add a plan...", plan =>
+            {
+                Window.All<TextBox>(plan).First().Text = "Talk";
+                Then(plan, "Add a step...", ask => PlaysFile(ask, id));
+                Then(plan, "Add at a set minute...", minute =>
+                {
+                    Window.OnDialog(ask => PlaysFile(ask, promo));
+                    Window.Press(minute, "OK");
+                });
+                Then(plan, "OK", box => Then(box, "Yes", when => Window.Press(when, "OK")));
+            });
+            Window.Press(f, "Close");
+        });
+        w.Menu("Automation/Hour plans...");
+        w.Key(Keys.Control | Keys.Shift | Keys.W);
+        Assert.True(w.Heard("Hour plan on now: Talk."), w.Said);
+        w.Key(Keys.F5);
+        Assert.True(w.Heard("Now playing Station - ID"), w.Said);
+        Assert.True(w.WaitFor(() => w.Rows.Length > 1 && w.Rows[1].Contains("Promo - Spot"), 20_000), string.Join("|", w.Rows));
+    }
+}
