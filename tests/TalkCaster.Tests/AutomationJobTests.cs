@@ -103,4 +103,62 @@ public class AutomationJobTests
         Assert.True(w.Heard("Now playing Station - ID"), w.Said);
         Assert.True(w.WaitFor(() => w.Rows.Length > 1 && w.Rows[1].Contains("Promo - Spot"), 20_000), string.Join("|", w.Rows));
     }
+
+    static T Named<T>(Form f, string name) where T : Control => Window.All<T>(f).First(c => c.AccessibleName?.StartsWith(name) == true);
+
+    /// <summary>Fills the event dialog: play the file at the time, every day.</summary>
+    static void PlayAt(Form ev, string file, TimeSpan time)
+    {
+        Named<ComboBox>(ev, "What happens").SelectedIndex = 0;
+        Named<TextBox>(ev, "File or folder").Text = file;
+        Named<TextBox>(ev, "Time").Text = time.ToString(@"h\:mm");
+        Named<ComboBox>(ev, "AM or PM").SelectedIndex = time.Hours >= 12 ? 1 : 0;
+        Window.Press(ev, "OK");
+    }
+
+    [Fact]
+    public void J23_an_event_runs_now_and_at_its_time_and_the_next_one_is_said()
+    {
+        var (_, a, b) = JobTests.TwoSongs(20);
+        var now = DateTime.Now;
+        TimeSpan due = new(now.Hour, now.Minute, 0), later = due.Add(TimeSpan.FromHours(1));
+        later = TimeSpan.FromMinutes(later.TotalMinutes % 1440);
+        using var w = new Window();
+        Window.OnDialog(f =>
+        {
+            Then(f, "Add...", ev => PlayAt(ev, a, due));
+            Then(f, "Add...", ev => PlayAt(ev, b, later));
+            Window.Press(f, "Run it now");
+            Window.Press(f, "Close");
+        });
+        w.Key(Keys.Control | Keys.E);
+        Assert.True(w.Heard("Schedule: play Beta - Two.wav, 1 song."), w.Said);
+        Assert.True(w.Heard("Now playing Beta - Two"));
+        w.Key(Keys.Control | Keys.Shift | Keys.E);
+        var when = now.Date + later;
+        Assert.True(w.Heard($"Next: {(when > now ? when : when.AddDays(1)):dddd} at {ScheduledEvent.TimeText(later)}, play Beta - Two.wav. The schedule is off."), w.Said);
+        w.Menu("Automation/Run the schedule");
+        Assert.True(w.Heard("Schedule: play Alpha - One.wav, 1 song."), w.Said);
+        Assert.Equal(["Playing: Beta - Two, 0:20", "Next: Alpha - One, 0:20"], w.Rows);
+    }
+
+    [Fact]
+    public void J24_live_mode_turns_automation_and_the_schedule_off_then_back()
+    {
+        var (_, a, _) = JobTests.TwoSongs(5);
+        var now = DateTime.Now;
+        using var w = new Window(s => s.Automation = s.RunSchedule = true);
+        CheckBox Box(string text) => Window.All<CheckBox>(w.Form).First(c => c.Text == text);
+        w.Key(Keys.Control | Keys.Shift | Keys.M);
+        Assert.True(w.Heard("Live mode on. Automation and the schedule are off."), w.Said);
+        Assert.False(Box("A&utomation").Checked || Box("Run the &schedule").Checked);
+        Window.OnDialog(f => Then(f, "Add...", ev => { PlayAt(ev, a, new(now.Hour, now.Minute, 0)); Window.Press(f, "Close"); }));
+        w.Key(Keys.Control | Keys.E);
+        w.Pump(1000);
+        Assert.DoesNotContain("Schedule:", w.Said);
+        w.Key(Keys.Control | Keys.Shift | Keys.M);
+        Assert.True(w.Heard("Live mode off. Automation on, schedule on."), w.Said);
+        Assert.True(Box("A&utomation").Checked && Box("Run the &schedule").Checked);
+        Assert.True(w.Heard("Schedule: play Alpha - One.wav, 1 song."), w.Said);
+    }
 }
