@@ -161,4 +161,81 @@ public class AutomationJobTests
         Assert.True(Box("A&utomation").Checked && Box("Run the &schedule").Checked);
         Assert.True(w.Heard("Schedule: play Alpha - One.wav, 1 song."), w.Said);
     }
+
+    /// <summary>A sine WAV at the given pitch and level.</summary>
+    static string Tone(string path, double seconds, int hz, float level = 0.5f)
+    {
+        using var w = new NAudio.Wave.WaveFileWriter(path, NAudio.Wave.WaveFormat.CreateIeeeFloatWaveFormat(44100, 2));
+        for (int i = 0; i < (int)(seconds * 44100); i++)
+        {
+            float s = level * (float)Math.Sin(2 * Math.PI * hz * i / 44100);
+            w.WriteSample(s); w.WriteSample(s);
+        }
+        return path;
+    }
+
+    /// <summary>The left channel of a device's WAV, in tenths of a second: the level of each pitch in each tenth.</summary>
+    static List<Func<int, double>> Tenths(string wav)
+    {
+        using var reader = new NAudio.Wave.AudioFileReader(wav);
+        float[] all = new float[reader.Length / 4];
+        int n = reader.Read(all, 0, all.Length);
+        var tenths = new List<Func<int, double>>();
+        for (int start = 0; start + 8820 <= n; start += 8820)
+        {
+            int at = start;
+            tenths.Add(hz =>
+            {
+                double re = 0, im = 0;
+                for (int i = 0; i < 4410; i++)
+                {
+                    re += all[at + 2 * i] * Math.Cos(2 * Math.PI * hz * i / 44100);
+                    im += all[at + 2 * i] * Math.Sin(2 * Math.PI * hz * i / 44100);
+                }
+                return 2 * Math.Sqrt(re * re + im * im) / 4410;
+            });
+        }
+        return tenths;
+    }
+
+    [Fact]
+    public void J25_jingle_keys_play_over_the_music_ducking_it_when_set()
+    {
+        string music = Window.Temp(), song = Tone(Path.Combine(music, "Alpha - One.wav"), 12, 440),
+            duck = Tone(Path.Combine(music, "Duck.wav"), 1.5, 1000), over = Tone(Path.Combine(music, "Over.wav"), 3, 2000);
+        string speakers;
+        using (var w = new Window(s => s.MusicLevelWithMic = 30, JobTests.SavedPlaylist(song)))
+        {
+            speakers = Path.Combine(w.Sound, "Speakers.wav");
+            Window.OnDialog(f =>
+            {
+                Window.OnFileDialog(duck);
+                Window.Press(f, "Choose a file...");
+                Window.All<ListBox>(f).First().SelectedIndex = 10;
+                Window.OnFileDialog(over);
+                Window.Press(f, "Choose a file...");
+                Window.Press(f, "Turn the music down while it plays, on or off");
+                Window.Press(f, "Close");
+            });
+            w.Key(Keys.Control | Keys.Shift | Keys.J);
+            Assert.True(w.Heard("Control+Shift+1: Over, over the music, Over.wav"), w.Said);
+            w.Key(Keys.F5);
+            Assert.True(w.Heard("Now playing Alpha - One"));
+            w.Pump(1000);
+            w.Key(Keys.Control | Keys.D1);
+            w.Pump(2500);
+            w.Key(Keys.Control | Keys.Shift | Keys.D1);
+            w.Pump(1000);
+            w.Menu("Jingles/Stop all jingles");
+            Assert.True(w.Heard("Jingles stopped."));
+            w.Pump(1000);
+        }
+        var tenths = Tenths(speakers);
+        var ducked = tenths.Where(t => t(1000) > 0.35).ToList();
+        var overs = tenths.Where(t => t(2000) > 0.35).ToList();
+        double full = tenths.Max(t => t(440));
+        Assert.True(full > 0.3 && ducked.Count > 10 && overs.Count is > 5 and < 20, $"{full} {ducked.Count} {overs.Count}");
+        Assert.All(ducked.Skip(3), t => Assert.InRange(t(440) / full, 0.25, 0.35));
+        Assert.All(overs, t => Assert.InRange(t(440) / full, 0.95, 1.05));
+    }
 }
