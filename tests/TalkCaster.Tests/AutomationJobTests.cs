@@ -238,4 +238,41 @@ public class AutomationJobTests
         Assert.All(ducked.Skip(3), t => Assert.InRange(t(440) / full, 0.25, 0.35));
         Assert.All(overs, t => Assert.InRange(t(440) / full, 0.95, 1.05));
     }
+
+    [Fact]
+    public void J26_f_keys_insert_carts_from_their_folders_with_labels()
+    {
+        var (_, a, b) = JobTests.TwoSongs();
+        string carts = Window.Temp(), bin = Window.Temp(), opened = Path.Combine(bin, "opened");
+        string[] folders = ["IDs", "Ads", "Beds"];
+        folders = folders.Select(f => Directory.CreateDirectory(Path.Combine(carts, f)).FullName).ToArray();
+        foreach (var (folder, name) in folders.Zip(["ID One", "Ad One", "Bed One"], (f, n) => (f, n)))
+            RuleTests.Wav(Path.Combine(folder, name + ".wav"), 1);
+        RuleTests.Wav(Path.Combine(folders[1], "Ad Two.wav"), 1);
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$*\" >> '{opened}'\n");
+        System.Diagnostics.Process.Start("chmod", $"+x {bin}/xdg-open").WaitForExit();
+        using var w = new Window(files: JobTests.SavedPlaylist(a, b));
+        Window.OnDialog(f =>
+        {
+            foreach (var (box, folder) in Window.All<TextBox>(f).Zip(folders, (x, y) => (x, y))) box.Text = folder;
+            Window.Press(f, "OK");
+        });
+        w.Menu("Jingles/Cart key folders...");
+        Assert.True(w.Heard("Cart key folders saved."));
+        w.Key(Keys.F1);
+        Window.OnDialog(f => { Window.All<ListBox>(f).First().SelectedIndex = 1; Window.Press(f, "OK"); });
+        w.Key(Keys.Shift | Keys.F2);
+        w.Key(Keys.F3);
+        Assert.True(w.Heard("Talk bed Bed One inserted after Ad Two."), w.Said);
+        Assert.Equal(["Next: Alpha - One", "Station ID: ID One, 0:01", "Commercial: Ad Two, 0:01", "Talk bed: Bed One, 0:01", "Beta - Two"], w.Rows);
+        string path = Environment.GetEnvironmentVariable("PATH")!;
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        try
+        {
+            w.Menu("Jingles/Open the cart folders");
+            Assert.True(w.WaitFor(() => File.Exists(opened), 20_000));
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+        Assert.Equal(carts, File.ReadAllText(opened).Trim());
+    }
 }
