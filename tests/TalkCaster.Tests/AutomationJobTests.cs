@@ -275,4 +275,51 @@ public class AutomationJobTests
         finally { Environment.SetEnvironmentVariable("PATH", path); }
         Assert.Equal(carts, File.ReadAllText(opened).Trim());
     }
+
+    [Fact]
+    public void J27_countdown_numbers_recorded_imported_previewed_and_played_on_air()
+    {
+        string import = Window.Temp(), mine = Path.Combine(Countdown.Folder, "Number 99.wav");
+        Tone(Path.Combine(import, "98.wav"), 1, 2000);
+        Tone(Path.Combine(import, "Number 97.wav"), 1, 2000);
+        string speakers, headphones;
+        string[]? rows = null;
+        try
+        {
+            using (var w = new Window(s => s.CueDevice = "Headphones"))
+            {
+                (speakers, headphones) = (Path.Combine(w.Sound, "Speakers.wav"), Path.Combine(w.Sound, "Headphones.wav"));
+                Tone(Path.Combine(w.Sound, "Microphone.wav"), 1, 1000);
+                Window.OnDialog(f =>
+                {
+                    Window.All<NumericUpDown>(f).First().Value = 99;
+                    OnFolderDialog(import);
+                    Window.Press(f, "Import a folder of number files...");
+                    Window.Press(f, "Record this number");
+                    w.Pump(1500);
+                    Window.Press(f, "Stop recording");
+                    Window.Press(f, "Play in the headphones");
+                    w.Pump(1200);
+                    Window.All<ListBox>(f).First().SelectedIndex = 0;
+                    Window.Press(f, "Play on the air now");
+                    w.Pump(1500);
+                    rows = Window.All<ListBox>(f).First().Items.Cast<string>().Take(3).ToArray();
+                    Window.Press(f, "Close");
+                });
+                w.Menu("Jingles/Countdown numbers...");
+                Assert.True(w.Heard("Number 99 on the air."), w.Said);
+                Assert.Contains("Imported 2 numbers.", w.Said);
+                Assert.Contains("Number 99 saved. Next: number 98.", w.Said);
+                Assert.Equal(["Number 99: recorded", "Number 98: recorded", "Number 97: recorded"], rows);
+            }
+            Assert.Contains(Tenths(mine), t => t(1000) > 0.3);
+        }
+        finally
+        {
+            foreach (int n in new[] { 97, 98, 99 })
+                if (Countdown.Files().TryGetValue(n, out var file)) File.Delete(file);
+        }
+        Assert.Contains(Tenths(headphones), t => t(2000) > 0.3);
+        Assert.Contains(Tenths(speakers), t => t(1000) > 0.3);
+    }
 }
