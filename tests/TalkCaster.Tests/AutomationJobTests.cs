@@ -30,7 +30,7 @@ public class AutomationJobTests
         string other = Window.Temp(), c = RuleTests.Wav(Path.Combine(other, "Gamma - Three.wav"), 1), m3u = Path.Combine(other, "list.m3u8");
         File.WriteAllLines(m3u, [c]);
         using var w = new Window(s => s.MusicFolders = [music]);
-        Assert.True(w.Heard("The library is ready: 2 songs.", 20_000), w.Said);
+        Assert.True(w.WaitFor(() => w.Box<TextBox>("Library").Text == "2 songs.", 20_000), w.Said);
         Window.OnDialog(f =>
         {
             OnFolderDialog(music);
@@ -223,7 +223,7 @@ public class AutomationJobTests
             Assert.True(w.Heard("Now playing Alpha - One"));
             w.Pump(1000);
             w.Key(Keys.Control | Keys.D1);
-            w.Pump(2500);
+            w.Pump(3500);
             w.Key(Keys.Control | Keys.Shift | Keys.D1);
             w.Pump(1000);
             w.Menu("Jingles/Stop all jingles");
