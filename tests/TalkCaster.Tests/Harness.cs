@@ -51,6 +51,16 @@ namespace TalkCaster.Tests
             files?.Invoke(Data);
             Environment.SetEnvironmentVariable("TALKCASTER_SOUND", Sound);
             Console.SetOut(TextWriter.Synchronized(_said));
+            // Mono posts every WindowsFormsSynchronizationContext callback through one control made
+            // on the first thread that used Windows Forms. xunit may run a later test on another
+            // thread, whose posts would then never run, so that control is made anew on this one.
+            var invoker = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            if (invoker != null)
+            {
+                var control = new Control();
+                control.CreateControl();
+                invoker.SetValue(null, control);
+            }
             Form = new MainForm();
             Form.Show();
             Pump(300);
