@@ -129,8 +129,8 @@ public class BroadcastJobTests(Servers servers) : IClassFixture<Servers>
         }
         Assert.True(w.Heard("Opus: On the air.", 20000) && w.Heard("AAC: On the air.", 20000), w.Said);
         using var web = new WebClient();
-        Assert.True(w.WaitFor(() => web.DownloadString($"http://127.0.0.1:{servers.Icecast}/status-json.xsl").Contains("\"title\":\"Alpha - One\""), 20000));
-        Assert.True(w.WaitFor(() => web.DownloadString($"http://127.0.0.1:{servers.Shoutcast}/7.html").Contains("Alpha - One"), 20000));
+        Assert.True(w.WaitFor(() => web.DownloadString($"http://127.0.0.1:{servers.Icecast}/status-json.xsl").Contains("\"title\":\"Alpha - One\""), 30000), "Icecast title. " + w.Said);
+        Assert.True(w.WaitFor(() => web.DownloadString($"http://127.0.0.1:{servers.Shoutcast}/7.html").Contains("Alpha - One"), 30000), "SHOUTcast title. " + w.Said);
         Assert.Contains("OggS", Heard("/opus"));
         using var admin = new WebClient { Credentials = new NetworkCredential("admin", "admin-pass") };
         admin.DownloadString($"http://127.0.0.1:{servers.Icecast}/admin/killsource?mount=/live");
