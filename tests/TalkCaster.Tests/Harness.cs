@@ -68,6 +68,17 @@ namespace TalkCaster.Tests
 
         public string Said => _said.ToString();
 
+        /// <summary>The loudest sample of a WAV the stand-in devices wrote.</summary>
+        public static float Peak(string wav, double fromSeconds = 0)
+        {
+            using var reader = new NAudio.Wave.AudioFileReader(wav);
+            reader.CurrentTime = TimeSpan.FromSeconds(Math.Min(fromSeconds, reader.TotalTime.TotalSeconds));
+            float[] buffer = new float[44100 * 2];
+            float peak = 0;
+            for (int n; (n = reader.Read(buffer, 0, buffer.Length)) > 0;) peak = Math.Max(peak, buffer.Take(n).Max(Math.Abs));
+            return peak;
+        }
+
         public void Pump(int ms)
         {
             var until = DateTime.UtcNow.AddMilliseconds(ms);

@@ -92,11 +92,9 @@ public class JobTests
             Assert.True(w.Heard("Stopped."));
             Assert.Equal("Nothing", w.Box<TextBox>("Now playing").Text);
         }
-        using var reader = new NAudio.Wave.AudioFileReader(speakers);
-        float[] buffer = new float[(int)reader.Length / 4];
-        int n = reader.Read(buffer, 0, buffer.Length);
-        Assert.True(reader.TotalTime > TimeSpan.FromSeconds(1.2), reader.TotalTime.ToString());
-        Assert.True(buffer.Take(n).Max() > 0.3f, buffer.Take(n).Max().ToString());
+        using (var reader = new NAudio.Wave.AudioFileReader(speakers))
+            Assert.True(reader.TotalTime > TimeSpan.FromSeconds(1.2), reader.TotalTime.ToString());
+        Assert.True(Window.Peak(speakers) > 0.3f);
     }
 
     [Fact]

@@ -120,9 +120,7 @@ public class LibraryJobTests
             Assert.Matches(@"^0:0[0-3]\b", w.Box<TextBox>("Time left").Text);
             w.Pump(1500);
         }
-        using var reader = new NAudio.Wave.AudioFileReader(speakers);
-        float[] buffer = new float[(int)reader.Length / 4];
-        float peak = buffer.Take(reader.Read(buffer, 0, buffer.Length)).Max();
+        float peak = Window.Peak(speakers);
         // 0.1 raised 6 dB (the most) towards -14 LUFS, at the speakers' 80 percent: 0.16.
         Assert.InRange(peak, 0.14f, 0.18f);
     }

@@ -1,5 +1,4 @@
 using System.Net.Http;
-using NAudio.Wave;
 using Xunit;
 
 namespace TalkCaster.Tests;
@@ -10,17 +9,6 @@ public class ToolsJobTests
     static T Named<T>(Form f, string name) where T : Control => Window.All<T>(f).First(c => c.AccessibleName == name);
 
     static CheckBox Ticked(Form f, string start) => Window.All<CheckBox>(f).First(c => c.Text.Replace("&", "").StartsWith(start));
-
-    /// <summary>The loudest sample of a WAV the stand-in devices wrote.</summary>
-    static float Peak(string wav, double fromSeconds = 0)
-    {
-        using var reader = new AudioFileReader(wav);
-        reader.CurrentTime = TimeSpan.FromSeconds(Math.Min(fromSeconds, reader.TotalTime.TotalSeconds));
-        float[] buffer = new float[44100 * 2];
-        float peak = 0;
-        for (int n; (n = reader.Read(buffer, 0, buffer.Length)) > 0;) peak = Math.Max(peak, buffer.Take(n).Max(Math.Abs));
-        return peak;
-    }
 
     [Fact]
     public void J38_options_move_the_sound_to_the_chosen_devices_and_save_the_rest()
@@ -45,9 +33,9 @@ public class ToolsJobTests
             Assert.True(w.Heard("Now playing Alpha - One", 20_000));
             w.Pump(1500);
         }
-        Assert.True(Peak(Path.Combine(sound, "Headphones.wav")) > 0.3f);
-        Assert.True(Peak(Path.Combine(sound, "Cable.wav")) > 0.3f);
-        Assert.True(!File.Exists(Path.Combine(sound, "Speakers.wav")) || Peak(Path.Combine(sound, "Speakers.wav"), 0.5) < 0.01f);
+        Assert.True(Window.Peak(Path.Combine(sound, "Headphones.wav")) > 0.3f);
+        Assert.True(Window.Peak(Path.Combine(sound, "Cable.wav")) > 0.3f);
+        Assert.True(!File.Exists(Path.Combine(sound, "Speakers.wav")) || Window.Peak(Path.Combine(sound, "Speakers.wav"), 0.5) < 0.01f);
         var saved = Settings.Load();
         Assert.Equal((TalkStyle.Adult, shows, "Cable"), (saved.TalkStyle, saved.RecordingFolder, saved.ExtraOutputDevice));
     }
@@ -93,7 +81,7 @@ public class ToolsJobTests
             w.Key(Keys.F4);
             w.Pump(2500);
         }
-        Assert.True(Peak(Path.Combine(sound, "Speakers.wav"), 0.5) > 0.08f);
+        Assert.True(Window.Peak(Path.Combine(sound, "Speakers.wav"), 0.5) > 0.08f);
         Assert.Equal("Broadcast", Settings.Load().MicFx.Preset);
     }
 
