@@ -515,6 +515,7 @@ public sealed partial class MainForm : IRemoteHost
     /// <summary>A listener's song request: only for songs that are in the library.</summary>
     public string Request(string path, string from, string ip)
     {
+        if (_blockedIps.Contains(ip)) return "Sorry, you can't request songs here.";
         var track = _library.Find(path);
         if (track == null || !File.Exists(path)) return "Sorry, that song can't be found.";
         if (_settings.RequestsFromSourcesOnly &&

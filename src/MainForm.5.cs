@@ -176,6 +176,7 @@ public sealed partial class MainForm : Form, IRemoteHost
                 // Cleared and saved first, so the unblock happens once.
                 _settings.RequestsClearBlocks = false;
                 _settings.Save();
+                _blockedIps.Clear();
                 Say("Every blocked listener can request songs again.", false);
             }
             foreach (var r in incoming)
@@ -225,6 +226,7 @@ public sealed partial class MainForm : Form, IRemoteHost
             // following poll.
             PollOnlineRequests();             // which runs now
         }
+        else _blockedIps.Add(r.Ip);
         Log.Write($"Blocked the listener behind: {r}");
         return "Blocked " + (r.From.Length > 0 ? r.From : "that listener") +
                ". They can't request any more songs. Their request was turned down.";

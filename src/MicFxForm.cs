@@ -37,16 +37,14 @@ public sealed class MicFxForm : SimpleDialog
 
         OkCancel(() =>
         {
-            // Settings that have no control on this form take the values MicFxSettings starts
-            // with, not the ones passed in.
-            Result = new MicFxSettings
-            {
-                Enabled = _on.Checked, Preset = _preset.SelectedItem as string ?? "Natural",
-                HighPass = _hp.Checked, GateThreshold = (double)_gate.Value,
-                Bass = (double)_bass.Value, Presence = (double)_presence.Value, Treble = (double)_treble.Value,
-                Threshold = (double)_thresh.Value, Ratio = (double)_ratio.Value, Makeup = (double)_makeup.Value,
-                DeEss = (double)_deEss.Value,
-            };
+            // Settings that have no control on this form take the chosen preset's values.
+            var r = MicFxSettings.For(_preset.SelectedItem as string ?? "Natural");
+            r.Enabled = _on.Checked;
+            r.HighPass = _hp.Checked; r.GateThreshold = (double)_gate.Value;
+            r.Bass = (double)_bass.Value; r.Presence = (double)_presence.Value; r.Treble = (double)_treble.Value;
+            r.Threshold = (double)_thresh.Value; r.Ratio = (double)_ratio.Value; r.Makeup = (double)_makeup.Value;
+            r.DeEss = (double)_deEss.Value;
+            Result = r;
             return true;
         });
     }

@@ -233,7 +233,7 @@ public class Settings
     }
 
     public string? MicDevice { get; set; }
-    public int MusicLevelWithMic { get; set; }
+    public int MusicLevelWithMic { get; set; } = 30;
     public bool HearMic { get; set; }
     public MicMonitor MicMonitor { get; set; }
     public string? ExtraOutputDevice { get; set; }

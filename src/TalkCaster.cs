@@ -270,7 +270,7 @@ public static class Playlist
             // #EXTINF lines and skip marks are ignored here.
             if (line.Length == 0 || line.StartsWith('#')) continue;
             if (line.StartsWith("file:///", StringComparison.OrdinalIgnoreCase))
-                line = Uri.UnescapeDataString(line[8..]).Replace('/', Path.DirectorySeparatorChar);
+                line = new Uri(line).LocalPath;
             // Relative lines resolve against the playlist's folder, so ..\Music\a.mp3 in
             // D:\Lists\x.m3u is D:\Music\a.mp3.
             tracks.Add(System.IO.Path.IsPathRooted(line) ? line : System.IO.Path.GetFullPath(System.IO.Path.Combine(dir, line)));

@@ -16,7 +16,6 @@ public sealed class TextViewForm : SimpleDialog
             Multiline = true,
             ReadOnly = true,
             ScrollBars = ScrollBars.Vertical,
-            Dock = DockStyle.Fill,
             Text = text.Replace("\n", "\r\n").Replace("\r\r", "\r"),
             BackColor = SystemColors.Window,
         };

@@ -204,7 +204,7 @@ public class AutomationJobTests
         string music = Window.Temp(), song = Tone(Path.Combine(music, "Alpha - One.wav"), 12, 440),
             duck = Tone(Path.Combine(music, "Duck.wav"), 1.5, 1000), over = Tone(Path.Combine(music, "Over.wav"), 3, 2000);
         string speakers;
-        using (var w = new Window(s => s.MusicLevelWithMic = 30, JobTests.SavedPlaylist(song)))
+        using (var w = new Window(files: JobTests.SavedPlaylist(song)))
         {
             speakers = Path.Combine(w.Sound, "Speakers.wav");
             Window.OnDialog(f =>

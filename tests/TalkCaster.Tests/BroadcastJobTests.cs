@@ -162,7 +162,7 @@ public class BroadcastJobTests(Servers servers) : IClassFixture<Servers>
     {
         var (_, a, _) = JobTests.TwoSongs(30);
         string speakers;
-        using (var w = new Window(s => { s.MicMonitor = MicMonitor.MainDevice; s.MusicLevelWithMic = 30; s.Gate.On = false; s.MonitorVolume = 100; }, JobTests.SavedPlaylist(a)))
+        using (var w = new Window(s => { s.MicMonitor = MicMonitor.MainDevice; s.Gate.On = false; s.MonitorVolume = 100; }, JobTests.SavedPlaylist(a)))
         {
             speakers = Path.Combine(w.Sound, "Speakers.wav");
             Tone(w.Sound, "Microphone", 1000, 0.3f);

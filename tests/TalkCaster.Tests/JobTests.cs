@@ -17,6 +17,8 @@ public class JobTests
         Assert.Equal("Alpha - One", w.Box<TextBox>("Next").Text);
         foreach (string box in new[] { "Time left", "On the air", "Crossfade seconds", "Speaker volume", "When the playlist ends", "FM station to sound like", "Library", "Encoders" })
             Assert.Contains(Window.All<Control>(w.Form), c => c.AccessibleName == box);
+        var menus = w.Form.MainMenuStrip!.Items.Cast<ToolStripItem>().Select(i => i.Text.Split('&')[1][0]);
+        Assert.DoesNotContain(Window.All<Button>(w.Form), b => menus.Any(m => Control.IsMnemonic(m, b.Text)));
     }
 
     /// <summary>Songs "Alpha - One" and "Beta - Two" in a new folder.</summary>
@@ -34,7 +36,7 @@ public class JobTests
     {
         var (music, a, b) = TwoSongs();
         string m3u = Path.Combine(music, "list.m3u");
-        File.WriteAllLines(m3u, [b, Path.Combine(music, "gone.mp3")]);
+        File.WriteAllLines(m3u, [new Uri(b).AbsoluteUri, Path.Combine(music, "gone.mp3")]);
         using var w = new Window();
         Window.OnFileDialog(a);
         w.Menu("File/Add songs...");

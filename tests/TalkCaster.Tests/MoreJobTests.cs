@@ -61,6 +61,7 @@ public class MoreJobTests(Servers servers) : IClassFixture<Servers>
         });
         w.Key(Keys.Control | Keys.Shift | Keys.Q);
         Assert.True(w.Heard("Blocked Cy."));
+        Assert.Contains("Sorry, you can't request songs here.", WebUtility.HtmlDecode(PostForm(w, $"http://127.0.0.1:{port}/request", ("song", c), ("name", "Cy"))));
         Assert.Equal(["No requests waiting."], left);
         Assert.Contains("Alpha - One plays next.", w.Said);
         Assert.Contains("Turned down Beta - Two.", w.Said);
@@ -301,9 +302,11 @@ public class MoreJobTests(Servers servers) : IClassFixture<Servers>
             Assert.True(w.WaitFor(() => Checks() > checks, 20_000));   // the quiet check at start, done before the manual one
             w.Pump(500);
             string keys = "", about = "", saved = Path.Combine(Window.Temp(), "Setup.exe"), verified = "";
-            Window.OnDialog(f => { keys = Window.All<TextBox>(f).First().Text; Window.Press(f, "Close"); });
+            int width = 0;
+            Window.OnDialog(f => { keys = Window.All<TextBox>(f).First().Text; width = Window.All<TextBox>(f).First().Width; Window.Press(f, "Close"); });
             w.Key(Keys.Control | Keys.F1);
             Assert.Contains("F5: Play the next song (or resume after pause)", keys);
+            Assert.Equal(600, width);
 
             Assert.Equal("xdg-open: https://docs.example/talkcaster/manual/", Printed(w, 1, () => w.Menu("Help/Manual (opens in your web browser)")).Trim());
 

@@ -73,16 +73,17 @@ public class ToolsJobTests
             Window.OnDialog(f =>
             {
                 Ticked(f, "Process my microphone").Checked = true;
-                Named<ComboBox>(f, "Preset (choosing one fills in the settings below)").SelectedItem = "Broadcast";
+                Named<ComboBox>(f, "Preset (choosing one fills in the settings below)").SelectedItem = "FM dry radio voice";
                 Window.Press(f, "OK");
             });
             w.Menu("Tools/Microphone processing...");
-            Assert.True(w.Heard("Microphone processing on, Broadcast.", 20_000));
+            Assert.True(w.Heard("Microphone processing on, FM dry radio voice.", 20_000));
             w.Key(Keys.F4);
             w.Pump(2500);
         }
         Assert.True(Window.Peak(Path.Combine(sound, "Speakers.wav"), 0.5) > 0.08f);
-        Assert.Equal("Broadcast", Settings.Load().MicFx.Preset);
+        var fx = Settings.Load().MicFx;
+        Assert.Equal(("FM dry radio voice", 90d, 45d, 60d, true, 20d), (fx.Preset, fx.HighPassHz, fx.GateRangeDb, fx.GateReleaseMs, fx.Leveler, fx.LevelerMaxDb));
     }
 
     /// <summary>Fills the report dialog, then saves the report to the given file.</summary>
