@@ -38,14 +38,16 @@ internal sealed class ExternalEncoder : IDisposable
         _process = Process.Start(start) ?? throw new InvalidOperationException("FFmpeg could not start.");
 
         // drained continuously: an unread stderr fills, FFmpeg blocks writing to it, and the encoded output stops
-        var errors = _process.StandardError.ReadToEndAsync(token);
+        // Both pipes are read on threads of their own: a pipe read blocks its thread, and two encoders' reads on
+        // the thread pool starved the program's other work (titles, listener counts) for seconds.
+        var errors = Task.Factory.StartNew(_process.StandardError.ReadToEnd, TaskCreationOptions.LongRunning);
         Output = CopyOutput();
 
         // This task always ends faulted: on a live stream, even a clean FFmpeg exit means encoding
         // stopped. It reports stderr when there is any.
         async Task CopyOutput()
         {
-            await _process.StandardOutput.BaseStream.CopyToAsync(destination, token);
+            await Task.Factory.StartNew(() => _process.StandardOutput.BaseStream.CopyTo(destination), TaskCreationOptions.LongRunning);
             await _process.WaitForExitAsync(token);
             var message = (await errors).Trim();
             throw new InvalidOperationException(message.Length == 0 ? "FFmpeg stopped encoding." : message);

@@ -48,11 +48,13 @@ public sealed class Servers : IDisposable
     private Process Start(string program, string arguments)
     {
         var p = new Process { StartInfo = new ProcessStartInfo(program, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true } };
-        p.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
-        p.ErrorDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
         p.Start();
-        p.BeginOutputReadLine();
-        p.BeginErrorReadLine();
+        // Each output is read on a thread of its own. Mono's BeginOutputReadLine blocks a thread-pool thread per
+        // output for as long as the server runs: six for the class's tests, which starved the program's own pool
+        // work (Mono adds a pool thread only every few seconds on a busy machine), so a title sent as an encoder
+        // connected could time out.
+        foreach (StreamReader output in new[] { p.StandardOutput, p.StandardError })
+            new Thread(() => { for (string? line; (line = output.ReadLine()) != null;) lock (_output) _output.AppendLine(line); }) { IsBackground = true }.Start();
         return p;
     }
 
