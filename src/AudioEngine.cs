@@ -107,9 +107,10 @@ public sealed class AudioEngine : IDisposable
         StopOutput();
         var dev = OpenDevice(deviceId);
         if (dev is null) { Problem?.Invoke("No sound device was found."); return; }
+        WasapiOut? w = null;
         try
         {
-            var w = new WasapiOut(dev, AudioClientShareMode.Shared, useEventSync: true, latency: 150);
+            w = new WasapiOut(dev, AudioClientShareMode.Shared, useEventSync: true, latency: 150);
             w.PlaybackStopped += (_, e) =>
             {
                 // Checked here and again after posting, because Dispose or a newer Start can
@@ -130,7 +131,8 @@ public sealed class AudioEngine : IDisposable
             _out = w;
             if (!Paused) w.Play();
         }
-        catch (Exception e) { Log.Write("Sound device could not start: " + e); Problem?.Invoke("The sound device could not start: " + e.Message); }
+        // A failed start keeps neither the output (_out is null or this one here) nor the device.
+        catch (Exception e) { _out = null; w?.Dispose(); dev.Dispose(); Log.Write("Sound device could not start: " + e); Problem?.Invoke("The sound device could not start: " + e.Message); }
     }
 
     void StopOutput()

@@ -38,12 +38,13 @@ public static class Countdown
 		return numbers;
 	}
 
-	/// <summary>Where a number's recording should be recorded to - removing any earlier recording of it, whatever its file type.</summary>
+	/// <summary>Where a number's recording should be recorded to - removing any earlier recording of it, whatever its file type.
+	/// One that can't be removed throws, as it would go on winning over the new one.</summary>
 	public static string NewPath(int n)
 	{
 		Directory.CreateDirectory(Folder);
 		foreach (var (number, file) in Files())
-			if (number == n) { try { File.Delete(file); } catch (Exception) { } }
+			if (number == n) File.Delete(file);
 		// New recordings are always WAV, whatever type the removed one was.
 		return Path.Combine(Folder, $"Number {n}.wav");
 	}

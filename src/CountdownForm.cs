@@ -107,6 +107,9 @@ public sealed class CountdownForm : SimpleDialog
     /// <summary>The number the focused entry is for. The list runs in reverse.</summary>
     private int Selected => _list.SelectedIndex < 0 ? 0 : (int)_top.Value - _list.SelectedIndex;
 
+    /// <summary>Where a number is recorded until it is stopped; not an audio name, so never listed.</summary>
+    private static string Recording => Path.Combine(Countdown.Folder, "Recording.tmp");
+
     /// <summary>
     /// Numbers of 0 or less, meaning no selection, never have a file.
     /// </summary>
@@ -153,7 +156,10 @@ public sealed class CountdownForm : SimpleDialog
         {
             // Stops any preview before the microphone opens.
             _stopPreview();
-            _recorder = new MicRecorder(_s.MicDevice, Countdown.NewPath(n));
+            // Recorded to a file of its own, so an earlier recording of the number is replaced
+            // only when the new one is done.
+            Directory.CreateDirectory(Countdown.Folder);
+            _recorder = new MicRecorder(_s.MicDevice, Recording);
             // Remembered because the selection can move while recording.
             _recordingNumber = n;
             _record.Text = "Stop &recording";
@@ -176,13 +182,15 @@ public sealed class CountdownForm : SimpleDialog
         _recorder = null;
         _record.Text = "&Record this number";
         int saved = _recordingNumber;
+        try { File.Move(Recording, Countdown.NewPath(saved), true); }
+        catch (Exception ex) { Error($"Number {saved} couldn't be saved: " + ex.Message); return; }
         // When the form is closing there is nothing to refill or announce.
         if (!moveOn) return;
-        // One position down is the next lower number, and number 1 stays put at the end. With top
-        // 10, number 7 at position 3 moves to number 6 at position 4.
-        int next = Math.Min(_list.Items.Count - 1, _list.SelectedIndex + 1);
+        // One position down from the recorded number is the next lower number, and number 1 stays
+        // put at the end. With top 10, number 7 at position 3 moves to number 6 at position 4.
+        int next = Math.Min(_list.Items.Count - 1, (int)_top.Value - saved + 1);
         Fill(next);
-        // Uses the remembered number, not the selection, which may have moved.
+        // Both use the remembered number, not the selection, which may have moved.
         Say(saved > 1 ? $"Number {saved} saved. Next: number {saved - 1}." : "Number 1 saved. That's the whole countdown!");
         _list.Focus();
     }
@@ -204,7 +212,9 @@ public sealed class CountdownForm : SimpleDialog
             // Files whose name gives no number are skipped. Numbers above the top are still copied
             // but appear only once the top is raised.
             if (n == 0) continue;
-            string target = Countdown.NewPath(n);
+            string target;
+            try { target = Countdown.NewPath(n); }
+            catch (Exception ex) { Log.Write("Countdown import: " + ex.Message); continue; }
             // Keeps the file's own format.
             target = Path.ChangeExtension(target, Path.GetExtension(file));   // Keep its own format.
             // Existing recordings are overwritten. A failed copy is logged and not counted, and

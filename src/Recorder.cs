@@ -153,12 +153,15 @@ public sealed class Recorder : IDisposable
         {
             // The encoder is disposed first so its last frames reach the stream before the stream
             // closes.
-            try { mp3.Dispose(); } catch (Exception) { }
-            try { file.Dispose(); } catch (Exception) { }
+            // A failure to write the last frames is reported like one while recording.
+            string? lost = null;
+            try { mp3.Dispose(); } catch (Exception ex) { lost = ex.Message; }
+            try { file.Dispose(); } catch (Exception ex) { lost ??= ex.Message; }
+            if (lost != null && LastError.Length == 0) { LastError = lost; Log.Write($"Recording to {FilePath} failed at the end: {lost}"); Failed?.Invoke(lost); }
         }
     }
 
-    /// <summary>Stops, flushes the last of the audio, finishes the file, and returns its path.</summary>
+    /// <summary>Stops, flushes the last of the audio, finishes the file, and returns its path, or "" when writing it failed.</summary>
     public string Stop()
     {
         var cts = _cts;
@@ -169,7 +172,7 @@ public sealed class Recorder : IDisposable
         // After 10 seconds Stop returns even if the writer has not finished.
         try { _writer?.Wait(10000); } catch (Exception) { }
         _writer = null;
-        return FilePath;
+        return LastError.Length > 0 ? "" : FilePath;
     }
 
     public void Dispose() => Stop();

@@ -52,14 +52,17 @@ public sealed class MicRecorder : IDisposable
         }
         // The writer takes the capture's own format, so samples are written without conversion.
         _capture = new NAudio.CoreAudioApi.WasapiCapture(dev, true, 20);
-        _writer = new NAudio.Wave.WaveFileWriter(path, _capture.WaveFormat);
+        // A failed start lets go of the device and the file, so the file can be deleted.
+        try { _writer = new NAudio.Wave.WaveFileWriter(path, _capture.WaveFormat); }
+        catch (Exception) { _capture.Dispose(); throw; }
         _capture.DataAvailable += (_, e) =>
         {
             // This runs on the capture thread. The lock keeps a write from overlapping the
             // writer's disposal.
             lock (_writer) _writer.Write(e.Buffer, 0, e.BytesRecorded);
         };
-        _capture.StartRecording();
+        try { _capture.StartRecording(); }
+        catch (Exception) { Dispose(); throw; }
     }
 
     public void Dispose()

@@ -304,6 +304,9 @@ public class AutomationJobTests
                     Window.Press(f, "Play on the air now");
                     w.Pump(1500);
                     rows = Window.All<ListBox>(f).First().Items.Cast<string>().Take(3).ToArray();
+                    File.WriteAllText(Path.Combine(w.Sound, "Microphone.wav"), "no sound");
+                    Window.OnDialog(box => Window.Press(box, "OK"));
+                    Window.Press(f, "Record this number");
                     Window.Press(f, "Close");
                 });
                 w.Menu("Jingles/Countdown numbers...");
