@@ -31,7 +31,7 @@ public sealed class DeadAirForm : SimpleDialog
         var email = Add("", new CheckBox { Text = "&Email me when there's dead air or the stream is down", AutoSize = true, Checked = s.Email });
         var to = Add("Send the email &to", new TextBox { Width = 400, Text = s.EmailTo });
         var host = Add("Outgoing mail (SMTP) server, for example &mail.yourstation.example", new TextBox { Width = 400, Text = s.SmtpHost });
-        var port = Add("SMTP &port (587 or 465 with encryption, 25 without)",
+        var port = Add("SMTP &port (587 with encryption, 25 without)",
             new NumericUpDown { Minimum = 1, Maximum = 65535, Value = Math.Clamp(s.SmtpPort, 1, 65535), Width = 90 });
         var user = Add("SMTP &username (usually your email address)", new TextBox { Width = 400, Text = s.SmtpUser });
         var pass = Add("SMTP pass&word", new TextBox { Width = 400, UseSystemPasswordChar = true, Text = s.SmtpPassword });

@@ -77,14 +77,16 @@ public sealed class OpenDriveIndex
                 // When nothing is waiting, wait for any read to finish and look again, since it
                 // may have queued more folders.
                 running.RemoveAll(t => t.IsCompleted);
-                if (running.Count == 0) break;
+                // The last read may have queued folders after the look above, so that look is made again.
+                if (running.Count == 0) { lock (gate) if (waiting.Count == 0) break; continue; }
                 await Task.WhenAny(running);
                 continue;
             }
 
             // Waiting here, before the task starts, keeps at most four folder reads in flight.
             // Every path releases the slot in finally, so a failed read never loses one.
-            await slots.WaitAsync(cancel);
+            // A cancel here still waits below for the reads in flight, which release the slots.
+            try { await slots.WaitAsync(cancel); } catch (OperationCanceledException) { break; }
             var id = next;
             running.Add(Task.Run(async () =>
             {

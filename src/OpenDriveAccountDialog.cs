@@ -71,6 +71,8 @@ public sealed class OpenDriveAccountDialog : SimpleDialog
         {
             using var client = new OpenDriveClient(user.Text.Trim(), pass.Text);
             await client.SignInAsync();
+            // Cancel or Escape while waiting closed the dialog; then nothing is saved.
+            if (DialogResult == DialogResult.Cancel) return;
             // Settings are written only after sign-in succeeds. A failed sign-in leaves every
             // stored value as it was.
             s.OpenDriveUser = user.Text.Trim();

@@ -153,6 +153,9 @@ public sealed class RemoteServer : IDisposable
             try
             {
                 c.ReceiveTimeout = 10_000;
+                // Asynchronous reads ignore ReceiveTimeout, so a request not done in 10 s is closed.
+                using var idle = new CancellationTokenSource(10_000);
+                idle.Token.Register(c.Close);
                 var stream = c.GetStream();
                 // This address is the key for the login-failure count.
                 var req = await ReadRequest(stream, ((IPEndPoint)c.Client.RemoteEndPoint!).Address.ToString());

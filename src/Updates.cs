@@ -34,7 +34,9 @@ internal static class Updates
             }
             if (MessageBox.Show(owner, $"TalkCaster {online} is available. Download the installer?", "TalkCaster update",
                 MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
-            // Bad hex throws a FormatException, which is shown only on manual checks.
+            // The user asked for the installer, so from here on its failures are shown as on a
+            // manual check; bad hex throws a FormatException.
+            manual = true;
             var expected = Convert.FromHexString(release!.Sha256);
             // SHA-256 gives 32 bytes. The installer must come over HTTPS from one of the two
             // listed hosts.
@@ -75,8 +77,8 @@ internal static class Updates
         }
         catch (Exception ex)
         {
-            // Automatic checks stay quiet about network errors. Bad release data and checksum
-            // failures are always shown.
+            // Automatic checks stay quiet about network errors until the user asks for the
+            // installer. Bad release data and checksum failures are always shown.
             if ((manual || ex is InvalidDataException) && !owner.IsDisposed)
                 MessageBox.Show(owner, "Could not complete the update. " + ex.Message, "TalkCaster updates");
         }

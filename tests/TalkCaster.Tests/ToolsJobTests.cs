@@ -258,6 +258,8 @@ public class ToolsJobTests
         });
         w.Menu("Tools/Remote control and requests...");
         Assert.True(w.Heard($"Remote control on, port {port}.", 20_000));
+        using var idle = new System.Net.Sockets.TcpClient("127.0.0.1", port);
+        var idleEnd = idle.GetStream().ReadAsync(new byte[1], 0, 1);
         string site = $"http://127.0.0.1:{port}";
         using var staff = new HttpClient(new HttpClientHandler { CookieContainer = new System.Net.CookieContainer() });
         using var listener = new HttpClient();
@@ -273,5 +275,6 @@ public class ToolsJobTests
         Assert.Contains("Beta - Two plays next.", Web(w, staff.PostAsync(site + "/do", Form("request", "1", "how", "next"))));
         Assert.Contains("Alpha - One added to the end.", Web(w, staff.PostAsync(site + "/do", Form("add", a, "where", "end"))));
         Assert.Equal(["Alpha", "Beta", "Alpha"], w.Rows.Select(r => r.Contains("Alpha") ? "Alpha" : r.Contains("Beta") ? "Beta" : r));
+        Assert.True(w.WaitFor(() => idleEnd.IsCompleted, 20_000), "a connection that sends nothing stays open");
     }
 }
