@@ -139,6 +139,8 @@ public sealed class ChartsForm : SimpleDialog
 			// Match the library on a background thread - reading tags for thousands of songs would freeze the window.
 			List<Track> library = _library();
 			await Task.Run(() => Charts.MatchLibrary(entries, library));
+			// The same holds for a chart picked during the matching.
+			if (name != ChartName) return;
 			// Until here, Find, copy and countdown still use the previous chart.
 			_entries = entries;
 			foreach (ChartEntry e in entries)

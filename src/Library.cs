@@ -207,8 +207,9 @@ public class Library : IDisposable
                     var now = FolderDate(dir);
                     // Both the MinValue from FolderDate and the 1601 date that GetLastWriteTimeUtc
                     // gives for a path it can not find fall below 1700. Such a folder is left out
-                    // of the new index.
-                    if (now.Year < 1700) continue;          // the drive is not reading back yet
+                    // of the new index, unless it is remembered: then it is listed, or kept as it
+                    // was when it can not be read, so a brief failure drops none of its songs.
+                    if (now.Year < 1700 && !old.ContainsKey(dir)) continue;          // the drive is not reading back yet
                     // An unchanged folder date reuses the remembered subfolder list without
                     // listing the folder. Its files are not looked at, so a song edited in place
                     // is only re-read once its folder's date moves.
@@ -553,6 +554,7 @@ public class Library : IDisposable
                         // tried again after another quiet spell.
                         try { using var s = File.Open(path, FileMode.Open, FileAccess.Read, FileShare.Read); }
                         catch (IOException) { lock (_pending) _pending[path] = DateTime.Now; continue; } // still copying
+                        catch (Exception) { continue; }   // can not be opened at all, e.g. access denied: left out
                         var track = Track.Read(path);
                         bool fresh;
                         lock (_gate) { fresh = !_tracks.ContainsKey(path); _tracks[path] = track; }

@@ -556,9 +556,9 @@ public sealed partial class MainForm : Form, IRemoteHost
     // or their drive unplugged), so the deck is handed something it can actually open.
     private int PrepareNext()
     {
-        // Each pass either returns or removes one row, so Count + 2 passes are enough to end the
-        // loop even if every file is gone.
-        for (var guard = 0; guard <= _list.Count + 1; guard++)
+        // Each pass either returns or removes one row, so Count + 2 passes, counted from the
+        // Count at the start, are enough to end the loop even if every file is gone.
+        for (int guard = 0, passes = _list.Count + 2; guard < passes; guard++)
         {
             var i = NextIndex();
             // A library song is appended only when the list has ended, the end action is

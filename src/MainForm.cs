@@ -422,7 +422,7 @@ public sealed partial class MainForm : Form, IRemoteHost {
             // Every word must appear in the shown name or the album; number tracks never match.
             if (!Countdown.Is(stop) && words.All(w => stop.Display.Contains(w, StringComparison.CurrentCultureIgnoreCase) || stop.Album.Contains(w, StringComparison.CurrentCultureIgnoreCase))) {
 
-                string name = stop.Title.Replace(" (request", ", a request").TrimEnd(')');
+                string name = stop.Title.Contains(" (request") ? stop.Title.Replace(" (request", ", a request").TrimEnd(')') : stop.Title;
 
                 string heard = stop.Artist.Length > 0 ? $"{name} by {stop.Artist}" : name;
 

@@ -12,8 +12,8 @@ public sealed class PlanTimeForm : SimpleDialog
     {
         var plan = Add("&Plan", new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 300 });
         foreach (var p in s.HourPlans) plan.Items.Add(p.Name);
-        // A plan name that is no longer found selects the first plan.
-        plan.SelectedIndex = Math.Max(0, s.HourPlans.FindIndex(p => p.Name == t.Plan));
+        // A plan name that is no longer found selects the first plan; with no plans, none is selected.
+        plan.SelectedIndex = Math.Min(plan.Items.Count - 1, Math.Max(0, s.HourPlans.FindIndex(p => p.Name == t.Plan)));
         Body.Controls.Add(new Label { Text = "Days (none checked: every day)", AutoSize = true, Margin = new Padding(3, 8, 3, 0) });
         var boxes = Week.Select(d => Add("", new CheckBox { Text = d.ToString(), AutoSize = true, Checked = t.Days.Contains(d) })).ToList();
         var from = Add("&From", new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 160 });

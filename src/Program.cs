@@ -676,6 +676,8 @@ public sealed partial class MainForm : Form, IRemoteHost
         if (pick.ShowDialog(this) != DialogResult.OK || pick.Chosen.Count == 0) return;
         // Chosen holds indices into found, in the order the names were listed.
         var chosen = pick.Chosen.Select(i => found[i]).ToList();
+        // The automatic pass may have begun during the search or the choice.
+        if (_unzipping) { Say("Already unzipping. Wait for it to finish.", false); return; }
         _unzipping = true;
         try
         {

@@ -299,6 +299,8 @@ public static class Playlist
             else if (line.Length == 0 || line.StartsWith('#')) continue;
             else
             {
+                if (line.StartsWith("file:///", StringComparison.OrdinalIgnoreCase))
+                    line = new Uri(line).LocalPath;
                 string p = System.IO.Path.IsPathRooted(line) ? line : System.IO.Path.GetFullPath(System.IO.Path.Combine(dir, line));
                 var t = new Track { Path = p, Skip = skip };
                 skip = false;

@@ -36,7 +36,7 @@ public class JobTests
     {
         var (music, a, b) = TwoSongs();
         string m3u = Path.Combine(music, "list.m3u");
-        File.WriteAllLines(m3u, [new Uri(b).AbsoluteUri, Path.Combine(music, "gone.mp3")]);
+        File.WriteAllLines(m3u, [Playlist.SkipMark, new Uri(b).AbsoluteUri, Path.Combine(music, "gone.mp3")]);
         using var w = new Window();
         Window.OnFileDialog(a);
         w.Menu("File/Add songs...");
@@ -49,7 +49,7 @@ public class JobTests
         });
         w.Menu("File/Open a playlist...");
         Assert.True(w.Heard("list: 1 song added. 1 could not be found."));
-        Assert.Equal(["Next: Alpha - One, 0:01", "Beta - Two, 0:01"], w.Rows);
+        Assert.Equal(["Next: Alpha - One, 0:01", "Unchecked, skip: Beta - Two, 0:01"], w.Rows);
     }
 
     static ComboBox All(Form f) => Window.All<ComboBox>(f).First(c => c.DropDownStyle == ComboBoxStyle.DropDown);
@@ -74,9 +74,10 @@ public class JobTests
     [Fact]
     public void J05_plays_crossfades_pauses_and_stops_on_the_main_device()
     {
-        var (_, a, b) = TwoSongs(4);
+        var (music, a, b) = TwoSongs(4);
         string speakers;
-        using (var w = new Window(s => s.CrossfadeSeconds = 1, SavedPlaylist(a, b)))
+        string[] gone = Enumerable.Range(1, 4).Select(n => Path.Combine(music, $"Gone - {n}.wav")).ToArray();
+        using (var w = new Window(s => s.CrossfadeSeconds = 1, SavedPlaylist([a, .. gone, b])))
         {
             speakers = Path.Combine(w.Sound, "Speakers.wav");
             w.Key(Keys.F5);

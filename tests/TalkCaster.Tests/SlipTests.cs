@@ -49,7 +49,8 @@ public class SlipTests
     [Fact]
     public void J08_finds_a_songs_place_from_the_next_song_while_stopped()
     {
-        var (_, a, b) = JobTests.TwoSongs(3);
+        var (music, a, _) = JobTests.TwoSongs(3);
+        string b = RuleTests.Wav(Path.Combine(music, "Beta - Two (Live).wav"), 3);
         using var w = new Window(files: JobTests.SavedPlaylist(a, b));
         PlayAndStop(w, "Alpha - One");
         Window.OnDialog(f =>
@@ -62,7 +63,7 @@ public class SlipTests
             Window.Press(f, "Close");
         });
         w.Menu("Play/Find a song's place in the playlist...");
-        Assert.True(w.Heard("Two by Beta is number 1 in the playlist, it's next, about 0 minutes away."), w.Said);
+        Assert.True(w.Heard("Two (Live) by Beta is number 1 in the playlist, it's next, about 0 minutes away."), w.Said);
         Assert.Contains("That song isn't coming up in the playlist.", w.Said);
     }
 
