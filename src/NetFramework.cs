@@ -5,7 +5,7 @@ namespace TalkCaster;
 
 /// <summary>
 /// The .NET 6+ members the program uses that .NET Framework 4.8 lacks and the Polyfill package does
-/// not give, so the first commit's lines build unchanged for net48.
+/// not give, so the same code builds for net48.
 /// </summary>
 static class NetFramework
 {
