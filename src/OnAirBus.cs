@@ -16,8 +16,8 @@ namespace TalkCaster;
 /// </summary>
 public sealed class OnAirBus : ISampleProvider
 {
-    ISampleProvider mu;
-    volatile ISampleProvider? _input;
+    ISampleProvider _music;
+    volatile ISampleProvider? _micInput;
     volatile ISampleProvider? _lineInput;
     volatile bool _micOn, _lineOn;
     /// <summary>
@@ -37,7 +37,7 @@ public sealed class OnAirBus : ISampleProvider
 
     public OnAirBus(ISampleProvider music)
     {
-        mu = music;
+        _music = music;
     }
 
     public float DuckLevel { get; set; } = 0.3f;    // music level while the mic talks
@@ -45,7 +45,7 @@ public sealed class OnAirBus : ISampleProvider
     float _lineGain;
     public bool LineOn => _lineOn;
 
-    public WaveFormat WaveFormat => mu.WaveFormat;
+    public WaveFormat WaveFormat => _music.WaveFormat;
 
     /// <summary>
     /// Everything that goes out to listeners (music + mic + line input, after processing).
@@ -61,14 +61,14 @@ public sealed class OnAirBus : ISampleProvider
     /// <summary>Whether the microphone is live.</summary>
     public bool MicOn => _micOn;
 
-    public void SetMic(ISampleProvider input, bool on) { _input = input; _micOn = on && input is not null; }
+    public void SetMic(ISampleProvider input, bool on) { _micInput = input; _micOn = on && input is not null; }
 
     public void SetLineIn(ISampleProvider input, bool on) { _lineInput = input; _lineOn = on && input is not null; }
 
     public int Read(float[] buffer, int offset, int count)
     {
-        int n = mu.Read(buffer, offset, count);
-        var mic = _input;
+        int n = _music.Read(buffer, offset, count);
+        var mic = _micInput;
         // Gain change per stereo frame: music crosses the full 0 to 1 range in 0.3 s (13230 frames
         // at 44100), while mic and line move three times faster. Dropping music from 1 to a
         // DuckLevel of 0.3 takes 0.7 × 13230 ≈ 9261 frames, about 0.21 s.
