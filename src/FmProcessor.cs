@@ -150,12 +150,12 @@ public sealed class FmProcessor
             _agcEnv = e > _agcEnv ? _agcAtt * _agcEnv + (1 - _agcAtt) * e
                                   : _agcRel * _agcEnv + (1 - _agcRel) * e;
             // This is a linear RMS value, and it is compared with the linear _agcGate.
-            double rmsDb = Math.Sqrt(_agcEnv);
+            double rms = Math.Sqrt(_agcEnv);
             // Below the gate the auto-gain holds its last value instead of chasing silence.
-            if (rmsDb > _agcGate)
+            if (rms > _agcGate)
             {
                 // Adjust gain
-                double wanted = Math.Clamp(_agcTarget - 20 * Math.Log10(rmsDb + 1e-12), -_agcRange, _agcRange);
+                double wanted = Math.Clamp(_agcTarget - 20 * Math.Log10(rms + 1e-12), -_agcRange, _agcRange);
                 // Falling gain uses the attack coefficient and rising gain the release one. The
                 // factor 4 makes the gain move four times faster than that coefficient alone.
                 double k = wanted < _agcDb ? 1 - _agcAtt : 1 - _agcRel;
@@ -198,7 +198,7 @@ public sealed class FmProcessor
             {
                 _balanceTick = 0;
                 // ...only while the microphone is off and the auto-gain isn't gated
-                if (rmsDb > _agcGate && _mic < 0.5)
+                if (rms > _agcGate && _mic < 0.5)
                 {
                     double refDb = 10 * Math.Log10(_bandPower[2] + 1e-15);
                     for (int k = 0; k < 5; k++)
@@ -217,12 +217,12 @@ public sealed class FmProcessor
             if (_exciter > 0)
             {
                 // Saturated presence band, high-passed at 7 kHz; half as much with the mic on
-                double micRoom = _exciter * (1.0 - 0.5 * _mic);
+                double exAmount = _exciter * (1.0 - 0.5 * _mic);
                 // tanh(3x)/3 is close to x for small x and never exceeds 1/3, so peaks add
                 // harmonics. The two 7 kHz high-passes keep only the top of them.
                 double exL = _exHp2L.Run(_exHp1L.Run(Math.Tanh(3 * bandsL[3] * gainMid) / 3d));
                 double exR = _exHp2R.Run(_exHp1R.Run(Math.Tanh(3 * bandsR[3] * gainMid) / 3d));
-                L2 += exL * micRoom; R2 += exR * micRoom;
+                L2 += exL * exAmount; R2 += exR * exAmount;
             }
 
             // Top
@@ -235,7 +235,7 @@ public sealed class FmProcessor
             _spTop = _powerCoef * _spTop + (1 - _powerCoef) * 2 * sHp * sHp;
             _spMid = _powerCoef * _spMid + (1 - _powerCoef) * (sMidL * sMidL + sMidR * sMidR);
             // Sparkle steer, on the balance tick, only while the mic is off
-            if (_balanceTick == 0 && rmsDb > _agcGate && _mic < 0.5)
+            if (_balanceTick == 0 && rms > _agcGate && _mic < 0.5)
             {
                 double ratio = 10 * Math.Log10((_spTop + 1e-15) / (_spMid + 1e-15));
                 double wanted = _sparkleTarget - ratio;
