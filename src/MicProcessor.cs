@@ -49,7 +49,7 @@ public sealed class MicProcessor
 
     public MicProcessor(MicFxSettings s)
     {
-        int rate = 44100;
+        int rate = AudioEngine.Rate;
         // Converts a time constant in seconds into a one-pole smoothing coefficient at 44100 Hz.
         // For example, 0.010 s gives exp(-1/441), about 0.9977. Every time constant below assumes
         // the buffers arrive at this rate.

@@ -39,8 +39,8 @@ public sealed class NoiseGate
         _attack = 1 - MathF.Exp(-1f / 88.2f);    // about 2 ms attack
         // The time constant is releaseMs/3000 of a second at 44.1 kHz. For example 250 ms gives
         // 3675 frames, about 83 ms.
-        _release = 1 - MathF.Exp(-1f / (Math.Clamp(releaseMs, 20, 3000) / 3000f * 44100f));
-        _holdFrames = 44100 / 5; // a fifth of a second of hold
+        _release = 1 - MathF.Exp(-1f / (Math.Clamp(releaseMs, 20, 3000) / 3000f * AudioEngine.Rate));
+        _holdFrames = AudioEngine.Rate / 5; // a fifth of a second of hold
     }
 
     /// <summary>A gate for the given part, or null when the gate is off for it.</summary>

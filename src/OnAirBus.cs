@@ -72,7 +72,7 @@ public sealed class OnAirBus : ISampleProvider
         // Gain change per stereo frame: music crosses the full 0 to 1 range in 0.3 s (13230 frames
         // at 44100), while mic and line move three times faster. Dropping music from 1 to a
         // DuckLevel of 0.3 takes 0.7 × 13230 ≈ 9261 frames, about 0.21 s.
-        const float slew = 1 / (44100f * 0.3f);
+        const float slew = 1 / (AudioEngine.Rate * 0.3f);
         const float micSlew = slew * 3;
         float micTarget = _micOn ? 1 : 0;
         float lineTarget = _lineOn ? 1 : 0;

@@ -78,7 +78,7 @@ public sealed class Recorder : IDisposable
         {
             // This format must match Write: 16-bit stereo at 44100 Hz, so the samples fed in are
             // read as interleaved stereo at that rate.
-            mp3 = new LameMP3FileWriter(file, new WaveFormat(44100, 16, 2), bitrate, tags);
+            mp3 = new LameMP3FileWriter(file, new WaveFormat(AudioEngine.Rate, 16, 2), bitrate, tags);
         }
         catch
         {
