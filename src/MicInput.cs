@@ -37,7 +37,7 @@ public sealed class MicInput : ISampleProvider, IDisposable
         var w = new WasapiOut(dev, AudioClientShareMode.Shared, useEventSync: true, latency: 40);
         // The monitor delay is capped at a tenth of a second of capture data. At 48 kHz stereo
         // float (384000 bytes per second), that is 38400 bytes.
-        w.Init(new DelayLimiter(p, buf, (_capture.WaveFormat.AverageBytesPerSecond) / 10));
+        w.Init(new DelayLimiter(p, buf, _capture.WaveFormat.AverageBytesPerSecond / 10));
         _monitor = buf; _monitorOut = w;
         w.Play();
     }

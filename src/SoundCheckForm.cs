@@ -42,7 +42,6 @@ public sealed class SoundCheckForm : SimpleDialog
         // Processing is applied only when it's switched on, so the check measures what the
         // listener would hear.
         MicProcessor? processor = _fx?.Enabled == true ? new MicProcessor(_fx) : null;
-        int gotSound = 0;
         try
         {
             mic = new MicInput(_device);
@@ -67,7 +66,7 @@ public sealed class SoundCheckForm : SimpleDialog
                     peaks.Add(r.PeakDb);
                     // Half-seconds quieter than -60 dB RMS are left out of the average, so pauses
                     // don't pull it down. Their peaks still count.
-                    if (r.RmsDb > -60) { rms.Add(r.RmsDb); gotSound++; }
+                    if (r.RmsDb > -60) rms.Add(r.RmsDb);
                 }
             }
             _result.Text = Verdict(peaks, rms);

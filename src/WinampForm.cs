@@ -55,8 +55,7 @@ public sealed class WinampForm : SimpleDialog
             }
         });
 
-        Button close = AddButton("&Close", DialogResult.Cancel);
-        CancelButton = close;
+        CancelButton = AddButton("&Close", DialogResult.Cancel);
         // Enter does the same as the first button.
         _list.KeyDown += async (_, e) =>
         {
