@@ -8,7 +8,7 @@ namespace TalkCaster;
 /// </summary>
 public sealed class MicProcessor
 {
-    private readonly Filter _hp;
+    private readonly Filter? _hp;
     private readonly Filter[] _eq = new Filter[3];
     private readonly Filter _ess;
     private double _essFull = 1e-9;
@@ -57,7 +57,7 @@ public sealed class MicProcessor
 
         // Left null when the high-pass is off; Process calls it with ?. so the stage is simply
         // skipped.
-        _hp = s.HighPass ? Filter.HighPass(rate, Math.Clamp(s.HighPassHz, 40, 200)) : null!;
+        _hp = s.HighPass ? Filter.HighPass(rate, Math.Clamp(s.HighPassHz, 40, 200)) : null;
         _eq[0] = Filter.LowShelf(rate, Math.Clamp(s.BassHz, 60, 400), s.Bass);
         _eq[1] = Filter.Peak(rate, Math.Clamp(s.PresenceHz, 1000, 8000), 1.0, s.Presence);
         _eq[2] = Filter.HighShelf(rate, Math.Clamp(s.TrebleHz, 4000, 16000), s.Treble);
