@@ -19,7 +19,7 @@ public class FmSettings
 
     public bool RadioGate { get; set; } = true;
 
-    /// <summary>An FM station's sound, by &lt;see cref="FmStations"/&gt; id; blank for the built-in
+    /// <summary>An FM station's sound, by <see cref="FmStations"/> id; blank for the built-in
     /// style.</summary>
     public string Station { get; set; } = "";
 
