@@ -72,7 +72,7 @@ public static class AutoTag
         }
         // Similar returns exactly 1 only when the normalized names are equal, so a folder named
         // after the artist is not taken as the album.
-        if (album.Length == 0 && albumFromFolder.Length > 0 && !Similar(albumFromFolder, artist).Equals(1)) //? The folder name usually turns out to be "Album" or "Artist - Album".
+        if (album.Length == 0 && albumFromFolder.Length > 0 && !Similar(albumFromFolder, artist).Equals(1)) // The folder name usually turns out to be "Album" or "Artist - Album".
         {
             int dash = albumFromFolder.IndexOf(" - ", StringComparison.Ordinal);
             // "Artist - Album" becomes "Album" when the part before the dash resembles the artist.
@@ -80,7 +80,7 @@ public static class AutoTag
         }
         artist = artist.Trim();
         var articleFirst = Regex.Match(artist, @"^(.+),\s*(The|A|An)$", RegexOptions.IgnoreCase);
-        if (articleFirst.Success) artist = articleFirst.Groups[2].Value + " " + articleFirst.Groups[1].Value; //? "Beatles, The" -> "The Beatles"
+        if (articleFirst.Success) artist = articleFirst.Groups[2].Value + " " + articleFirst.Groups[1].Value; // "Beatles, The" -> "The Beatles"
         return (artist, title.Trim(), album.Trim());
     }
 
@@ -129,7 +129,7 @@ public static class AutoTag
             // score 100 gives 40 + 35 + 25 = 100. With no artist known, the best is 40 + 35 +
             // 17.5, which rounds to 92.
             int confidence = (int)Math.Round(score * .4 + titleSim * 35 + artistSim * 25);
-            if (Alternate.IsMatch(foundTitle) && !Alternate.IsMatch(title + " " + Path.GetFileNameWithoutExtension(t.Path))) confidence -= 25; //? An alternative take, unless the file says that's what it is.
+            if (Alternate.IsMatch(foundTitle) && !Alternate.IsMatch(title + " " + Path.GetFileNameWithoutExtension(t.Path))) confidence -= 25; // An alternative take, unless the file says that's what it is.
             if (rec.TryGetProperty("disambiguation", out var dis) && Alternate.IsMatch(dis.GetString() ?? "") && !Alternate.IsMatch(title)) confidence -= 20;
             // A song whose length is nowhere near the file's is a different recording.
             if (rec.TryGetProperty("length", out var len) && len.ValueKind == JsonValueKind.Number && t.Duration > TimeSpan.Zero)
@@ -209,7 +209,7 @@ public static class AutoTag
                 _last = DateTime.UtcNow;
                 using var r = await Http.GetAsync(url, cancel);
                 // After three 503 answers the loop ends and the song counts as not found.
-                if (r.StatusCode == HttpStatusCode.ServiceUnavailable) { await Task.Delay(3000, cancel); continue; } //? Too busy: back off and try again.
+                if (r.StatusCode == HttpStatusCode.ServiceUnavailable) { await Task.Delay(3000, cancel); continue; } // Too busy: back off and try again.
                 if (!r.IsSuccessStatusCode) { Log.Write($"Auto-tag: MusicBrainz answered {(int)r.StatusCode}"); return null; }
                 string body = await r.Content.ReadAsStringAsync(cancel);
                 // Clone lets the element outlive the parsed document.
