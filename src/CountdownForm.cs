@@ -216,7 +216,7 @@ public sealed class CountdownForm : SimpleDialog
             try { target = Countdown.NewPath(n); }
             catch (Exception ex) { Log.Write("Countdown import: " + ex.Message); continue; }
             // Keeps the file's own format.
-            target = Path.ChangeExtension(target, Path.GetExtension(file));   // Keep its own format.
+            target = Path.ChangeExtension(target, Path.GetExtension(file));
             // Existing recordings are overwritten. A failed copy is logged and not counted, and
             // the import carries on.
             try { File.Copy(file, target, true); count++; }
