@@ -10,7 +10,7 @@ namespace TalkCaster;
 public class AutoSource
 {
     /// <summary>
-    /// Same, Signature and MemberwiseCloneSource each list these four properties; one added here
+    /// Same, Signature and Copy each list these four properties; one added here
     /// must be added to all three, or copies and comparisons drop it.
     /// </summary>
     public SourceKind Kind { get; set; }
@@ -67,7 +67,7 @@ public class SourceSet
     {
         Name = Name,
         Shuffle = Shuffle,
-        Sources = Sources.Select(s => s.MemberwiseCloneSource()).ToList()
+        Sources = Sources.Select(s => s.Copy()).ToList()
     };
 
     /// <summary>Everything the set holds but its name, in one string.</summary>
@@ -80,6 +80,6 @@ public class SourceSet
 internal static class AutoSourceExtensions
 {
     /// <summary>A copy of a source, field by field.</summary>
-    public static AutoSource MemberwiseCloneSource(this AutoSource s) => new()
+    public static AutoSource Copy(this AutoSource s) => new()
     { Kind = s.Kind, Path = s.Path, Artist = s.Artist, Album = s.Album };
 }
