@@ -478,10 +478,10 @@ public static class SplImport
             var format = V("Encode");
             if (format.Length > 0 && !format.Equals("MP3", StringComparison.OrdinalIgnoreCase))
                 f.Notes.Add($"Studio encoder {number} uses {format}; TalkCaster sends MP3 at {s.Bitrate} kbps instead.");
-            var rate2 = V("Samplerate");
+            var sampleRate = V("Samplerate");
             // For example "48000" adds a note; an empty value adds none.
-            if (rate2 is { Length: > 0 } and not "44100")
-                f.Notes.Add($"Studio encoder {number} uses a {rate2} Hz sample rate; TalkCaster sends 44100 Hz.");
+            if (sampleRate is { Length: > 0 } and not "44100")
+                f.Notes.Add($"Studio encoder {number} uses a {sampleRate} Hz sample rate; TalkCaster sends 44100 Hz.");
 
             // Falls back to "host mount" for Icecast or "host port N" for SHOUTcast when no
             // station name is given.
