@@ -306,7 +306,7 @@ public sealed class OpenDriveBrowser : SimpleDialog
         UseWaitCursor = true;
         try
         {
-            ScreenReader.Speak(this, $"Downloading and unzipping {zips.Count} zip {(zips.Count == 1 ? "file" : "files")} into {"TalkCaster Music"}. This can take a while.", interrupt: true);
+            ScreenReader.Speak(this, $"Downloading and unzipping {zips.Count} zip {(zips.Count == 1 ? "file" : "files")} into {ZipMusic.FolderName}. This can take a while.", interrupt: true);
             var summary = await _unzip(zips, addToPlaylist);
             // The dialog may have been closed while the unzip was running.
             if (IsDisposed) return;
