@@ -202,7 +202,7 @@ public sealed class OpenDriveBrowser : SimpleDialog
                 var users = await _client.SharedUsersAsync();
                 // People are shown as folders, so Enter and Backspace move through them like
                 // folders.
-                _folders = users.Select(u => new OpenDriveClient.Folder(u.Item1, u.Item2)).ToList();
+                _folders = users.Select(u => new OpenDriveClient.Folder(u.Id, u.Name)).ToList();
                 _files = new();
                 _zips = new();
             }
