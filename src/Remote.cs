@@ -414,7 +414,7 @@ public sealed class RemoteServer : IDisposable
                  "<button type=\"submit\">Search</button></form>");
         if (r.Query.TryGetValue("q", out var q) && q.Trim().Length > 0)
         {
-            // Staff search the whole library. The listener page at 408 asks for approved songs
+            // Staff search the whole library. The listener page asks for approved songs
             // only.
             var found = Ui(() => _host.Search(q, false));
             b.Append($"<h3>{found.Count} found</h3><ul>");
