@@ -1,4 +1,4 @@
-// Stand-in for the web and streaming servers TalkCaster talks to, on 127.0.0.1 only (see DESIGN.md).
+// Stand-in for the web and streaming servers TalkCaster talks to, on 127.0.0.1 only (see README.md).
 //
 //   dotnet run --project stubs/Servers -- <port> <dataFolder> [shoutcast=<port>:<password>]... [opendrive=<user>:<password>]
 //

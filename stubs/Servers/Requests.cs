@@ -1,4 +1,4 @@
-// Stand-in for the online request server (OnlineRequests in Features.2.cs): <path>/api.php?action=register|songs|poll
+// Stand-in for the online request server (the one OnlineRequests talks to): <path>/api.php?action=register|songs|poll
 // and the listeners' request page <path>/?s=<station>. Stations and requests are kept in memory while it runs.
 using System.Collections.Concurrent;
 using System.IO.Compression;
