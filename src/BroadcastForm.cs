@@ -75,7 +75,7 @@ public sealed class BroadcastForm : SimpleDialog
         _password.Text = s.Password;
         int i = Array.IndexOf(Bitrates, s.Bitrate);
         _bitrate.SelectedIndex = i < 0 ? Array.IndexOf(Bitrates, 128) : i;
-        _channels.SelectedIndex = s.Mono == true ? 1 : 0;
+        _channels.SelectedIndex = s.Mono ? 1 : 0;
         _name.Text = s.StationName;
         _genre.Text = s.Genre;
         _description.Text = s.Description;
