@@ -57,10 +57,10 @@ public static class Listeners
                 // host often carries stations for more than one: the screen asks
                 // for exactly its own programming rather than taking the first
                 // station the server hands back and quoting that.
-                Match mm = Regex.Match(page.AbsolutePath, @"/(?:public|listen|api/nowplaying)/([A-Za-z0-9_\-]+)");
+                Match m = Regex.Match(page.AbsolutePath, @"/(?:public|listen|api/nowplaying)/([A-Za-z0-9_\-]+)");
                 // A path like /public/abc becomes /api/nowplaying/abc on the same scheme and host,
                 // which asks for that one station. Any other page is read as typed.
-                urls.Add(mm.Success ? $"{page.Scheme}://{page.Authority}/api/nowplaying/{mm.Groups[1].Value}" : from);
+                urls.Add(m.Success ? $"{page.Scheme}://{page.Authority}/api/nowplaying/{m.Groups[1].Value}" : from);
             }
         }
         else
@@ -132,9 +132,9 @@ public static class Listeners
         // AzuraCast's count for one station.
         int? Total(JsonElement st)
         {
-            if (!st.TryGetProperty("listeners", out JsonElement x) || !x.TryGetProperty("total", out JsonElement y))
+            if (!st.TryGetProperty("listeners", out JsonElement listeners) || !listeners.TryGetProperty("total", out JsonElement total))
                 return null;
-            return y.GetInt32();
+            return total.GetInt32();
         }
 
         string trimmed = text.TrimStart();
@@ -153,8 +153,8 @@ public static class Listeners
         // JSON.
         if (!trimmed.StartsWith('{') && !trimmed.StartsWith('[')) return new Result(null, "");
 
-        using JsonDocument doc2 = JsonDocument.Parse(trimmed);
-        JsonElement root = doc2.RootElement;
+        using JsonDocument doc = JsonDocument.Parse(trimmed);
+        JsonElement root = doc.RootElement;
 
         // Icecast: pick the mount the station actually streams from and ignore
         // the rest.
