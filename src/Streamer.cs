@@ -114,7 +114,7 @@ public sealed class Streamer : IDisposable
                 first = false;
                 int channels = s.Mono ? 1 : 2;
                 // 44100 Hz, 16-bit matches what Put writes and the ice-samplerate header.
-                using var mp3 = s.Codec == AudioCodec.Mp3 ? new LameMP3FileWriter(stream, new WaveFormat(44100, 16, channels), s.Bitrate) : null;
+                using var mp3 = s.Codec == AudioCodec.Mp3 ? new LameMP3FileWriter(stream, new WaveFormat(AudioEngine.Rate, 16, channels), s.Bitrate) : null;
                 // The other codecs go through an external encoder. If it dies, this attempt fails like a
                 // dropped connection and the next attempt builds a new one.
                 using var external = mp3 is null ? new ExternalEncoder(s, stream, token) : null;
@@ -252,7 +252,7 @@ public sealed class Streamer : IDisposable
             if (s.Description.Length > 0) requestBuilder.Append($"Ice-Description: {Clean(s.Description)}\r\n");
             if (s.Url.Length > 0) requestBuilder.Append($"Ice-URL: {Clean(s.Url)}\r\n");
             requestBuilder.Append($"Ice-Public: {(s.Public ? 1 : 0)}\r\n"); // 0 hides the station from the server's stream directory
-            requestBuilder.Append($"Ice-Audio-Info: " + $"ice-samplerate={44100};ice-bitrate={s.Bitrate};ice-channels={channels}\r\n");
+            requestBuilder.Append($"Ice-Audio-Info: ice-samplerate={AudioEngine.Rate};ice-bitrate={s.Bitrate};ice-channels={channels}\r\n");
             requestBuilder.Append("\r\n");
             await stream.WriteAsync(Encoding.UTF8.GetBytes(requestBuilder.ToString()), token);
             string answer = await ReadAnswerAsync(stream, false, token);
