@@ -325,8 +325,8 @@ public sealed class Streamer : IDisposable
             // Each byte becomes one char. That's enough to read the status line.
             answer.Append((char)one[0]);
             if (firstLineOnly && one[0] == (byte)'\n') break;
-            string good = answer.ToString();
-            if (good.EndsWith("\r\n\r\n") || good.EndsWith("\n\n")) break;
+            string text = answer.ToString();
+            if (text.EndsWith("\r\n\r\n") || text.EndsWith("\n\n")) break;
         }
         return answer.ToString();
     }
