@@ -553,7 +553,7 @@ public sealed partial class MainForm : Form, IRemoteHost
     // settings when the feature and they are on.
     private void ApplyMicFx() => _engine.Bus.MicFx = FmDryVoice
         ? new MicProcessor(_settings.Fm.StationSound?.Mic ?? MicFxSettings.For("FM dry radio voice"))
-        : FeatureOn("micfx") && _settings.MicFx.Enabled ? new MicProcessor(_settings.MicFx) : null;
+        : FeatureOn(Features.MicFx) && _settings.MicFx.Enabled ? new MicProcessor(_settings.MicFx) : null;
 
     // FM radio processing, as the settings have it in effect.
     private bool FmOn => _settings.EffectiveProcessing == ProcessingMode.FmRadio;
@@ -583,7 +583,7 @@ public sealed partial class MainForm : Form, IRemoteHost
     // The microphone sound check window.
     private void ShowSoundCheck()
     {
-        using (var dlg = new SoundCheckForm(_settings.MicDevice, FeatureOn("micfx") ? _settings.MicFx : null)) dlg.ShowDialog(this);
+        using (var dlg = new SoundCheckForm(_settings.MicDevice, FeatureOn(Features.MicFx) ? _settings.MicFx : null)) dlg.ShowDialog(this);
     }
 
     // The bus meters are read on the audio thread; here, take them and act.
@@ -593,7 +593,7 @@ public sealed partial class MainForm : Form, IRemoteHost
         _micLevel = _engine.Bus.MicMeter.Take();
         _airLevel = _engine.Bus.AirMeter.Take();
 
-        if (FeatureOn("meters"))
+        if (FeatureOn(Features.Meters))
         {
             // Clipping on the air is the one that matters - it's audible.
             if (_airLevel.Clips > 40 && DateTime.Now - _lastClipWarning > TimeSpan.FromSeconds(30))
@@ -610,7 +610,7 @@ public sealed partial class MainForm : Form, IRemoteHost
             else { _quietMicSeconds = 0; _quietMicWarned = false; }
         }
 
-        if (FeatureOn("deadair")) WatchDeadAir();
+        if (FeatureOn(Features.DeadAir)) WatchDeadAir();
     }
 
     // Silence while on the air, and every stream stuck reconnecting, get their alerts.
