@@ -291,7 +291,7 @@ public sealed partial class MainForm : Form, IRemoteHost
         string custom = _settings.OpenDriveFolder.Trim();
         if (custom.Length > 0) return custom;
         // With no folder chosen, use the first music folder that's really there.
-        return Path.Combine(_settings.MusicFolders.FirstOrDefault(Directory.Exists) ?? NewMusicFolder(), "TalkCaster Music");
+        return Path.Combine(_settings.MusicFolders.FirstOrDefault(Directory.Exists) ?? NewMusicFolder(), ZipMusic.FolderName);
     }
 
     // No folder to unzip into - make one: the first music folder whose drive is there,
