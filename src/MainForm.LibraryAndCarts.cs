@@ -618,7 +618,7 @@ public sealed partial class MainForm : Form, IRemoteHost
                         if (ZipMusic.Done(zip)) continue;
                         try
                         {
-                            int n = ZipMusic.Unzip(zip, folder).Item2;
+                            int n = ZipMusic.Unzip(zip, folder).Count;
                             // A zip is marked done only after it unzips without throwing. One that
                             // fails is logged and tried again on the next pass.
                             ZipMusic.MarkDone(zip);
