@@ -517,9 +517,7 @@ public sealed partial class MainForm : Form, IRemoteHost {
 
     static TextBox ReadOnlyBox() {
 
-        TextBox box = new() { ReadOnly = true, Width = 600, TabStop = true, BackColor = SystemColors.Window };
-
-        return box;
+        return new TextBox { ReadOnly = true, Width = 600, TabStop = true, BackColor = SystemColors.Window };
 
     }
 
