@@ -203,10 +203,9 @@ public sealed class CartFoldersForm : SimpleDialog
         string[] keys = ["F1", "F2", "F3"];
         for (int i = 0; i < 3; i++)
         {
-            TextBox a = _boxes[i] = Add(keys[i] + ": " + names[i] + " folder", new TextBox { Width = 540, Text = folders[i] });
+            TextBox box = _boxes[i] = Add(keys[i] + ": " + names[i] + " folder", new TextBox { Width = 540, Text = folders[i] });
             var b = new Button { Text = "Browse for the " + names[i].ToLowerInvariant() + " folder...", AutoSize = true };
             // Per-iteration copies: a lambda capturing i would see its final value of 3.
-            TextBox box = a;
             string name = names[i];
             b.Click += (_, _) =>
             {
