@@ -345,7 +345,7 @@ public sealed partial class MainForm : Form, IRemoteHost
         if (choose)
         {
             using var f = new PickForm("Choose a " + CartKinds[kind] + " to insert",
-                files.Select(Path.GetFileNameWithoutExtension).Cast<string>());
+                files.Select(Path.GetFileNameWithoutExtension));
             // An Index below zero means nothing was chosen.
             if (f.ShowDialog(this) != DialogResult.OK || f.Index < 0) return;
             file = files[f.Index];
@@ -353,7 +353,7 @@ public sealed partial class MainForm : Form, IRemoteHost
         }
         else file = files[_cartTurn[kind]++ % files.Count];
 
-        var track = (_library.Find(file)?.Copy() ?? Track.Read(file));
+        var track = _library.Find(file)?.Copy() ?? Track.Read(file);
         int atRow = FocusedRow;
         // The highlighted row is used only when it is at or after the playing song and inside the
         // list. A row above the playing song would put the cart among songs already played, so the
