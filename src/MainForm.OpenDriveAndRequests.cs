@@ -549,8 +549,8 @@ public sealed partial class MainForm : Form, IRemoteHost
         Say($"Features saved. {on} of {Features.All.Length} optional features are on.", true);
     }
 
-    // Microphone processing: the FM dry voice when that's chosen, otherwise the F9
-    // settings when the feature and they are on.
+    // Microphone processing: the FM dry voice when that's chosen, otherwise the settings
+    // from Tools, Microphone processing, when the feature and they are on.
     private void ApplyMicFx() => _engine.Bus.MicFx = FmDryVoice
         ? new MicProcessor(_settings.Fm.StationSound?.Mic ?? MicFxSettings.For("FM dry radio voice"))
         : FeatureOn(Features.MicFx) && _settings.MicFx.Enabled ? new MicProcessor(_settings.MicFx) : null;
@@ -560,7 +560,7 @@ public sealed partial class MainForm : Form, IRemoteHost
     private bool FmDryVoice => FmOn && _settings.Fm.DryVoice;
     private bool FmRadioGate => FmOn && _settings.Fm.RadioGate;
 
-    // F9: choose the effect and how much; saving applies it at once and remembers it
+    // Tools, Microphone processing: choose the effect and how much; saving applies it at once and remembers it
     private void ShowMicFx()
     {
         using var dlg = new MicFxForm(_settings.MicFx);
