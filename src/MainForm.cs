@@ -426,9 +426,9 @@ public sealed partial class MainForm : Form, IRemoteHost {
 
                 string heard = stop.Artist.Length > 0 ? $"{name} by {stop.Artist}" : name;
 
-                string text2;
+                string answer;
 
-                if (playingNow) text2 = $"{heard} is playing now, {Track.FormatTime(_deck!.Left)} left.";
+                if (playingNow) answer = $"{heard} is playing now, {Track.FormatTime(_deck!.Left)} left.";
 
                 else {
 
@@ -437,16 +437,16 @@ public sealed partial class MainForm : Form, IRemoteHost {
 
                     int minutes = (int)Math.Max(0, Math.Round(ahead.TotalMinutes));
 
-                    text2 = $"{heard} is number {songsFromNow} in the playlist, {when}, about {minutes} {(minutes == 1 ? "minute" : "minutes")} away.";
+                    answer = $"{heard} is number {songsFromNow} in the playlist, {when}, about {minutes} {(minutes == 1 ? "minute" : "minutes")} away.";
 
                 }
 
                 // A chart position is said in place of the countdown number before the song.
-                if (_chartPositions.TryGetValue(stop.Path, out var onChart)) text2 += $" Number {onChart.Number} on {onChart.Chart}.";
+                if (_chartPositions.TryGetValue(stop.Path, out var onChart)) answer += $" Number {onChart.Number} on {onChart.Chart}.";
 
-                else if (i > 0 && Countdown.Is(_list[i - 1])) text2 += $" Countdown number {Countdown.NumberOf(_list[i - 1].Path)}.";
+                else if (i > 0 && Countdown.Is(_list[i - 1])) answer += $" Countdown number {Countdown.NumberOf(_list[i - 1].Path)}.";
 
-                found.Add((i, text2));
+                found.Add((i, answer));
 
             }
 
