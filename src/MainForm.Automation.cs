@@ -689,8 +689,8 @@ public sealed partial class MainForm : IRemoteHost
     {
         // Snapshot before the dialog edits the list in place.
         var before = _settings.AutomationSources.Sources.ToArray();
-        using var library = new SourceSetForm(_settings.AutomationSources, _settings, _library, _rotation, active: true);
-        library.ShowDialog(this);
+        using var dialog = new SourceSetForm(_settings.AutomationSources, _settings, _library, _rotation, active: true);
+        dialog.ShowDialog(this);
         var after = _settings.AutomationSources.Sources;
         // A change in count, or in any source at the same position, counts as a change, so
         // reordering does too.
