@@ -111,7 +111,7 @@ public sealed partial class MainForm : Form, IRemoteHost
         return i;
     }
 
-    internal static string Plural(BroadcastSettings e, Listeners.Result r)
+    internal static string ListenerCountText(BroadcastSettings e, Listeners.Result r)
         => r.Count is int n ? $"{n} {(n == 1 ? "listener" : "listeners")}" : r.Problem;
 
     /// <summary>Sets up the on-air processing chosen in the settings: FM radio sound,

@@ -322,10 +322,10 @@ public sealed partial class MainForm : Form, IRemoteHost
             }
             if (targets.Count == 1)
             {
-                Say(Plural(targets[0], results[0]), true);
+                Say(ListenerCountText(targets[0], results[0]), true);
                 return;
             }
-            List<string> parts = targets.Select((e, i) => e.Name + ": " + Plural(e, results[i])).ToList();
+            List<string> parts = targets.Select((e, i) => e.Name + ": " + ListenerCountText(e, results[i])).ToList();
             // Servers that gave no count are left out of the total. For example, 12, no answer and
             // 3 make "15 listeners in all".
             int total = results.Where(r => r.Count is not null).Sum(r => r.Count!.Value);
