@@ -154,24 +154,24 @@ public sealed partial class MainForm : IRemoteHost
             }
         }
         UpdateTimes();
-        // _libraryTick counts 0..299. The different remainders spread these jobs over different
+        // _timerTick counts 0..299. The different remainders spread these jobs over different
         // ticks so they don't all run on the same one.
-        if (_libraryTick % 10 == 0) UpdateOnAir();
+        if (_timerTick % 10 == 0) UpdateOnAir();
 
         if (_settings.RunSchedule) RunDueEvents();
-        if (_libraryTick % 50 == 0) RunTimedPlanItems();
-        if (_libraryTick % 20 == 5) LookAhead();
-        if (_libraryTick % 10 == 9) StudioTick();
-        if (_libraryTick % 150 == 75) PollOnlineRequests();
+        if (_timerTick % 50 == 0) RunTimedPlanItems();
+        if (_timerTick % 20 == 5) LookAhead();
+        if (_timerTick % 10 == 9) StudioTick();
+        if (_timerTick % 150 == 75) PollOnlineRequests();
         // A separate counter, so listener counts refresh every 300 ticks.
         if (++_listenerTick >= 300)
         {
             _listenerTick = 0;
             if (_settings.Encoders.Any(e => StateOf(e) == StreamState.OnAir)) RefreshListeners();
         }
-        if (++_libraryTick >= 300)
+        if (++_timerTick >= 300)
         {
-            _libraryTick = 0;
+            _timerTick = 0;
             _library.CheckDrives();
         }
     }

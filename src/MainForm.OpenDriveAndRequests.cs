@@ -392,7 +392,7 @@ public sealed partial class MainForm : Form, IRemoteHost
                 // The window of seven includes the current song. It is chosen again after every
                 // download, since the playlist and the current song may have moved during the
                 // await.
-                var next = _list.Skip(from).Take(7).FirstOrDefault(t =>
+                var next = _list.Skip(from).Take(DownloadAhead + 1).FirstOrDefault(t =>
                     OpenDriveClient.FromCachePath(t.Path) != null && !File.Exists(t.Path));
                 if (next == null) break;
                 var item = OpenDriveClient.FromCachePath(next.Path)!;

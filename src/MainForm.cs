@@ -559,7 +559,7 @@ public sealed partial class MainForm : Form, IRemoteHost {
 
     bool _warned;
 
-    int _libraryTick;
+    int _timerTick;
 
     volatile bool _libraryChanged;
 
