@@ -26,6 +26,9 @@ namespace TalkCaster.Tests
         {
             Environment.SetEnvironmentVariable("TALKCASTER_DATA", Data);
             Environment.SetEnvironmentVariable("TALKCASTER_WEB", $"http://127.0.0.1:{Servers.WebPort}");
+            // Mono's file dialog opens in the folder it showed last; when a test has deleted that, it falls back
+            // to the desktop, and where there is none it stops at a message box that no test closes.
+            Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.Desktop));
         }
 
         public readonly MainForm Form;
